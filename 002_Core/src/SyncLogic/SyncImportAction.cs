@@ -1,0 +1,25 @@
+namespace Core.SyncLogic
+{
+    public class SyncImportAction
+    {
+        private readonly SyncDataType _dataType;
+        private readonly SynchWriteAction _writeAction;
+
+        public SyncDataType DataType
+        {
+            get { return _dataType; }
+        }
+
+        public SynchWriteAction WriteAction
+        {
+            get { return _writeAction; }
+        }
+
+        public SyncImportAction(SyncDataType dataType, SynchWriteAction writeAction)
+        {
+            _dataType = dataType;
+            _writeAction = writeAction;
+        }
+   
+    }
+}
