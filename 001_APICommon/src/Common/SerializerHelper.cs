@@ -5,7 +5,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using System.Xml.Serialization;
 
-namespace Core
+namespace APICommon.Common
 {
     
     public static class SerializerHelper

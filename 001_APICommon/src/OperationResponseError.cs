@@ -1,0 +1,8 @@
+namespace APICommon
+{
+    public enum OperationResponseError
+    {
+        None,
+        NotInitialised
+    }
+}
