@@ -7,41 +7,14 @@ using log4net;
 using Mono.Data.Sqlite;
 using Core.AutoSync;
 using APICommon.Common;
-using APICommon.Descriptors;
-using APICommon.TrackDataproviders;
-using APICommon.TrackDataproviders.TuneDive.Audiosearch;
-using Core.TrackMetadataManagement;
 using Core.SyncLogic;
-using Core.Soap;
-using Core.Db;
-using Core.Logging;
-using Core.Logging.Helpers;
-using Core.SendBirdAPI;
 using Core.InAppMessaging;
 using SendBird;
 using Core.ActionTracking;
-using Core.ActionTracking.CustomAttributeGatherers;
-using APICommon.ActionTracking.CustomAttributeKeys;
-using APICommon.ActionTracking.CustomAttributeValues;
 using APICommon.ActionTracking;
-using APICommon.TrackDatasourceConfig.Plugin.Common;
 using Core.ShoppingCartLogic;
-using APICommon.Soap.DurableArray.V2;
-using Core.TrackDataproviders.TuneDive.Audiosearch;
-using OAuthHelper;
-using Core.ActionTracking.CustomAttributeGatherers.InAppMessaging;
 using System.Threading;
 using Core.TrackDatasourceConfiguration;
-using APICommon.Soap.TrackDatasourceConfiguration;
-using APICommon.Soap.ActionTracking;
-using Core.Db.SqlBuilder;
-using Core.Db.SqlBuilder.Filter;
-using Core.Db.SqlBuilder.Sort;
-using APICommon.Soap.TrackDatasourceConfiguration.TuneDive.Audiosearch;
-using APICommon.Common.Config.RemoteControl;
-using APICommon.TrackHosts;
-using Core.Business.CustomFindItOnLinks;
-using APICommon.PublisherTraits.Soap;
 using Timer = System.Timers.Timer;
 
 
@@ -384,7 +357,7 @@ namespace Core
 
             // The launch action is saved only once setup has otherwise completed. If an earlier
             // step throws, no launch is recorded.
-            ActionManager.SaveCustomEventAction(CustomEvent.LaunchedSollaVan);
+            ActionManager.SaveCustomEventAction(CustomEvent.Startup);
 
             ValidatePreloads();
             

@@ -428,8 +428,8 @@ namespace Core
                     response = new SendCrashReportResult {Message = "Failed for unspecified reason", Successful = false};
                 }
 
-                if (ah != null)
-                    ah(response);
+                if (SendAppReportFinishedEvent != null)
+                    SendAppReportFinishedEvent(response);
 
                 // The order matters. The finished state is shown first, then the pause, then
                 // cleanup releases the job so IsProcessing lets new jobs start.
@@ -503,9 +503,9 @@ namespace Core
 
             private void FireAppLoadEvent(string message)
             {
-                if (m != null)
+                if (AppLoadEvent != null)
                 {
-                    m(this, message);
+                    AppLoadEvent(this, message);
                 }
             }
 
@@ -548,7 +548,7 @@ namespace Core
             {
                 if(AutoSyncPollInProgress())
                     return;
-                if (!_envSettings.ConcurrentDatabaseCalls && BackgroundJobManager.IsProcessing())
+                if (!_envSettings.ConcurrentDatabaseCalls && BackgroundJobManager.IsProcessing(false))
                     return;
                 // The context value 2 is passed through unchanged to the profile update sent to
                 // the server.
@@ -646,28 +646,28 @@ namespace Core
 
             private static void HandleAutoSyncPollFinishedEvent()
             {
-                if (ao != null)
-                    ao();
+                if (AutoSyncPollFinished != null)
+                    AutoSyncPollFinished();
             }
 
             private static void HandleAutoSyncPollStartedEvent()
             {
-                if (an != null)
-                    an();
+                if (AutoSyncPollStarted != null)
+                    AutoSyncPollStarted();
             }
 
             internal void HandleAutoSyncPollErrorEvent(string message)
             {
                 // NOTE: errors performing the autosync get presented through here
                 // like normal application problems
-                RaiseShowMessageEvent("AutoSync", message, MessageType.Error, MessageButtons.Ok);
+                RaiseShowMessageEvent("AutoSync", message, MessageType.Error, MessageButtons.OK);
             }
 
             internal void HandleAutoSyncLocalQueueChanged(int count)
             {
-                if (aw != null)
+                if (AutoSyncLocalQueueChanged != null)
                 {
-                    aw(count);
+                    AutoSyncLocalQueueChanged(count);
                 }
             }
 
@@ -681,7 +681,7 @@ namespace Core
                 // A poll is skipped while a background job runs, unless concurrent database calls
                 // are allowed. The timer is still reset below, so a requested immediate sync falls
                 // back to the normal interval.
-                if (_envSettings.ConcurrentDatabaseCalls || !BackgroundJobManager.IsProcessing())
+                if (_envSettings.ConcurrentDatabaseCalls || !BackgroundJobManager.IsProcessing(false))
                 {
                     AutoSyncManager.PollChanges(pMaxPlaylistToFill, pMaxShortlistToFill, TrackListsAreDisplayingView());
                 }
@@ -761,7 +761,7 @@ namespace Core
                 if (newState && _appSettings.ProfileId < 0)
                 {
                     RaiseShowMessageEvent("Facebook Account Required for AutoSync",
-                    "Please connect Sollavan to your Facebook account to use Sollavan on multiple devices", MessageType.Exclamation, MessageButtons.Ok);
+                    "Please connect Sollavan to your Facebook account to use Sollavan on multiple devices", MessageType.Warning, MessageButtons.OK);
                     return _appSettings.AutoSyncActive;
                 }
 

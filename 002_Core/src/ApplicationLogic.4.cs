@@ -7,11 +7,7 @@ using System.Collections.Generic;
 using APICommon.Common;
 using ICSharpCode.SharpZipLib.Zip;
 using log4net;
-using Core.ContentParseRules;
-using Core.ContentParser.ReplacementParser;
-using Core.FacebookPublishing;
 using Core.SyncLogic;
-using Core.SyncLogic.Exceptions;
 using Core.AutoSync;
 using Newtonsoft.Json.Linq;
 using Core.ActionTracking;
@@ -133,12 +129,12 @@ namespace Core
                 {
                     RaiseShowMessageEvent("Warning", "The exchange rates for your currency have not been refreshed since " + refreshDate.ToLongDateString() +
                         " and need to be refreshed. The older your exchange rates become the more inaccurate prices may be.\n\nIf this problem continues please contact support at support@vendor-help.example"
-                        , MessageType.Exclamation, MessageButtons.Ok);
+                        , MessageType.Warning, MessageButtons.OK);
                 }
                 else
                 {
                     RaiseShowMessageEvent("Warning", "The exchange rates for your currency have not yet been refreshed and need to be refreshed. The older your exchange rates become the more inaccurate prices may be.\n\nIf this problem continues please contact support at support@vendor-help.example"
-                        , MessageType.Exclamation, MessageButtons.Ok);
+                        , MessageType.Warning, MessageButtons.OK);
                 }
             }
         }
@@ -146,25 +142,25 @@ namespace Core
 
         internal void RaisePreloadsChangedEvent()
         {
-            if(av != null)
+            if(PreloadsChangedEvent != null)
             {
-                av();
+                PreloadsChangedEvent();
             }            
         }
 
         internal void RaiseOpenWebDialogEvent(WebDialog.WebDialogSpec webDialogSpec)
         {
-            if(at != null)
+            if(OpenWebDialogEvent != null)
             {
-                at(webDialogSpec);
+                OpenWebDialogEvent(webDialogSpec);
             }
         }
 
         internal void RaiseShowNotificationMessageEvent(NotificationMessage messageType, string message)
         {
-            if(r != null)
+            if(ShowNotificationMessageEvent != null)
             {
-                r(messageType, message);
+                ShowNotificationMessageEvent(messageType, message);
             }
         }
 
@@ -172,11 +168,11 @@ namespace Core
         {
             // With no handler attached, callers receive Cancel, so any code that waits for a
             // confirmation takes its negative branch.
-            if (q == null)
+            if (ShowMessageEvent == null)
             {
                 return MessageResult.Cancel;
             }
-            return q(title, message, messageType, messageButtons);
+            return ShowMessageEvent(title, message, messageType, messageButtons);
         }
 
         #region Private - Track Search
@@ -439,7 +435,7 @@ namespace Core
                 }
                 catch (Exception e)
                 {
-                    RaiseShowMessageEvent("Error", "Failed downloading cover art", MessageType.Error, MessageButtons.Ok);
+                    RaiseShowMessageEvent("Error", "Failed downloading cover art", MessageType.Error, MessageButtons.OK);
                     LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed downloading cover art"));
 
                     return null;
@@ -471,7 +467,7 @@ namespace Core
             }
             catch (Exception e)
             {
-                RaiseShowMessageEvent("Error", "Failed downloading cover art from specific URL", MessageType.Error, MessageButtons.Ok);
+                RaiseShowMessageEvent("Error", "Failed downloading cover art from specific URL", MessageType.Error, MessageButtons.OK);
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed downloading cover art from specific URL[" + overrideUrl + "]"));
 
                 return null;
@@ -683,9 +679,9 @@ namespace Core
 
         internal void RaiseSearchTracksProgressEvent(int progress, int newTrackCount)
         {
-            if (aj != null)
+            if (SearchTracksProgressEvent != null)
             {
-                aj(progress, newTrackCount);
+                SearchTracksProgressEvent(progress, newTrackCount);
             }
         }
 
@@ -694,9 +690,9 @@ namespace Core
         
         internal static void RaiseUpdateJobLabelEvent(String message)
         {
-            if (am != null)
+            if (UpdateJobLabelEvent != null)
             {
-                am(message);
+                UpdateJobLabelEvent(message);
             }
         }
 

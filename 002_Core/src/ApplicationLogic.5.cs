@@ -277,9 +277,9 @@ namespace Core
 
             RecalculatePlaylistSkipBuffer();
 
-            if (n != null)
+            if (TrackListClearedEvent != null)
             {
-                n.Invoke(this, TrackListType.Playlist);
+                TrackListClearedEvent.Invoke(this, TrackListType.Playlist);
             }
 
             return true;
@@ -289,9 +289,9 @@ namespace Core
         {
             _shortlistManager.Clear();
 
-            if (n != null)
+            if (TrackListClearedEvent != null)
             {
-                n.Invoke(this, TrackListType.Shortlist);
+                TrackListClearedEvent.Invoke(this, TrackListType.Shortlist);
             }
 
             return true;
@@ -334,9 +334,9 @@ namespace Core
         {
             DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath);
 
-            if (t != null)
+            if (DownloadCompleteEvent != null)
             {
-                t.Invoke();
+                DownloadCompleteEvent.Invoke();
             }
         }
 
@@ -366,9 +366,9 @@ namespace Core
                                 bytesRead = bytesRead + read;
                                 var progress = (int)((bytesRead / (double)buffer.Length) * 100);
 
-                                if (u != null)
+                                if (DownloadProgressEvent != null)
                                 {
-                                    u.Invoke(progress);
+                                    DownloadProgressEvent.Invoke(progress);
                                 }
                             }
 
@@ -438,9 +438,9 @@ namespace Core
 
         private void PlayNextTrackTimerTick(Object sender, ElapsedEventArgs e)
         {
-            if (v != null)
+            if (PlayNextTrackEvent != null)
             {
-                v.Invoke();
+                PlayNextTrackEvent.Invoke();
             }
         }
 
@@ -465,7 +465,7 @@ namespace Core
 
         public string GetCheapestPriceForTrackAsString(DLL_Track track)
         {
-            var price = _datasourceManager.GetCheapestAccuratePrice(track, _appSettings.bPreferredFormatIsLossless, _appSettings.CurrencyCode);
+            var price = _datasourceManager.GetCheapestAccuratePrice(track, _appSettings.bPreferredFormatIsLossless, _appSettings.CurrencyCode, false);
 
             if (price != null)
             {
@@ -569,7 +569,7 @@ namespace Core
 
         public void RaiseTracksAreInViewMessage()
         {
-            RaiseShowMessageEvent("Displaying a view", "Not all tracks are being shown on the lists, switch to showing all types before trying to get more.", MessageType.Exclamation, MessageButtons.Ok);
+            RaiseShowMessageEvent("Displaying a view", "Not all tracks are being shown on the lists, switch to showing all types before trying to get more.", MessageType.Warning, MessageButtons.OK);
         }
 
         public void GetLatestFollowedTracks(int daysFrom = -1)
@@ -657,48 +657,48 @@ namespace Core
 
         internal void RaiseTracksAddedToPlaylistEvent(List<DLL_Track> tracksAdded)
         {
-            if (w != null)
+            if (TracksAddedToPlaylistEvent != null)
             {
-                w.Invoke(tracksAdded);
+                TracksAddedToPlaylistEvent.Invoke(tracksAdded);
             }
         }
 
         internal void RaiseTracksRemovedFromPlaylistEvent(List<DLL_Track> tracksRemoved)
         {
-            if (ab != null)
+            if (TracksRemovedFromPlaylistEvent != null)
             {
-                ab.Invoke(tracksRemoved);
+                TracksRemovedFromPlaylistEvent.Invoke(tracksRemoved);
             }
         }
 
         internal void RaiseUpdatePlaylistUIEvent()
         {
-            if (ap != null) ap.Invoke();
+            if (UpdatePlaylistUIEvent != null) UpdatePlaylistUIEvent.Invoke();
         }
 
         internal void RaiseUpdateShortlistUIEvent()
         {
-            if (aq != null) aq.Invoke();
+            if (UpdateShortlistUIEvent != null) UpdateShortlistUIEvent.Invoke();
         }
 
         internal void RaiseRedrawPlaylistUIEvent()
         {
-            if (ar != null) ar.Invoke();
+            if (RedrawPlaylistUIEvent != null) RedrawPlaylistUIEvent.Invoke();
         }
 
         internal void RaiseTrackLikedEvent(DLL_Track track)
         {
-            if (ad != null)
+            if (TrackLikedEvent != null)
             {
-                ad.Invoke(track);
+                TrackLikedEvent.Invoke(track);
             }
         }
 
         internal void RaiseTrackUpdatedEvent(DLL_Track track, TrackListType list)
         {
-            if (ae != null)
+            if (TrackUpdatedEvent != null)
             {
-                ae.Invoke(track, list);
+                TrackUpdatedEvent.Invoke(track, list);
             }
         }
         #endregion
@@ -772,7 +772,7 @@ namespace Core
                 foregroundProblem = true;
                 RaiseShowMessageEvent("Critical problem",
                                       "There was a critical problem while loading your playlist, please send an application report from the Help menu so we can fix the problem and save your data",
-                                      MessageType.Error, MessageButtons.Ok);
+                                      MessageType.Error, MessageButtons.OK);
             }
 
             BackgroundJobManager.UpdateGUIForJobState("", 0, false);
@@ -791,7 +791,7 @@ namespace Core
                 {
                     RaiseShowMessageEvent("Critical problem",
                                       "There was a critical problem while loading your shortlist, please send an application report from the Help menu so we can fix the problem and save your data",
-                                      MessageType.Error, MessageButtons.Ok);
+                                      MessageType.Error, MessageButtons.OK);
                 }
             }
 
@@ -828,8 +828,8 @@ namespace Core
         private void ReportMaxTracksLimitReached(TrackListType list)
         {
             RaiseShowMessageEvent("Max tracks limit reached", string.Concat("The maximum of ", MaxTracklistItems,
-                                      " tracks that can be stored on the ", list.ToString(), " has been reached."), MessageType.Exclamation,
-                                  MessageButtons.Ok);
+                                      " tracks that can be stored on the ", list.ToString(), " has been reached."), MessageType.Warning,
+                                  MessageButtons.OK);
         }
         #endregion
 
@@ -927,7 +927,7 @@ namespace Core
 
                     totalListenedPreviously += tracks.Count - tracksNew.Count;
 
-                    var tracksFiltered = _filterManager.FilterTracks(tracksNew, filterMode);
+                    var tracksFiltered = _filterManager.FilterTracks(tracksNew, filterMode, false);
                     
                     totalFilteredOut += tracksNew.Count - tracksFiltered.Count;
 
@@ -951,9 +951,9 @@ namespace Core
 
                     progress += chartReadWeight;
 
-                    if (y != null)
+                    if (TrackUpdateProgressEvent != null)
                     {
-                        y.Invoke((int)progress, result);
+                        TrackUpdateProgressEvent.Invoke((int)progress, result);
                     }
 
                     if (BackgroundJobManager.StopIsPending())

@@ -9,10 +9,6 @@ using APICommon;
 using APICommon.Common;
 using Core.ActionTracking;
 using Core.AutoSync;
-using Core.Database;
-using Core.Media;
-using Core.PartnerTools;
-using Core.Persistence;
 
 namespace Core
 	{
@@ -24,17 +20,6 @@ namespace Core
 		{
 		//******************************************************************************************************************
 		#region Event Handlers	!SUB-CLICKABLE MENU!			
-		public delegate void TrackListClearedEventHandler();
-
-		public delegate void TrackUpdateProgressEventHandler(int progress, JobActionResult jobActionResult);
-
-		public delegate void PlaylistChangedEventHandler();
-
-		public delegate void PreloadProgressEventHandler(int progress, string text, JobActionResult jobActionResult, List<PreloadTrack> tracks);
-
-		public delegate void PreloadFinishedEventHandler();
-		
-		public delegate void RecheckPricesProgressEventHandler(int progress, JobActionResult jobActionResult);
 		#endregion
 
 		//****************************************************************************************************************
@@ -249,9 +234,9 @@ namespace Core
 
 					debugStage = 9;
 					// progress the progress bar because we have fetched something
-					if (y != null)
+					if (TrackUpdateProgressEvent != null)
 						{
-						y((int)progress, jobActionResult);
+						TrackUpdateProgressEvent((int)progress, jobActionResult);
 						}
 
 					// if the job needs cancelling
@@ -464,9 +449,9 @@ namespace Core
 				progress += incrementAmount;
 
 				// progress the progress bar because we have fetched something
-				if (y != null)
+				if (TrackUpdateProgressEvent != null)
 					{
-					y((int)progress, jobActionResult);
+					TrackUpdateProgressEvent((int)progress, jobActionResult);
 					}
 
 				// if the job needs cancelling
@@ -535,27 +520,27 @@ namespace Core
 		//------------------------------------------------------------------------
 		internal void RaisePreloadProgressEvent(int progress, string text, JobActionResult jobActionResult, List<PreloadTrack> tracks)
 			{
-			if( af != null )
+			if( PreloadProgressEvent != null )
 				{
-				af(progress, text, jobActionResult, tracks);
+				PreloadProgressEvent(progress, text, jobActionResult, tracks);
 				}
 			}
 
 		//------------------------------------------------------------------------
 		internal void RaisePreloadFinishedEvent()
 			{
-			if (ag != null)
+			if (PreloadFinishedEvent != null)
 				{
-				ag();
+				PreloadFinishedEvent();
 				}
 			}
 
 		//------------------------------------------------------------------------
 		internal void RaisePlaylistChangedEvent()
 			{
-			if (z != null)
+			if (PlaylistChangedEvent != null)
 				{
-				z();
+				PlaylistChangedEvent();
 				}
 			}
 		
@@ -702,8 +687,8 @@ namespace Core
 				RaiseShowMessageEvent("Insufficient storage space remaining",
 				"The free space threshold of "+MinDiskSpaceAllowedInMB+"MB has been reached so no more track previews can be preloaded.\n\n"+
 				"Please clear up some space before trying to preload any more tracks.",
-				MessageType.Exclamation,
-				MessageButtons.Ok);
+				MessageType.Warning,
+				MessageButtons.OK);
 				}
 
 			BackgroundJobManager.ShowJobFinished();
@@ -858,9 +843,9 @@ namespace Core
 
 						progress += incrementAmount;
 
-						if (ai != null)
+						if (RecheckPricesProgressEvent != null)
 							{
-							ai((int)progress, jobActionResult);
+							RecheckPricesProgressEvent((int)progress, jobActionResult);
 							}
 
 						// if the job needs cancelling
@@ -1058,7 +1043,7 @@ namespace Core
 			{
 			if (_appSettings.bShowMessageOnPlaybackErrors && _playlistManager.GetPlayingTrack() != null && DatasourceManager.UrlNeedsResolving(_playlistManager.GetPlayingTrack().GetPreviewURL()))
 				{
-				RaiseShowMessageEvent("Player Error", "The preview URL could not be resolved from it's source []. The source is a broken link.", MessageType.Error, MessageButtons.Ok);
+				RaiseShowMessageEvent("Player Error", "The preview URL could not be resolved from it's source []. The source is a broken link.", MessageType.Error, MessageButtons.OK);
 				}
 			}
 

@@ -123,9 +123,9 @@ namespace Core
                     {
                         LogWriter.Debug("Removing track from playlist GUI [" + trackToRemove.Title + "]");
 
-                        if (TrackRemovedFromPlaylist != null)
+                        if (TrackRemovedFromPlaylistEvent != null)
                         {
-                            TrackRemovedFromPlaylist(trackToRemove);
+                            TrackRemovedFromPlaylistEvent(trackToRemove);
                         }
 
                         RaisePlaylistChangedEvent();
@@ -468,9 +468,9 @@ namespace Core
                             {
                                 LogWriter.Debug("Removing track from shortlist GUI [" + currTrack.Title + "]");
 
-                                if (TrackRemovedFromShortlist != null)
+                                if (TrackRemovedFromShortlistEvent != null)
                                 {
-                                    TrackRemovedFromShortlist(currTrack);
+                                    TrackRemovedFromShortlistEvent(currTrack);
                                 }
                             }
                         }
@@ -489,7 +489,7 @@ namespace Core
                 {
                     if (BackgroundJobManager.JobName.Equals("RecheckPrices"))
                     {
-                        RaiseShowMessageEvent("Warning", "Can't remove tracks from the Shortlist while rechecking prices, cancel rechecking prices before trying to remove tracks", MessageType.Exclamation, MessageButtons.Ok);
+                        RaiseShowMessageEvent("Warning", "Can't remove tracks from the Shortlist while rechecking prices, cancel rechecking prices before trying to remove tracks", MessageType.Warning, MessageButtons.OK);
                         return;
                     }
                 }
@@ -512,9 +512,9 @@ namespace Core
             {
                 LogWriter.Debug("Removing track from shortlist GUI [" + trackToRemove.Title + "]");
 
-                if (TrackRemovedFromShortlist != null)
+                if (TrackRemovedFromShortlistEvent != null)
                 {
-                    TrackRemovedFromShortlist(trackToRemove);
+                    TrackRemovedFromShortlistEvent(trackToRemove);
                 }
                 return true;
             }
@@ -680,13 +680,13 @@ namespace Core
             // is not lost mid-write.
             if (BackgroundJobManager.IsProcessing(false))
             {
-                RaiseShowMessageEvent("Wait for job", "Please wait for background job to finish before exiting", MessageType.Exclamation, MessageButtons.Ok);
+                RaiseShowMessageEvent("Wait for job", "Please wait for background job to finish before exiting", MessageType.Warning, MessageButtons.OK);
                 return false;
             }
 
             if (AutoSyncManager.PollInProgress())
             {
-                RaiseShowMessageEvent("AutoSync", "AutoSync is running, please wait for it to finish before exiting", MessageType.Exclamation, MessageButtons.Ok);
+                RaiseShowMessageEvent("AutoSync", "AutoSync is running, please wait for it to finish before exiting", MessageType.Warning, MessageButtons.OK);
                 return false;
             }
 
@@ -804,7 +804,7 @@ namespace Core
                 string exitMsg = _updateManager.InstallUpdate();
                 if (!string.IsNullOrEmpty(exitMsg))
                 {
-                    RaiseShowMessageEvent("Update", exitMsg, MessageType.Error, MessageButtons.Ok);
+                    RaiseShowMessageEvent("Update", exitMsg, MessageType.Error, MessageButtons.OK);
                 }
             }
             #endregion
@@ -1002,7 +1002,7 @@ namespace Core
                     {
                         ToggleAutoSyncState(MessageResult.Cancel);
 
-                        RaiseShowMessageEvent("AutoSync", "You've logged in with a different profile.\n\nAutoSync has been switched off so future sync messages don't get sent to the wrong profile.\n\nPlease log back in with your original profile then switch AutoSync back on if you want to keep your devices in sync.", MessageType.Exclamation, MessageButtons.Ok);
+                        RaiseShowMessageEvent("AutoSync", "You've logged in with a different profile.\n\nAutoSync has been switched off so future sync messages don't get sent to the wrong profile.\n\nPlease log back in with your original profile then switch AutoSync back on if you want to keep your devices in sync.", MessageType.Warning, MessageButtons.OK);
                     }
                     _appSettings.ProfileId = profileId;
                     return true;
@@ -1055,7 +1055,7 @@ namespace Core
                     {
                         RaiseAccountConnectionStateChangedEvent();
 
-                        RaiseShowMessageEvent("Facebook connected", "Sollavan has been connected to your Facebook account", MessageType.Information, MessageButtons.Ok);
+                        RaiseShowMessageEvent("Facebook connected", "Sollavan has been connected to your Facebook account", MessageType.Information, MessageButtons.OK);
                     }
                     return success;
                 }
@@ -1068,7 +1068,7 @@ namespace Core
                     string detailedMessage = (loginResult.ErrorCode.Equals("MissingEmail"))
                         ? "Email address is required for a Sollavan account.\n\nPlease try again and grant the appropriate permissions."
                         : "Please try again.";
-                    RaiseShowMessageEvent("Login failed", string.Format("Facebook login failed.\n{0}", detailedMessage), MessageType.Exclamation, MessageButtons.Ok);
+                    RaiseShowMessageEvent("Login failed", string.Format("Facebook login failed.\n{0}", detailedMessage), MessageType.Warning, MessageButtons.OK);
 
                     return false;
                 }
@@ -1095,9 +1095,9 @@ namespace Core
 
         private void RaiseAccountConnectionStateChangedEvent()
         {
-            if (AccountConnectionStateChangedEvent != null)
+            if (AccountConnectionStateChanged != null)
             {
-                AccountConnectionStateChangedEvent();
+                AccountConnectionStateChanged();
             }
         }
 
@@ -1105,7 +1105,7 @@ namespace Core
         {
             ClearFacebookAndSollavanLogin();
 
-            RaiseShowMessageEvent("Facebook disconnect", "Sollavan has been disconnected from your Facebook account", MessageType.Information, MessageButtons.Ok);
+            RaiseShowMessageEvent("Facebook disconnect", "Sollavan has been disconnected from your Facebook account", MessageType.Information, MessageButtons.OK);
 
             return true;
         }
@@ -1139,7 +1139,7 @@ namespace Core
             }
             else
             {
-                RaiseShowMessageEvent("Share Track on Facebook", "Please connect Sollavan to your Facebook account to share tracks on your Facebook feed", MessageType.Information, MessageButtons.Ok);
+                RaiseShowMessageEvent("Share Track on Facebook", "Please connect Sollavan to your Facebook account to share tracks on your Facebook feed", MessageType.Information, MessageButtons.OK);
             }
         }
 

@@ -9,16 +9,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
 using APICommon;
-using APICommon.Authentication;
 using APICommon.Common;
-using Core.Browser;
-using Core.Chat;
-using Core.Filters;
-using Core.PromotedTracks;
-using Core.SessionAnalysing;
 using HtmlAgilityPack;
-using APICommon.Social;
-using Core.Common;
 using ErrorHandling = APICommon.ErrorHandling;
 using HtmlDocument = HtmlAgilityPack.HtmlDocument;
 using HtmlNode = HtmlAgilityPack.HtmlNode;
@@ -73,9 +65,9 @@ namespace Core
 
                         // Optional notification that an update was found; skipped when nothing is
                         // attached.
-                        if (ak != null)
+                        if (NotifyUserOfUpdateEvent != null)
                         {
-                            ak();
+                            NotifyUserOfUpdateEvent();
                         }
 
                         var savePath = _envSettings.TempAppUpdateFilePath;
@@ -124,9 +116,9 @@ namespace Core
         public void InstallUpdate()
         {
             _installUpdateOnExit = true;            
-            if (al != null)
+            if (ApplicationExitEvent != null)
             {
-                al();
+                ApplicationExitEvent();
             }
         }
 
@@ -154,7 +146,7 @@ namespace Core
                         {
                             RaiseShowMessageEvent("Buffering",
                                 "Playing preview from a server on the internet. If you experience playback problems then you can get much better playback performance by using the Preload option available in the Tracks menu.",
-                                MessageType.Information, MessageButtons.Ok);
+                                MessageType.Information, MessageButtons.OK);
                         }
                     }
                     break;
@@ -174,7 +166,7 @@ namespace Core
                     break;
                 // Advancing is done through the timer rather than directly from this player
                 // callback.
-                case MediaPlayerPlayState.Ended: //MediaEnded
+                case MediaPlayerPlayState.MediaComplete: //MediaEnded
                     LogWriter.Debug("MediaPlayer StateChange[Ended]");
                     EnablePlayNextTrackTimer(true);
                     break;
@@ -255,7 +247,7 @@ namespace Core
 
         public void MediaPlayerErrorHandler(MediaPlayerError error)
         {
-            if (error.commonError == MediaPlayerCommonError.SourceNotFound)
+            if (error.commonError == MediaPlayerCommonError.RESOURCE_NOT_FOUND)
             {
                 //Did this track preload?
                 var playingTrack = GetPlayingTrack();
@@ -280,7 +272,7 @@ namespace Core
                     RaiseShowMessageEvent("Player Error",
                         "Failed playing preview at " + error.sourceURL +
                         "\n\nYou could try preloading the track but this is usually due to a corrupt or missing preview file.",
-                        MessageType.Error, MessageButtons.Ok);
+                        MessageType.Error, MessageButtons.OK);
                 }
 
                 LogWriter.Error("MediaPlayer error, failed playing preview [" + error.sourceURL + "] Message[" +
@@ -297,14 +289,14 @@ namespace Core
                     {
                         RaiseShowMessageEvent("Player Error",
                             error.errorMessage + ".\n\nYou must be connected to the internet to play remote previews.",
-                            MessageType.Error, MessageButtons.Ok);
+                            MessageType.Error, MessageButtons.OK);
                     }
                     else
                     {
                         RaiseShowMessageEvent("Player Error",
                             "Error [" + error.errorCode + "]\n [" + error.errorMessage +
                             "]\n\nIf this problem persists please contact support@support-desk.example", MessageType.Error,
-                            MessageButtons.Ok);
+                            MessageButtons.OK);
                     }
                 }
 

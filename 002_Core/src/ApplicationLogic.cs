@@ -4,25 +4,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
 using Core.AutoSync;
-using Core.CompositionRoot;
-using Core.Downloader;
-using Core.GetLatest;
-using Core.IO;
 using HtmlAgilityPack;
 using log4net;
 using SendBird;
-using SQLite;
 using ICSharpCode.SharpZipLib.Zip;
 using APICommon;
 using APICommon.Common;
-using APICommon.ContractSpecificFeatures;
-using APICommon.MetaClasses;
-using APICommon.QueryManagers;
-using APICommon.Resource.SettingModels;
-using APICommon.RestAPI;
 using Newtonsoft.Json.Linq;
 using DaldaTec;
-using Utilities;
 
 namespace Core
 {
@@ -161,115 +150,48 @@ namespace Core
 		/*---------------------------------------------------------------------------------------------
 		 *  EVENTS
 		 *-------------------------------------------------------------------------------------------*/
-		public delegate void LoadEventHandler(object sender, LoadEventArgs e);
 		public event LoadEventHandler AppLoadEvent;
 
-		public delegate void TrackListClearedEventHandler(object sender, EventArgs e);
 		public event TrackListClearedEventHandler TrackListClearedEvent;
 
-		public delegate void CleanupProgressEventHandler(object sender, CleanupProgressEventArgs e);
 		public event CleanupProgressEventHandler CleanupProgressEvent;
 
-		public delegate void JobFrameUpdateEventHandler(object sender, JobFrameUpdateEventArgs e);
 		public event JobFrameUpdateEventHandler JobFrameUpdateEvent;
 
-		public delegate void ShowMessageEventHandler(object sender, ShowMessageEventArgs e);
 		public event ShowMessageEventHandler ShowMessageEvent;
 
-		public delegate void ShowNotificationMessageEventHandler(object sender, ShowNotificationMessageEventArgs e);
 		public event ShowNotificationMessageEventHandler ShowNotificationMessageEvent;
 
-		public delegate void DownloadCompleteEventHandler(object sender, DownloadCompleteEventArgs e);
 		public event DownloadCompleteEventHandler DownloadCompleteEvent;
 
-		public delegate void DownloadProgressEventHandler(object sender, DownloadProgressEventArgs e);
 		public event DownloadProgressEventHandler DownloadProgressEvent;
 
-		public delegate void PlayNextTrackEventHandler(object sender, PlayNextTrackEventArgs e);
 		public event PlayNextTrackEventHandler PlayNextTrackEvent;
 
-		public delegate void TracksAddedToPlaylistEventHandler(object sender, TracksAddedToPlaylistEventArgs e);
 		public event TracksAddedToPlaylistEventHandler TracksAddedToPlaylistEvent;
 
-		public delegate void TrackUpdateProgressEventHandler(object sender, TrackUpdateProgressEventArgs e);
 		public event TrackUpdateProgressEventHandler TrackUpdateProgressEvent;
 
-		public delegate void PlaylistChangedEventHandler(object sender, PlaylistChangedEventArgs e);
 		public event PlaylistChangedEventHandler PlaylistChangedEvent;
 
-		public delegate void TrackRemovedFromPlaylistEventHandler(object sender, TrackRemovedFromPlaylistEventArgs e);
 		public event TrackRemovedFromPlaylistEventHandler TrackRemovedFromPlaylistEvent;
 
-		public delegate void TracksRemovedFromPlaylistEventHandler(object sender, TracksRemovedFromPlaylistEventArgs e);
 		public event TracksRemovedFromPlaylistEventHandler TracksRemovedFromPlaylistEvent;
 
-		public delegate void TrackRemovedFromShortlistEventHandler(object sender, TrackRemovedFromShortlistEventArgs e);
 		public event TrackRemovedFromShortlistEventHandler TrackRemovedFromShortlistEvent;
 
-		public delegate void TrackLikedEventHandler(object sender, TrackLikedEventArgs e);
 		public event TrackLikedEventHandler TrackLikedEvent;
 
-		public delegate void TrackUpdatedEventHandler(object sender, TrackUpdatedEventArgs e);
 		public event TrackUpdatedEventHandler TrackUpdatedEvent;
 
-		public delegate void PreloadProgressEventHandler(object sender, PreloadProgressEventArgs e);
 		public event PreloadProgressEventHandler PreloadProgressEvent;
 
-		public delegate void PreloadFinishedEventHandler(object sender, PreloadFinishedEventArgs e);
 		public event PreloadFinishedEventHandler PreloadFinishedEvent;
 
-		public delegate void SendAppReportFinishedEventHandler(object sender, SendAppReportFinishedEventArgs e);
 		public event SendAppReportFinishedEventHandler SendAppReportFinishedEvent;
 
-		public delegate void RecheckPricesProgressEventHandler(object sender, RecheckPricesProgressEventArgs e);
 		public event RecheckPricesProgressEventHandler RecheckPricesProgressEvent;
 
-		public delegate void SearchTracksProgressEventHandler(object sender, SearchTracksProgressEventArgs e);
-		public event SearchTracksProgressEventHandler SearchTracksProgressEvent;
-
-		public delegate void NotifyUserOfUpdateEventHandler(object sender, NotifyUserOfUpdateEventArgs e);
-		public event NotifyUserOfUpdateEventHandler NotifyUserOfUpdateEvent;
-
-		public delegate void ApplicationExitEventHandler(object sender, ApplicationExitEventArgs e);
-		public event ApplicationExitEventHandler ApplicationExitEvent;
-
-		public delegate void UpdateJobLabelEventHandler(object sender, UpdateJobLabelEventArgs e);
-		/// <summary>
-		/// The event is private and static. Only code inside ApplicationLogic can subscribe to it
-		/// or raise it, and the handlers are shared across all instances.
-		/// </summary>
-		private static event UpdateJobLabelEventHandler UpdateJobLabelEvent;
-
-		/// <summary>
-		/// These static events hold their subscribers through a static delegate. A subscribed form
-		/// or object stays reachable until it unsubscribes, even after it is closed.
-		/// </summary>
-		public static event AutoSyncManager.AutoSyncPollStartedEventHandler AutoSyncPollStartedEvent;
-		public static event AutoSyncManager.AutoSyncPollFinishedEventHandler AutoSyncPollFinishedEvent;
-
-		public delegate void UpdatePlaylistUIEventHandler(object sender, UpdatePlaylistUIEventArgs e);
-		public event UpdatePlaylistUIEventHandler UpdatePlaylistUIEvent;
-
-		public delegate void UpdateShortlistUIEventHandler(object sender, UpdateShortlistUIEventArgs e);
-		public event UpdateShortlistUIEventHandler UpdateShortlistUIEvent;
-
-		public delegate void RedrawPlaylistUIEventHandler(object sender, RedrawPlaylistUIEventArgs e);
-		public event RedrawPlaylistUIEventHandler RedrawPlaylistUIEvent;
-
-		public event FacebookManager.OpenWebDialogEventHandler OpenWebDialogEvent;
-
-		public delegate void AccountConnectionStateChangedEventHandler(object sender, AccountConnectionStateChangedEventArgs e);
-		public event AccountConnectionStateChangedEventHandler AccountConnectionStateChangedEvent;
-
-		public delegate void PreloadsChangedEventHandler(object sender, PreloadsChangedArgs e);
-		public event PreloadsChangedEventHandler PreloadsChangedEvent;
-
-		public delegate void AutoSyncLocalQueueChangedEventHandler(object sender, AutoSyncLocalQueueChangedEventArgs e);
-		/// <summary>
-		/// This is static like the auto-sync poll events. Handlers stay attached for the life of
-		/// the process unless they are removed.
-		/// </summary>
-		public static event AutoSyncLocalQueueChangedEventHandler AutoSyncLocalQueueChangedEvent;
 		#endregion
 	}
 
@@ -337,7 +259,7 @@ namespace Core
 	public class ShowMessageEventArgs : EventArgs
 	{
 		public string Message { get; set; }
-		public MessageBoxType MessageType { get; set; }
+		public MessageType MessageType { get; set; }
 		public bool IsNonErrorState { get; set; }
 
 		/// <summary>
@@ -348,7 +270,7 @@ namespace Core
 		public ShowMessageEventArgs(string message, bool isNonErrorState = false)
 		{
 			Message = message;
-			MessageType = MessageBoxType.Error;
+			MessageType = MessageType.Error;
 			IsNonErrorState = isNonErrorState;
 		}
 
@@ -356,7 +278,7 @@ namespace Core
 		/// The caller chooses the message type here, and the message counts as a non-error state
 		/// unless stated otherwise.
 		/// </summary>
-		public ShowMessageEventArgs(string message, MessageBoxType messageType, bool isNonErrorState = true)
+		public ShowMessageEventArgs(string message, MessageType messageType, bool isNonErrorState = true)
 		{
 			Message = message;
 			MessageType = messageType;
@@ -377,7 +299,7 @@ namespace Core
 	public class DownloadCompleteEventArgs : EventArgs
 	{
 		public bool Success { get; set; }
-		public TrackMetadata TrackMetadata { get; set; }
+		public DLL_Track TrackMetadata { get; set; }
 	}
 
 	public class DownloadProgressEventArgs : EventArgs
@@ -394,9 +316,9 @@ namespace Core
 
 	public class TracksAddedToPlaylistEventArgs : EventArgs
 	{
-		public List<FoundTrack> RawTracks { get; set; }
-		public List<LocalPlaylistTrack> TracksAdded { get; set; }
-		public List<DatasourceResultsContainer> DatasourceResults { get; set; }
+		public List<DLL_Track> RawTracks { get; set; }
+		public List<DLL_Track> TracksAdded { get; set; }
+		public List<TrackFetchResult> DatasourceResults { get; set; }
 	}
 
 	public class TrackUpdateProgressEventArgs : EventArgs
@@ -411,9 +333,9 @@ namespace Core
 
 	public class PlaylistChangedEventArgs : EventArgs
 	{
-		public FilterType CurrentFilterType { get; set; }
+		public FilterMode CurrentFilterType { get; set; }
 
-		public PlaylistChangedEventArgs(FilterType filterType)
+		public PlaylistChangedEventArgs(FilterMode filterType)
 		{
 			CurrentFilterType = filterType;
 		}

@@ -190,7 +190,7 @@ namespace Core {
             // With no subscriber the message is dropped and the returned MessageResult is
             // discarded.
             if (_showMessageEvent != null) {
-                _showMessageEvent("Sollavan", message, MessageType.Exclamation, MessageButtons.Ok);
+                _showMessageEvent("Sollavan", message, MessageType.Warning, MessageButtons.OK);
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using APICommon.Common;
-using Common;
 
 namespace Core
 {

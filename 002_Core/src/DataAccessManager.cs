@@ -328,7 +328,7 @@ namespace Core
                     break;
 
                 case ActionCode.InAppMessageRead:
-                    actionData = SerializerHelper.SerializeToXml((InAppMessageRead)actionToSave.Data);
+                    actionData = SerializerHelper.SerializeToXml(new InAppMessageRead((InAppMessage)actionToSave.Data, ((ActionInAppMessageRead)actionToSave).ActionTaken));
                     break;
 
                 case ActionCode.CustomEvent:
@@ -363,7 +363,7 @@ namespace Core
                     actionData = SerializerHelper.SerializeToXml((DLL_Track)actionToSave.Data);
                     break;
 
-                case ActionCode.SyncMultiMarkListened:
+                case ActionCode.SyncMultiListened:
                     actionData = SerializerHelper.SerializeToXml((List<DLL_Track>)actionToSave.Data);
                     break;
 
@@ -660,7 +660,7 @@ namespace Core
 
                             break;
                         }
-                    case ActionCode.SyncMultiMarkListened:
+                    case ActionCode.SyncMultiListened:
                         {
                             List<DLL_Track> track = SerializerHelper.DeserializeFromXml<List<DLL_Track>>(actionData);
 
@@ -1852,12 +1852,12 @@ namespace Core
 
             switch (typesToLoad)
             {
-                case MusicFileTypes.Stem:
+                case MusicFileTypes.JustStems:
                     // Matches tracks whose stored prices mention a stem format. Any type other
                     // than Stem or Track loads the whole list.
                     whereClause = " where Prices like '%stem-%' ";
                     break;
-                case MusicFileTypes.Track:
+                case MusicFileTypes.JustTracks:
                     whereClause = " where Prices like '%wav%' or Prices like '%mp3%' or Prices like '%aif%' COLLATE NOCASE";
                     break;
             }

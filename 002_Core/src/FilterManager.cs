@@ -4,7 +4,6 @@ using APICommon;
 using APICommon.ActionTracking;
 using APICommon.Common;
 using Core.AutoSync;
-using Core.DataAccessLayer;
 using log4net;
 using System.Reflection;
 
@@ -130,7 +129,7 @@ namespace Core
 			_filters.Add(newFilter);
 			if (recordForAutoSync)
 			{
-				AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter> { newFilter }, SyncUpdateFilterActionType.FilterAdded);
+				AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter> { newFilter }, SyncUpdateFilterActionType.Add);
 			}
 		}
 
@@ -139,7 +138,7 @@ namespace Core
 			_filters.AddRange(filters);
 			if (recordForAutoSync)
 			{
-				AutoSyncManager.RecordUpdateFilters(filters, SyncUpdateFilterActionType.FilterAdded);
+				AutoSyncManager.RecordUpdateFilters(filters, SyncUpdateFilterActionType.Add);
 			}
 		}
 
@@ -157,7 +156,7 @@ namespace Core
 					filterCompare.Type = newType;
 					if (recordForAutoSync)
 					{
-						AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter> {filterCompare}, SyncUpdateFilterActionType.FilterUpdated);
+						AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter> {filterCompare}, SyncUpdateFilterActionType.Update);
 					}
 				    return;
 				}
@@ -184,7 +183,7 @@ namespace Core
 	                    existingFilter.Type = updatedFilter.Type;
 	                    if (recordForAutoSync)
 	                    {
-	                        AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter> { existingFilter }, SyncUpdateFilterActionType.FilterUpdated);
+	                        AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter> { existingFilter }, SyncUpdateFilterActionType.Update);
 	                    }
 	                    foundMatchingFilter = true;
 	                    break;
@@ -211,7 +210,7 @@ namespace Core
 	                if (recordForAutoSync)
 	                {
 	                    AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter> {filterCompare},
-	                        SyncUpdateFilterActionType.FilterRemoved);
+	                        SyncUpdateFilterActionType.Remove);
 	                }
 	                break;
 	            }
@@ -237,7 +236,7 @@ namespace Core
 
 			if (recordForAutoSync)
 			{
-				AutoSyncManager.RecordUpdateFilters(filtersToRemove, SyncUpdateFilterActionType.FilterRemoved);
+				AutoSyncManager.RecordUpdateFilters(filtersToRemove, SyncUpdateFilterActionType.Remove);
 			}
 		}
 
@@ -248,7 +247,7 @@ namespace Core
 	        {
 	            // Sends an empty list; the action type alone signals the clear.
 	            AutoSyncManager.RecordUpdateFilters(new List<DLL_Filter>(),
-	                SyncUpdateFilterActionType.FiltersCleared);
+	                SyncUpdateFilterActionType.Clear);
 	        }
 	    }
 

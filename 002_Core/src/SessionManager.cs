@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Common;
+using APICommon.Common;
 using log4net;
 
 namespace Core

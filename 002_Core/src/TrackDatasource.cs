@@ -12,10 +12,8 @@ using System.Text.RegularExpressions;
 using System.Web;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
-using Core.DAL;
 using HtmlAgilityPack;
 using log4net;
-using DatasourceCommon.TrackSorting;
 
 namespace Core {
     public abstract class TrackDatasource {
@@ -1845,7 +1843,7 @@ namespace Core {
         }
         public bool SupportsLosslessFormat() {
 
-            return !LosslessChargeType.Equals(LosslessChargeType.NOT_AVAILABLE);
+            return !LosslessChargeType.Equals(LosslessChargeType.Unavailable);
 
         }
 
@@ -2651,7 +2649,7 @@ namespace Core {
 
             if (lossless && string.IsNullOrEmpty(trackPrice.Format)) {
 
-                if (!LosslessChargeType.Equals(LosslessChargeType.NOT_AVAILABLE)) {
+                if (!LosslessChargeType.Equals(LosslessChargeType.Unavailable)) {
 
                     // add lossless weighting
                     basePrice = AddLosslessWeighting(basePrice, trackPrice.Currency);
@@ -2710,15 +2708,15 @@ namespace Core {
 
             switch (CurrencyDefinitionType) {
 
-                case CurrencyDefinitionTypes.FIXED:
+                case CurrencyDefinitionTypes.Fixed:
 
                     return FixedCurrencyCode;
 
-                case CurrencyDefinitionTypes.USER_DEFINED:
+                case CurrencyDefinitionTypes.UserDefined:
 
                     return UserDefinedCurrencyCode;
 
-                case CurrencyDefinitionTypes.GEO_LOC:
+                case CurrencyDefinitionTypes.Dynamic:
 
                     return CurrencyCodeFromGeoLocation(GeoLocationCountryCode);
 
@@ -2783,21 +2781,21 @@ namespace Core {
 
             // NO_CHARGE leaves the price as it is; the lossless copy then costs the same as the
             // lossy one.
-            if (!LosslessChargeType.Equals(LosslessChargeType.NO_CHARGE)) {
+            if (!LosslessChargeType.Equals(LosslessChargeType.None)) {
 
                 // add lossless weighting
                 double losslessWeighting = GetLosslessWeighting(currencyCode, price);
 
                 // ADD example: base 0.99 with weighting 1 gives 1.99. SUBSTITUTE_PRICE drops the
                 // base and uses the weighting alone, here 1.
-                if (LosslessChargeType.Equals(LosslessChargeType.ADD)) {
+                if (LosslessChargeType.Equals(LosslessChargeType.Surcharge)) {
 
                     // add the rate to the basePrice and bob's your uncle
                     price = price + losslessWeighting;
 
                 }
 
-                if (LosslessChargeType.Equals(LosslessChargeType.SUBSTITUTE_PRICE)) {
+                if (LosslessChargeType.Equals(LosslessChargeType.Absolute)) {
 
                     // set the price to the weighting and bob's your uncle
                     price = losslessWeighting;
@@ -2806,7 +2804,7 @@ namespace Core {
 
                 // NOT_AVAILABLE yields the same sentinel as BuildAccuratePrice, so such formats
                 // never win a price comparison.
-                if (LosslessChargeType.Equals(LosslessChargeType.NOT_AVAILABLE)) {
+                if (LosslessChargeType.Equals(LosslessChargeType.Unavailable)) {
 
                     // make the price crazy to make it look like it's not present as the track won't be
                     // priced from this store
@@ -3354,7 +3352,7 @@ namespace Core {
                     }
 
                     // Add stem (Lossy)
-                    if (format.Equals(ValidMusicFormat.STEM_MP3))
+                    if (format.Equals(ValidMusicFormat.StemLossy))
                     {
 
                         PriceData lossyStemPriceOption = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyStemFormatKey, catNumber);
@@ -3364,7 +3362,7 @@ namespace Core {
                     }
 
                     // add lossless stem
-                    if (format.Equals(ValidMusicFormat.STEM_LOSSLESS))
+                    if (format.Equals(ValidMusicFormat.StemLossless))
                     {
 
                         // Lossless stems use the same weighting as lossless tracks.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Xml;
-using Common;
+using APICommon.Common;
 
 namespace Core
 {
@@ -67,10 +67,10 @@ namespace Core
 
             TaxRate = 0d;
             LosslessWeighting = 0d;
-            LosslessChargeType = APICommon.Common.LosslessChargeType.NotApplicable;
+            LosslessChargeType = APICommon.Common.LosslessChargeType.Unavailable;
 
             CurrencyNeedsSettingOnSession = false;
-            CurrencyDefinitionType = APICommon.Common.CurrencyDefinitionTypes.FixedCurrencyPerDatasource;
+            CurrencyDefinitionType = APICommon.Common.CurrencyDefinitionTypes.Fixed;
             FixedCurrencyCode = @"USD";
         }
 

@@ -52,11 +52,11 @@ namespace Core
 
             // Prices are parsed with their own currency and converted, and no tax is added on top
             // because TaxRate is 0.
-            CurrencyDefinitionType = Common.CurrencyDefinitionTypes.CurrencyWithPriceConversion;
+            CurrencyDefinitionType = APICommon.Common.CurrencyDefinitionTypes.Dynamic;
             TaxRate             = 0;
             BaseSearchURL       = "http://www.djtunes.com/music?view=tracks&sort=relevance&searchq=__LOOSETERM__";
             RelaxPreviewMediaRestrictions = true;
-            LosslessChargeType  = Common.LosslessChargeType.BasedOnBasePrice;
+            LosslessChargeType  = APICommon.Common.LosslessChargeType.Absolute;
 
             ContentFetcher.SetUserAgent(ApplicationLogic.UserAgentString);
 
@@ -89,7 +89,7 @@ namespace Core
         {
             // The store search is loose, so only the title is sent and the artist is left out to
             // avoid narrowing out matches.
-            return BuildTrackSearchURL(new SearchCriteria(null, trackToFind.Title));
+            return BuildTrackSearchURL(new SearchCriteria(null, trackToFind.Title), 1, false);
         }
 
         /// <summary>

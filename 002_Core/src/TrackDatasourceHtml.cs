@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Json;
 using APICommon;
 using APICommon.Common;
-using APICommon.CustomConfigSection;
 using APICommon.TrackDatasourceConfig;
 using HtmlAgilityPack;
 using static APICommon.Common.Constants;

@@ -5,7 +5,6 @@ using System.Json;
 using System.Text;
 using APICommon;
 using APICommon.Common;
-using APICommon.CustomConfigSection;
 using APICommon.TrackDatasourceConfig;
 using HtmlAgilityPack;
 using static APICommon.Common.Constants;

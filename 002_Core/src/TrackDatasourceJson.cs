@@ -370,7 +370,7 @@ namespace Core
                     {
                         foreach (var format in Configuration.AvailableFormats)
                         {
-                            if (format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.WAV) || format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.AIFF) || format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.MP3))
+                            if (format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.Wav) || format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.Aiff) || format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.Lossy))
                             {
                                 var priceDataMp3Wav = new PriceData(thisPrice.Price, thisPrice.CurrencyIndicator, thisPrice.CurrencyCode, Configuration.LossyFormatKey, rawCatalogueNumber);
                                 priceData.Add(priceDataMp3Wav);
@@ -382,13 +382,13 @@ namespace Core
                                 priceData.Add(priceDataFlacAiff);
                             }
 
-                            if (format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.WavStem))
+                            if (format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossy))
                             {
                                 var priceDataHiresAiff = new PriceData(thisPrice.Price, thisPrice.CurrencyIndicator, thisPrice.CurrencyCode, Configuration.LossyStemFormatKey, rawCatalogueNumber);
                                 priceData.Add(priceDataHiresAiff);
                             }
 
-                            if (format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.WavStemLossless))
+                            if (format.Equals(APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossless))
                             {
                                 var priceDataHiresAiff = new PriceData(AddLosslessWeighting(thisPrice.Price, thisPrice.CurrencyCode), thisPrice.CurrencyIndicator, thisPrice.CurrencyCode, Configuration.LosslessStemFormatKey, rawCatalogueNumber);
                                 priceData.Add(priceDataHiresAiff);

@@ -1,5 +1,5 @@
 using System;
-using Common;
+using APICommon.Common;
 
 namespace Core
 {

@@ -38,11 +38,11 @@ namespace Core
             DateFormat = "yyyy-MM-dd";
             TaxRate = 0.00;
             LosslessWeighting = 0.2f;
-            LosslessChargeType = LosslessChargeType.PercentageCharge;
+            LosslessChargeType = LosslessChargeType.Surcharge;
             // The store prices its pages in the currency stored in the session, so
             // SetCurrencyOnSession must run before any prices are fetched.
             CurrencyNeedsSettingOnSession = true;
-            CurrencyDefinitionType = CurrencyDefinitionTypes.FixedOrBaseRate;
+            CurrencyDefinitionType = CurrencyDefinitionTypes.Dynamic;
             DefaultCurrencyCode = "GBP";
             CartRequiresLogin = false;
             CartLoginURL = "https://www.trackitdown.net/basket/";

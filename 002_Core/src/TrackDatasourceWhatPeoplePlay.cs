@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Web;
 using System.Collections.Specialized;
 using System.Globalization;
-using APICommon.BusinessLogic;
-using APICommon.BusinessLogic.SiteHandlers;
 using APICommon.Common;
-using APICommon.Interfaces;
 using HtmlAgilityPack;
 using Common = APICommon.Common;
 
@@ -65,13 +62,13 @@ namespace Core
 			UseDifferentURLsPerGenre = false;
 			FixedCurrencyCode = "EUR";
 			CurrencyNeedsSettingOnSession = false;
-			CurrencyDefinitionType = Common.CurrencyDefinitionTypes.USE_FIXED_CURRENCY;
+			CurrencyDefinitionType = Common.CurrencyDefinitionTypes.Fixed;
 			TaxRate = 0.00;
 			RelaxPreviewMediaRestrictions = true;
 			BaseSearchURL = "https://www.whatpeopleplay.com/search/releases/__LOOSETERM__/showall";
 
 			// Cart
-			LosslessChargeType = Common.LosslessChargeType.PRICE_WEIGHT;
+			LosslessChargeType = Common.LosslessChargeType.Surcharge;
 			// With PRICE_WEIGHT the lossless price is derived from the lossy price by
 			// AddLosslessWeighting using this value rather than read from the page.
 			LosslessWeighting = 1.99;
@@ -311,7 +308,7 @@ namespace Core
 							noOfRawTracks++;
 
 							var trackItem = TrackComparisonManager.TransformRawTrackToStandardFormat(new Common.DLL_Track(
-								artistName, trackTitle, "", sArtist, genres.ToArray(), releaseDate, playerLink, coverURL));
+								artistName, trackTitle, "", sArtist, genres.ToArray(), releaseDate.GetValueOrDefault(), playerLink, coverURL));
 
 							foreach (var priceData in priceDatas)
 							{

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Web;
-using APICommon.BusinessLogic;
-using APICommon.BusinessLogic.SiteHandlers;
 using APICommon.Common;
-using APICommon.Interfaces;
 using HtmlAgilityPack;
 using Common = APICommon.Common;
 
@@ -26,7 +23,7 @@ namespace Core
 			BaseDatasourceURLs.Add(
 				"https://www.whatpeopleplay.com/stems/null/id/all/order/releasedate/items/50/");
 
-			LosslessChargeType = Common.LosslessChargeType.PRICE_WEIGHT;
+			LosslessChargeType = Common.LosslessChargeType.Surcharge;
 			LosslessWeighting = 3.29;
 			
 			// Stems can't be searched for or price rechecked
@@ -239,7 +236,7 @@ namespace Core
 							noOfRawTracks++;
 
 							var trackItem = TrackComparisonManager.TransformRawTrackToStandardFormat(new Common.DLL_Track(
-								artistName, trackTitle, "", sArtist, genres.ToArray(), releaseDate, playerLink, coverURL));
+								artistName, trackTitle, "", sArtist, genres.ToArray(), releaseDate.GetValueOrDefault(), playerLink, coverURL));
 
 							foreach (var priceData in priceDatas)
 							{

@@ -45,9 +45,9 @@ namespace Core {
             AddToCartURL = "www.itunes.com";
             TaxRate = 0;
             LosslessWeighting = 0;
-            LosslessChargeType = LosslessChargeType.Track_Price_Weighting;
+            LosslessChargeType = LosslessChargeType.Calculation;
             CurrencyNeedsSettingOnSession = false;
-            CurrencyDefinitionType = CurrencyDefinitionTypes.Gbp;
+            CurrencyDefinitionType = CurrencyDefinitionTypes.Fixed;
             FixedCurrencyCode = "USD";
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Core.AutoSync;
-using Core.Data;
 using log4net;
 using Core.SyncLogic;
 using APICommon.Common;

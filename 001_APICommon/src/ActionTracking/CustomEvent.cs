@@ -22,5 +22,7 @@ namespace APICommon.ActionTracking
         Startup,
         Shutdown,
         PlaylistTracksListened,
+        PlaylistSessionActive,
+        PlaylistSessionOver,
     }
 }

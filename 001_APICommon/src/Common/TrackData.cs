@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace APICommon.Common
 {
@@ -76,23 +77,38 @@ namespace APICommon.Common
             Format = format;
             CatNumber = catNumber;
         }
+
+        public PriceData(PriceData copyFrom)
+            : this(copyFrom.Price, copyFrom.CurrencyIndicator, copyFrom.CurrencyCode, copyFrom.Format, copyFrom.CatNumber)
+        {
+        }
     }
 
     /// <summary>
-    /// One row of the track history: a heard track's id, its title key and when it was heard.
+    /// One row of the track history: a heard track's id, its title key, its artists and when it
+    /// was heard.
     /// </summary>
     [Serializable]
     public class TrackHistoryItem
     {
-        public long ID;
+        public long Id;
         public string Title;
         public DateTime DateAdded;
+        public List<string> Artists = new List<string>();
+
+        /// <summary>
+        /// The artists comma-joined, the form TrackComparisonManager splits.
+        /// </summary>
+        public string Artist
+        {
+            get { return string.Join(",", Artists); }
+        }
 
         public TrackHistoryItem() { }
 
         public TrackHistoryItem(long id, string title, DateTime dateAdded)
         {
-            ID = id;
+            Id = id;
             Title = title;
             DateAdded = dateAdded;
         }

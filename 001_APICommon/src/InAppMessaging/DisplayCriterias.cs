@@ -17,5 +17,6 @@ namespace APICommon.InAppMessaging
         /// name misleading.
         /// </summary>
         After15Times, //This is currently only used for synchronisation. We don't want the sync inapmessaging to be distracting hence only show on start-up or after n number of times.
+        NotReadAfterDate,
     }
 }

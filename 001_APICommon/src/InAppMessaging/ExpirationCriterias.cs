@@ -10,6 +10,7 @@ namespace APICommon.InAppMessaging
         /// Read is zero, so messages default to expiring once read.
         /// </summary>
         Read,
-        ActionTaken
+        ActionTaken,
+        Version
     }
 }

@@ -77,4 +77,22 @@ namespace APICommon.InAppMessaging
             Target = target;
         }
     }
+
+    /// <summary>
+    /// How a read in-app message is stored: the message and the action the user took.
+    /// </summary>
+    [Serializable]
+    public class InAppMessageRead
+    {
+        public InAppMessage Message { get; set; }
+        public string Action { get; set; }
+
+        public InAppMessageRead() { }
+
+        public InAppMessageRead(InAppMessage message, string action)
+        {
+            Message = message;
+            Action = action;
+        }
+    }
 }

@@ -14,6 +14,7 @@ namespace APICommon.InAppMessaging
         MacDesktop,
         AppStoreMacDesktop,
         iOS,
-        InternalAdmin
+        InternalAdmin,
+        None
     }
 }

@@ -12,5 +12,11 @@ namespace APICommon.TrackDatasourceConfig
         Aiff,
         StemLossy,
         StemLossless,
+        Lossy,
+        FlacAiff,
+        MP3_128,
+        MP3_192,
+        MP3_320,
+        LOSSLESS,
     }
 }

@@ -459,7 +459,7 @@ namespace Core.ActionTracking
         public static List<ActionAddToShortlist> GetAddToShortlistActions()
         {
             List<ActionAddToShortlist> actions = new List<ActionAddToShortlist>();
-            foreach (Action action in _dataAccessManager.GetActions(ActionCode.AddToShortlist, ActionStatus.Open))
+            foreach (Action action in _dataAccessManager.GetActions(ActionCode.AddToShortlist, ActionStatus.Fresh))
             {
                 // The cast assumes the data access layer builds ActionAddToShortlist instances for
                 // this code; any other type throws InvalidCastException.
@@ -480,23 +480,23 @@ namespace Core.ActionTracking
             // this order rather than ordered by date across codes. Only these codes and named
             // custom events are returned; other sync codes such as playlist or listened actions
             // are left for GetOldestActionsToConsumeRemotely.
-            foreach (Action action in _dataAccessManager.GetActions(ActionCode.AddToShortlist, ActionStatus.Open))
+            foreach (Action action in _dataAccessManager.GetActions(ActionCode.AddToShortlist, ActionStatus.Fresh))
             {
                 open.Add(action);
             }
-            foreach (Action action in _dataAccessManager.GetActions(ActionCode.SyncAddToShortlist, ActionStatus.Open))
+            foreach (Action action in _dataAccessManager.GetActions(ActionCode.SyncAddToShortlist, ActionStatus.Fresh))
             {
                 open.Add(action);
             }
-            foreach (Action action in _dataAccessManager.GetActions(ActionCode.SyncChangeSources, ActionStatus.Open))
+            foreach (Action action in _dataAccessManager.GetActions(ActionCode.SyncChangeSources, ActionStatus.Fresh))
             {
                 open.Add(action);
             }
-            foreach (Action action in _dataAccessManager.GetActions(ActionCode.SyncAddHistory, ActionStatus.Open))
+            foreach (Action action in _dataAccessManager.GetActions(ActionCode.SyncAddHistory, ActionStatus.Fresh))
             {
                 open.Add(action);
             }
-            foreach (Action action in _dataAccessManager.GetActions(ActionCode.CustomEvent, ActionStatus.Open))
+            foreach (Action action in _dataAccessManager.GetActions(ActionCode.CustomEvent, ActionStatus.Fresh))
             {
                 // Custom event payloads are stored as the event name string; any other payload
                 // type yields null here and the action is skipped rather than sent.
@@ -523,7 +523,7 @@ namespace Core.ActionTracking
             // The data access layer applies the limit, so the result holds at most numberToFetch
             // actions across all given codes combined, not per code. An empty code list or a limit
             // of zero depends on how the data access layer treats them.
-            List<Action> open = _dataAccessManager.GetActions(actionCodes, ActionStatus.Open, numberToFetch);
+            List<Action> open = _dataAccessManager.GetActions(actionCodes, ActionStatus.Fresh, numberToFetch);
             LogWriter.Debug("Got [" + open.Count + "] oldest actions");
             return open;
         }

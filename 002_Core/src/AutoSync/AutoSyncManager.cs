@@ -20,19 +20,19 @@ namespace Core.AutoSync
     public static class AutoSyncManager
     {
         private static readonly List<ActionCode> AutoSyncActionsList = new List<ActionCode>() {
-            ActionCode.AddHistory,
+            ActionCode.SyncAddHistory,
             ActionCode.SyncUpdateFilters,
-            ActionCode.AddMultipleToPlaylist, 
-            ActionCode.UpdateMultipleToShortlist, 
-            ActionCode.ChangeSources, 
-            ActionCode.AddToShortlist, 
-            ActionCode.CustomEvent, 
-            ActionCode.MarkListened,
-            ActionCode.MultiMarkListened,
-            ActionCode.MarkNotListened, 
-            ActionCode.RemoveFromPlaylist, 
-            ActionCode.RemoveFromShortlist,
-            ActionCode.LastFetchTimesChanged
+            ActionCode.SyncAddMultipleToPlaylist, 
+            ActionCode.SyncUpdateMultipleToShortlist, 
+            ActionCode.SyncChangeSources, 
+            ActionCode.SyncAddToShortlist, 
+            ActionCode.SyncCustomEvent, 
+            ActionCode.SyncMarkListened,
+            ActionCode.SyncMultiListened,
+            ActionCode.SyncMarkNotListened, 
+            ActionCode.SyncRemoveFromPlaylist, 
+            ActionCode.SyncRemoveFromShortlist,
+            ActionCode.SyncLastFetchTimesChanged
         };
 
         private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -228,7 +228,7 @@ namespace Core.AutoSync
         {
             // Get any mark listened messages
             List<Action> actions = ActionManager.GetOldestActionsToConsumeRemotely(new List<ActionCode> {
-                ActionCode.MarkListened
+                ActionCode.SyncMarkListened
             }, _envSettings.AutoSyncPollMaxActionsPerBatch);
 
             List<DLL_Track> tracks = new List<DLL_Track>();
@@ -239,7 +239,7 @@ namespace Core.AutoSync
             {
                 // Defensive check, because the query above already asks only for MarkListened
                 // actions.
-                if (action.Code.Equals(ActionCode.MarkListened))
+                if (action.Code.Equals(ActionCode.SyncMarkListened))
                 {
                     tracks.Add((DLL_Track)action.Data);
 
@@ -305,7 +305,7 @@ namespace Core.AutoSync
 
             // Filters are sent as AddFilter entries, with no RemoveAllFilters first, so the
             // receiving device merges them into its own filters rather than replacing them.
-            RecordUpdateFilters(_appLogic.GetFilters(), SyncUpdateFilterActionType.AddFilter);
+            RecordUpdateFilters(_appLogic.GetFilters(), SyncUpdateFilterActionType.Add);
 
             LogWriter.Debug("Finished collecting data to send to other devices");
         }
@@ -415,45 +415,45 @@ namespace Core.AutoSync
         {
             switch (action.Code)
             {
-                case ActionCode.AddHistory:
+                case ActionCode.SyncAddHistory:
                     return (ProcessAddHistory((ActionSyncAddHistory)action));
 
                 case ActionCode.SyncUpdateFilters:
                     return (ProcessUpdateFilters((ActionSyncUpdateFilters)action));
 
-                case ActionCode.AddMultipleToPlaylist:
+                case ActionCode.SyncAddMultipleToPlaylist:
                     return (ProcessAddMultipleToPlaylist((ActionSyncAddMultipleToPlaylist)action));
 
-                case ActionCode.UpdateMultipleToShortlist:
+                case ActionCode.SyncUpdateMultipleToShortlist:
                     // UpdateMultipleToShortlist is always routed with TrackListType.Shortlist, the
                     // only list type the handler accepts.
                     return (ProcessMultiTracksUpdatedInList((ActionSyncUpdateMultipleToShortlist)action, TrackListType.Shortlist));
 
-                case ActionCode.ChangeSources:
+                case ActionCode.SyncChangeSources:
                     return (ProcessChangeSources((ActionSyncChangeSources)action));
 
-                case ActionCode.AddToShortlist:
+                case ActionCode.SyncAddToShortlist:
                     return (ProcessAddToShortlist((ActionSyncAddToShortlist)action));
 
-                case ActionCode.CustomEvent:
+                case ActionCode.SyncCustomEvent:
                     return (ProcessCustomEvent((ActionSyncCustomEvent)action));
 
-                case ActionCode.MarkListened:
+                case ActionCode.SyncMarkListened:
                     return (ProcessMarkListened((ActionSyncMarkListened)action));
 
-                case ActionCode.MultiMarkListened:
+                case ActionCode.SyncMultiListened:
                     return (ProcessMultiMarkListened((ActionSyncMultiMarkListened)action));
 
-                case ActionCode.MarkNotListened:
+                case ActionCode.SyncMarkNotListened:
                     return (ProcessMarkNotListened((ActionSyncMarkNotListened)action));
 
-                case ActionCode.RemoveFromPlaylist:
+                case ActionCode.SyncRemoveFromPlaylist:
                     return (ProcessRemoveFromPlaylist((ActionSyncRemoveFromPlaylist)action));
 
-                case ActionCode.RemoveFromShortlist:
+                case ActionCode.SyncRemoveFromShortlist:
                     return (ProcessRemoveFromShortlist((ActionSyncRemoveFromShortlist)action));
 
-                case ActionCode.LastFetchTimesChanged:
+                case ActionCode.SyncLastFetchTimesChanged:
                     return (ProcessLastFetchTimesChanged((ActionSyncLastFetchTimesChanged)action));
             }
             return (false);
@@ -478,22 +478,22 @@ namespace Core.AutoSync
 
                 switch (updateType)
                 {
-                    case SyncUpdateFilterActionType.AddFilter:
+                    case SyncUpdateFilterActionType.Add:
                         // The false argument is passed to every filter call here, matching the
                         // false passed on other applied remote changes in this class.
                         _appLogic.GetFilterManager().AddFilter(updatedFilter, false);
                         LogWriter.Debug("Added filter Key[" + updatedFilter.Key + "] Value[" + updatedFilter.Value + "] Type[" + updatedFilter.Type + "]");
                         break;
-                    case SyncUpdateFilterActionType.RemoveAllFilters:
+                    case SyncUpdateFilterActionType.Clear:
                         _appLogic.GetFilterManager().RemoveFilters(false);            
                         LogWriter.Debug("Cleared filters");
 
                         break;
-                    case SyncUpdateFilterActionType.RemoveFilter:
+                    case SyncUpdateFilterActionType.Remove:
                         _appLogic.GetFilterManager().RemoveFilter(updatedFilter.Key, updatedFilter.Value, updatedFilter.Type, false);
                         LogWriter.Debug("Removed filter Key[" + updatedFilter.Key + "] Value[" + updatedFilter.Value + "] Type[" + updatedFilter.Type + "]");
                         break;
-                    case SyncUpdateFilterActionType.ToggleInclusive:
+                    case SyncUpdateFilterActionType.Update:
                         _appLogic.GetFilterManager().UpdateFilter(updatedFilter.Key, updatedFilter.Value, updatedFilter.Type, updatedFilter.Inclusive, false);
                         LogWriter.Debug("Updated filter Key[" + updatedFilter.Key + "] Value[" + updatedFilter.Value + "] Type[" + updatedFilter.Type + "]");
                         break;
@@ -729,17 +729,17 @@ namespace Core.AutoSync
         public static void Cleanup()
         {
             List<ActionCode> actionsForCleanup = new List<ActionCode>() {
-                ActionCode.AddHistory,
+                ActionCode.SyncAddHistory,
                 ActionCode.SyncUpdateFilters,
-                ActionCode.AddMultipleToPlaylist, 
-                ActionCode.ChangeSources, 
-                ActionCode.AddToShortlist, 
-                ActionCode.CustomEvent, 
-                ActionCode.MarkListened, 
-                ActionCode.MarkNotListened, 
-                ActionCode.RemoveFromPlaylist, 
-                ActionCode.RemoveFromShortlist,
-                ActionCode.LastFetchTimesChanged
+                ActionCode.SyncAddMultipleToPlaylist, 
+                ActionCode.SyncChangeSources, 
+                ActionCode.SyncAddToShortlist, 
+                ActionCode.SyncCustomEvent, 
+                ActionCode.SyncMarkListened, 
+                ActionCode.SyncMarkNotListened, 
+                ActionCode.SyncRemoveFromPlaylist, 
+                ActionCode.SyncRemoveFromShortlist,
+                ActionCode.SyncLastFetchTimesChanged
             };
 
             // With an expiry of 30 days, this removes actions dated before now minus 30 days.

@@ -27,19 +27,19 @@ namespace Core.InAppMessaging
             switch (appLogic.EnvironmentSettings.PlatformIdentifier)
             {
                 case "WIN":
-                    _platform = TargetPlatforms.Windows;
+                    _platform = TargetPlatforms.WindowsDesktop;
                     break;
                 case "MAC":
-                    _platform = TargetPlatforms.Mac;
+                    _platform = TargetPlatforms.MacDesktop;
                     break;
                 case "MAC-AppStore":
-                    _platform = TargetPlatforms.Apple_AppStore_Mac;
+                    _platform = TargetPlatforms.AppStoreMacDesktop;
                     break;
                 case "iOS":
-                    _platform = TargetPlatforms.Mobile;
+                    _platform = TargetPlatforms.iOS;
                     break;
                 case "ADMIN":
-                    _platform = TargetPlatforms.Admin;
+                    _platform = TargetPlatforms.InternalAdmin;
                     break;
                 default:
                     throw new Exception(string.Format("Unknown PlatformIdentifier [{0}]", appLogic.EnvironmentSettings.PlatformIdentifier));
@@ -90,7 +90,7 @@ namespace Core.InAppMessaging
                 {
                     // Only Finite messages that have been displayed are dropped; messages with
                     // other expiration criteria stay queued after being read.
-                    if (message.ExpirationCriteria.Equals(ExpirationCriterias.Finite) && message.DateDisplayed > DateTime.MinValue)
+                    if (message.ExpirationCriteria.Equals(ExpirationCriterias.Read) && message.DateDisplayed > DateTime.MinValue)
                     {
                         finishedMessages.Add(message);
                     }
@@ -137,7 +137,7 @@ namespace Core.InAppMessaging
 
             // AllApps covers the desktop builds only (Windows, Mac, Mac App Store); Mobile and
             // Admin must be targeted by name or by All.
-            if (message.TargetPlatform.Equals(TargetPlatforms.AllApps) && (_platform.Equals(TargetPlatforms.Mac) || _platform.Equals(TargetPlatforms.Apple_AppStore_Mac) || _platform.Equals(TargetPlatforms.Windows))) return true;
+            if (message.TargetPlatform.Equals(TargetPlatforms.Desktop) && (_platform.Equals(TargetPlatforms.MacDesktop) || _platform.Equals(TargetPlatforms.AppStoreMacDesktop) || _platform.Equals(TargetPlatforms.WindowsDesktop))) return true;
 
             if (message.TargetPlatform.Equals(_platform)) return true;
 
@@ -172,13 +172,13 @@ namespace Core.InAppMessaging
                 {
                     case DisplayCriterias.Immediate:
                         return true;
-                    case DisplayCriterias.Timed:
+                    case DisplayCriterias.Scheduled:
                         if (message.MessageDate <= DateTime.Now)
                         {
                             return true;
                         }
                         break;
-                    case DisplayCriterias.UserRewards:
+                    case DisplayCriterias.After15Times:
                         // Shown only once the remote profile exists and reports at least 15 uses;
                         // without a profile the message waits.
                         if (_appLogic.RemoteAppProfile != null && _appLogic.RemoteAppProfile.NoOfTimesUsed >= 15)

@@ -126,7 +126,7 @@ namespace Core.ShoppingCartLogic
                     sourceLabels += sources[i].GetLabel();
                 }
 
-                _sollavanApp.RaiseShowMessageEvent("Prices may need to be rechecked", "None of the tracks in your Shortlist contain prices from " + sourceLabels + ". This could be because you may not have rechecked prices recently.\n\nIt may be worth rechecking prices from the Tracks menu before you purchase your Shortlist.", MessageType.Information, MessageButtons.Ok);
+                _sollavanApp.RaiseShowMessageEvent("Prices may need to be rechecked", "None of the tracks in your Shortlist contain prices from " + sourceLabels + ". This could be because you may not have rechecked prices recently.\n\nIt may be worth rechecking prices from the Tracks menu before you purchase your Shortlist.", MessageType.Information, MessageButtons.OK);
             }
 
             return false;
@@ -217,7 +217,7 @@ namespace Core.ShoppingCartLogic
 
                     if (losslessIncompatibleTrackExists)
                     {
-                        _sollavanApp.RaiseShowMessageEvent("Track formats", "Some of the tracks are not available in lossless format.\n\nTo add these tracks to the shopping cart switch off \"Display Prices For Lossless Format\" in the General Settings.", MessageType.Information, MessageButtons.Ok);
+                        _sollavanApp.RaiseShowMessageEvent("Track formats", "Some of the tracks are not available in lossless format.\n\nTo add these tracks to the shopping cart switch off \"Display Prices For Lossless Format\" in the General Settings.", MessageType.Information, MessageButtons.OK);
                         // After the lossless message, the purchase is blocked only when every
                         // shortlist track is incompatible. The other incompatible-track messages
                         // are skipped.
@@ -229,7 +229,7 @@ namespace Core.ShoppingCartLogic
                 // message names how many and the purchase goes ahead with the rest.
                 if (incompatibleTracks.Count == tracks.Count)
                 {
-                    _sollavanApp.RaiseShowMessageEvent("Tracks incompatible", "The tracks on your shortlist are not compatible with the Shopping Cart feature.\n\nThis is usually because of a missing format, catalogue number or source. Try a Recheck Prices from the Tracks menu or upgrade to the latest version of Sollavan.", MessageType.Information, MessageButtons.Ok);
+                    _sollavanApp.RaiseShowMessageEvent("Tracks incompatible", "The tracks on your shortlist are not compatible with the Shopping Cart feature.\n\nThis is usually because of a missing format, catalogue number or source. Try a Recheck Prices from the Tracks menu or upgrade to the latest version of Sollavan.", MessageType.Information, MessageButtons.OK);
                     return true;
                 }
                 else
@@ -237,11 +237,11 @@ namespace Core.ShoppingCartLogic
 
                     if (incompatibleTracks.Count == 1)
                     {
-                        _sollavanApp.RaiseShowMessageEvent("Tracks incompatible", incompatibleTracks.Count + " of the tracks on your shortlist is not compatible with the Shopping Cart feature.\n\nThis is usually because of a missing format, catalogue number or source. Try a Recheck Prices from the Tracks menu or upgrade to the latest version of Sollavan.", MessageType.Information, MessageButtons.Ok);
+                        _sollavanApp.RaiseShowMessageEvent("Tracks incompatible", incompatibleTracks.Count + " of the tracks on your shortlist is not compatible with the Shopping Cart feature.\n\nThis is usually because of a missing format, catalogue number or source. Try a Recheck Prices from the Tracks menu or upgrade to the latest version of Sollavan.", MessageType.Information, MessageButtons.OK);
                     }
                     else
                     {
-                        _sollavanApp.RaiseShowMessageEvent("Tracks incompatible", incompatibleTracks.Count + " of the tracks on your shortlist are not compatible with the Shopping Cart feature.\n\nThis is usually because of a missing format, catalogue number or source. Try a Recheck Prices from the Tracks menu or upgrade to the latest version of Sollavan.", MessageType.Information, MessageButtons.Ok);
+                        _sollavanApp.RaiseShowMessageEvent("Tracks incompatible", incompatibleTracks.Count + " of the tracks on your shortlist are not compatible with the Shopping Cart feature.\n\nThis is usually because of a missing format, catalogue number or source. Try a Recheck Prices from the Tracks menu or upgrade to the latest version of Sollavan.", MessageType.Information, MessageButtons.OK);
                     }
 
                 }

@@ -1,4 +1,5 @@
 using System.IO;
+using APICommon.Common;
 
 namespace Core.SyncLogic
 {

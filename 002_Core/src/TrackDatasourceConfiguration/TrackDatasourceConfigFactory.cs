@@ -3,22 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
-using Core.Beatport;
-using Core.DatasourceAmazon;
-using Core.DatasourceBandcamp;
-using Core.DatasourceBeatport;
-using Core.DatasourceBleep;
-using Core.DatasourceBoomkat;
-using Core.DatasourceDjTunesCom;
-using Core.DatasourceDubseed;
-using Core.DatasourceiTunes;
-using Core.DatasourceJuno;
-using Core.DatasourceSoundcloud;
-using Core.DatasourceSoundeo;
-using Core.DatasourceTraxsource;
-using Core.DatasourceTrackItDown;
-using Core.DatasourceWhatPeoplePlay;
-using Core.DataStorage;
 using log4net;
 
 namespace Core.TrackDatasourceConfiguration
@@ -339,11 +323,11 @@ namespace Core.TrackDatasourceConfiguration
             result.DateFormat = "yyyyMMdd";
             result.TaxRate = 0.0;
             result.LosslessWeighting = 0.75;
-            result.LosslessChargeType = LosslessChargeType.LosslessOnly;
+            result.LosslessChargeType = LosslessChargeType.Surcharge;
             result.LossyFormatKey = "320 MP3";
             result.LosslessFormatKey = "WAV";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Hardcoded;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Fixed;
             result.FixedCurrencyCode = "USD";
             
             // Bandcamp has a single mp3/128kbps preview.
@@ -587,11 +571,11 @@ namespace Core.TrackDatasourceConfiguration
             // The 20% tax rate applies only to prices in these currencies.
             result.CurrencyCodesForTaxRate = new List<string> { "GBP", "EUR"};
             result.LosslessWeighting = 0.75;
-            result.LosslessChargeType = LosslessChargeType.LosslessOnly;
+            result.LosslessChargeType = LosslessChargeType.Surcharge;
             result.LossyFormatKey = "320 MP3";
             result.LosslessFormatKey = "WAV";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.FromTrackDatasource;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Dynamic;
             result.CartRequiresLogin = true;
             result.CartIsMultiItemCapable = true;
             result.CartLoginURL = "http://www.beatport.com/cart";
@@ -684,12 +668,12 @@ namespace Core.TrackDatasourceConfiguration
             result.CanSearch = false;
             result.CanGetCharts = false;
             result.CanRecheckPrices = false;
-            result.AvailableFormats = new List<ValidMusicFormat> { ValidMusicFormat.StemLossy, ValidMusicFormat.StemLossless };
+            result.AvailableFormats = new List<APICommon.TrackDatasourceConfig.ValidMusicFormat> { APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossy, APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossless };
             result.LossyStemFormatKey = "stem-lossy";
             result.LosslessStemFormatKey = "stem-lossless";
             // Zero weighting with LossyOnly, so there is no lossless surcharge on stems.
             result.LosslessWeighting = 0;
-            result.LosslessChargeType = LosslessChargeType.LossyOnly;
+            result.LosslessChargeType = LosslessChargeType.None;
 
             // Stem pages list their items under "stems" instead of "tracks". Everything else is
             // read the same way.
@@ -774,11 +758,11 @@ namespace Core.TrackDatasourceConfiguration
             result.DateFormat = "yyyy-MM-dd HH:mm:ss.f";
             result.TaxRate = 0.0;
             result.LosslessWeighting = 0.46;
-            result.LosslessChargeType = LosslessChargeType.LosslessOnly;
+            result.LosslessChargeType = LosslessChargeType.Surcharge;
             result.LossyFormatKey = "320 MP3";
             result.LosslessFormatKey = "WAV";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.FromTrackDatasource;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Dynamic;
             result.CanUseShoppingCart = true;
             result.MaxPreviewBytes = 3000000; // Some tracks are up to 3Mb, and we limit to reject too big ones, but also reduces bandwidth used...
             result.PreviewDomain = "cloudfront.net";
@@ -903,11 +887,11 @@ namespace Core.TrackDatasourceConfiguration
             result.DateFormat = "dd MMMM yyyy";
             result.TaxRate = 0.0;
             result.LosslessWeighting = 0.104;
-            result.LosslessChargeType = LosslessChargeType.LosslessOnly;
+            result.LosslessChargeType = LosslessChargeType.Surcharge;
             result.LossyFormatKey = "320 MP3";
             result.LosslessFormatKey = "WAV";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Hardcoded;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Fixed;
             result.FixedCurrencyCode = "GBP";
             // 'Three clicks' to the shopping cart... and no login needed as yet.
             result.CanUseShoppingCart = true;
@@ -1019,14 +1003,14 @@ namespace Core.TrackDatasourceConfiguration
             result.UseAffiliateTag = false;
             result.TaxRate = 0.0;
             result.LosslessWeighting = 0;
-            result.LosslessChargeType = LosslessChargeType.LossyOnly;
-            result.AvailableFormats = new List<ValidMusicFormat> { ValidMusicFormat.StemLossless };
+            result.LosslessChargeType = LosslessChargeType.None;
+            result.AvailableFormats = new List<APICommon.TrackDatasourceConfig.ValidMusicFormat> { APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossless };
             result.LossyFormatKey = "mp3";
             result.LosslessFormatKey = "wav";
             result.LossyStemFormatKey = "stem-lossy";
             result.LosslessStemFormatKey = "stem-lossless";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Hardcoded;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Fixed;
             result.FixedCurrencyCode = "USD";
             result.CartRequiresLogin = true;
             result.CartLoggedInString = "Profile";
@@ -1186,11 +1170,11 @@ namespace Core.TrackDatasourceConfiguration
             result.UseAffiliateTag = true;
             result.TaxRate = 0.0;
             result.LosslessWeighting = 1.99;
-            result.LosslessChargeType = LosslessChargeType.XXChargeAlways;
+            result.LosslessChargeType = LosslessChargeType.Absolute;
             result.LossyFormatKey = "mp3_192";
             result.LosslessFormatKey = "wav";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.FromTrackDatasource;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Dynamic;
             result.CartRequiresLogin = false;
             result.CartLoginURL = "http://www.junodownload.com/cart/";
             result.ViewCartURL = "http://www.junodownload.com/cart/";
@@ -1266,11 +1250,11 @@ namespace Core.TrackDatasourceConfiguration
             result.CanSearch = false;
             result.CanGetCharts = false;
             result.CanRecheckPrices = false;
-            result.AvailableFormats = new List<ValidMusicFormat> { ValidMusicFormat.StemLossy, ValidMusicFormat.StemLossless };
+            result.AvailableFormats = new List<APICommon.TrackDatasourceConfig.ValidMusicFormat> { APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossy, APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossless };
             result.LossyStemFormatKey = "stem-lossy";
             result.LosslessStemFormatKey = "stem-lossless";
             result.LosslessWeighting = 0;
-            result.LosslessChargeType = LosslessChargeType.LossyOnly;
+            result.LosslessChargeType = LosslessChargeType.None;
 
             return result;
         }
@@ -1381,7 +1365,7 @@ namespace Core.TrackDatasourceConfiguration
                 new PostProcess("replace", "\\/", "/")
             };
             
-            result.AvailableFormats = new List<ValidMusicFormat> { ValidMusicFormat.Lossy };
+            result.AvailableFormats = new List<APICommon.TrackDatasourceConfig.ValidMusicFormat> { APICommon.TrackDatasourceConfig.ValidMusicFormat.Lossy };
             result.LossyFormatKey = "mp3";
             result.TimeSensitivePreviews = true;
             result.RelaxPreviewMediaRestrictions = true;
@@ -1466,11 +1450,11 @@ namespace Core.TrackDatasourceConfiguration
             result.UseAffiliateTag = true;
             result.TaxRate = 0.0;
             result.LosslessWeighting = 0; 
-            result.LosslessChargeType = LosslessChargeType.LossyOnly;
+            result.LosslessChargeType = LosslessChargeType.None;
             result.LossyFormatKey = "mp3";
             result.LosslessFormatKey = "wav";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Hardcoded;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Fixed;
             result.FixedCurrencyCode = "USD";
             result.CartRequiresLogin = true;
             result.CartLoggedInString = "top-menu-logout";
@@ -1606,11 +1590,11 @@ namespace Core.TrackDatasourceConfiguration
             result.DateFormat = "yyyy-MM-dd";
             result.TaxRate = 0.0;
             result.LosslessWeighting = 0.75;   
-            result.LosslessChargeType = LosslessChargeType.LosslessOnly;
+            result.LosslessChargeType = LosslessChargeType.Surcharge;
             result.LossyFormatKey = "mp3";
             result.LosslessFormatKey = "wav";
             result.CurrencyNeedsSettingOnSession = false;
-            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Hardcoded;
+            result.CurrencyDefinitionType = CurrencyDefinitionTypes.Fixed;
             result.FixedCurrencyCode = "USD";
             result.CartRequiresLogin = true;
             result.CartLoggedInString = "class=\"user-dropdown\"";
@@ -1705,11 +1689,11 @@ namespace Core.TrackDatasourceConfiguration
             result.CanSearch = false;
             result.CanRecheckPrices = false;
             result.CanGetCharts = false;
-            result.AvailableFormats = new List<ValidMusicFormat> { ValidMusicFormat.StemLossy, ValidMusicFormat.StemLossless };
+            result.AvailableFormats = new List<APICommon.TrackDatasourceConfig.ValidMusicFormat> { APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossy, APICommon.TrackDatasourceConfig.ValidMusicFormat.StemLossless };
             result.LossyStemFormatKey = "stem-lossy";
             result.LosslessStemFormatKey = "stem-lossless";
             result.LosslessWeighting = 0;
-            result.LosslessChargeType = LosslessChargeType.LossyOnly;
+            result.LosslessChargeType = LosslessChargeType.None;
 
             return result;
         }

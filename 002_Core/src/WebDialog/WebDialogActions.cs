@@ -10,6 +10,8 @@ namespace Core.WebDialog
         FacebookShare,
         StandardForm,
         SendFeedback,
-        NewsletterSignup
+        NewsletterSignup,
+        WebShop,
+        MusicRequest
     }
 }
