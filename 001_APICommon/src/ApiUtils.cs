@@ -24,6 +24,9 @@ namespace APICommon
         /// </summary>
         public const int TracksToReturnDuringGet = 50;
 
+        private const char InstanceIdSeparator = '_';
+        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(typeof(ApiUtils));
+
         private static string _restServiceRootSecureUrl;
         private static WebProxy _proxy;
 
@@ -115,24 +118,35 @@ namespace APICommon
             }
         }
 
+        /// <summary>
+        /// An instance id is the entity's platform, version, random string and epoch joined by
+        /// InstanceIdSeparator; it is valid when it splits back into them.
+        /// </summary>
         public static bool ApplicationInstanceIdIsValid(string applicationInstanceId)
         {
-            return !string.IsNullOrWhiteSpace(applicationInstanceId);
+            if (string.IsNullOrEmpty(applicationInstanceId)) return false;
+            string[] parts = applicationInstanceId.Split(InstanceIdSeparator);
+            Version version;
+            int epoch;
+            return parts.Length == 4 && parts[0].Length > 0 && Version.TryParse(parts[1], out version) && parts[2].Length > 0 && int.TryParse(parts[3], out epoch);
         }
 
-        /// <summary>
-        /// The backend registers the instance and answers its new id.
-        /// </summary>
         public static string GenerateApplicationInstanceIdFromEntity(ApplicationInstanceEntity entity)
         {
-            return SendRestRequest<ApplicationInstanceEntityData, string>(RestServiceRootSecureUrl + "/ApplicationInstance", "POST",
-                new ApplicationInstanceEntityData { Platform = entity.Platform, Version = entity.Version, RandomString = entity.RandomString, Epoch = entity.Epoch }, false);
+            return string.Join(InstanceIdSeparator.ToString(), entity.Platform, entity.Version, entity.RandomString, entity.Epoch);
         }
 
         public static OperationResponse SendApplicationProfileUpdate(string applicationInstanceId, string platform, Version version, string geoLocationCode, List<Action> actions, int context)
         {
             var profile = new DaldaTec.ApplicationProfile(applicationInstanceId, platform, version, geoLocationCode, actions) { ProfileContext = context };
-            return SendRestRequest<DaldaTec.ApplicationProfile, OperationResponse>(RestServiceRootSecureUrl + "/ApplicationProfile", "POST", profile, true);
+            try
+            {
+                return SendRestRequest<DaldaTec.ApplicationProfile, OperationResponse>(RestServiceRootSecureUrl + "/ApplicationProfile", "POST", profile, true);
+            }
+            catch (Exception e)
+            {
+                return new OperationResponse(false, ErrorHandling.ExtractExceptionInfo(e), OperationResponseError.CommunicationFailure);
+            }
         }
 
         public static GetTracksResponse GetPopularTracks(List<string> genres, int offset, string applicationInstanceId)
@@ -151,17 +165,36 @@ namespace APICommon
             });
         }
 
+        /// <summary>
+        /// The options lists below are empty when the backend can't be reached.
+        /// </summary>
         public static List<DJChart> GetDJChartData(List<string> genres)
         {
-            return SendGet<List<DJChart>>("/DJCharts", new Dictionary<string, string> { { "genres", string.Join(",", genres) } });
+            try
+            {
+                return SendGet<List<DJChart>>("/DJCharts", new Dictionary<string, string> { { "genres", string.Join(",", genres) } });
+            }
+            catch (Exception e)
+            {
+                LogWriter.Error(ErrorHandling.ExtractExceptionInfo(e));
+                return new List<DJChart>();
+            }
         }
 
         public static List<UserShortlistedTrackActionData> GetUserShortlistedActionData(string trackField, string applicationInstanceId)
         {
-            return SendGet<List<UserShortlistedTrackActionData>>("/UserShortlisted", new Dictionary<string, string>
+            try
             {
-                { "field", trackField }, { "appInstanceId", applicationInstanceId }
-            });
+                return SendGet<List<UserShortlistedTrackActionData>>("/UserShortlisted", new Dictionary<string, string>
+                {
+                    { "field", trackField }, { "appInstanceId", applicationInstanceId }
+                });
+            }
+            catch (Exception e)
+            {
+                LogWriter.Error(ErrorHandling.ExtractExceptionInfo(e));
+                return new List<UserShortlistedTrackActionData>();
+            }
         }
 
         public static SendCrashReportResult SendCartData(AddToStoreViaWebsiteCartData cartData)
@@ -183,15 +216,4 @@ namespace APICommon
         }
     }
 
-    /// <summary>
-    /// The instance description sent when the backend is asked for a new application instance id.
-    /// </summary>
-    [Serializable]
-    public class ApplicationInstanceEntityData
-    {
-        public string Platform { get; set; }
-        public string Version { get; set; }
-        public string RandomString { get; set; }
-        public int Epoch { get; set; }
-    }
 }

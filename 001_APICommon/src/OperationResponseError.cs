@@ -3,6 +3,7 @@ namespace APICommon
     public enum OperationResponseError
     {
         None,
-        NotInitialised
+        NotInitialised,
+        CommunicationFailure
     }
 }

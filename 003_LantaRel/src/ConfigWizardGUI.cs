@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Core;
 using LantaRel.Properties;
-using LantaRelCommon;
 
 namespace LantaRel
 {
@@ -389,7 +388,7 @@ namespace LantaRel
                 _applicationController.ConnectToFacebook();
             else
             {
-                GUIHelper.ShowMessage("Good to go", "You're already connected to Facebook, so you're good to go!", MessageType.Info, MessageButtons.OK);
+                GUIHelper.ShowMessage("Good to go", "You're already connected to Facebook, so you're good to go!", MessageType.Information, MessageButtons.OK);
                 MovePastCreateAccountStepIfActive();
             }
         }
@@ -400,7 +399,7 @@ namespace LantaRel
             if (GUIHelper.ShowMessageAndGetResponse(
                 "Skipping account creation",
                 "You can connect to Facebook using the Account menu at the top when you'd like to try out the account based features, they're all free.\n\n" +
-                "Or click Cancel to do it now.", MessageType.Info, MessageButtons.OKCancel) != MessageResult.Cancel)
+                "Or click Cancel to do it now.", MessageType.Information, MessageButtons.OKCancel) != MessageResult.Cancel)
             {
                 MoveToNextTabPage();
             }

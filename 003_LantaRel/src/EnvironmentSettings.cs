@@ -48,8 +48,8 @@ namespace LantaRel
         private readonly List<SyncTransferMethod> _syncTransferMethods =
             new List<SyncTransferMethod>
             {
-                SyncTransferMethod.WebConnect,
-                SyncTransferMethod.Classic,
+                SyncTransferMethod.Network,
+                SyncTransferMethod.Filesystem,
             };
 
         private const string _platformIdentifier = "WIN";

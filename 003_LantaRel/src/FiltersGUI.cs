@@ -229,7 +229,7 @@ namespace LantaRel
         private string GetUserFriendlyActionString(string actionString)
         {
             // Any action other than exclude shows as "Follow".
-            return actionString.Equals(FilterMode.exclude.ToString()) ? "Ignore" : "Follow";
+            return actionString.Equals(FilterMode.Exclude.ToString()) ? "Ignore" : "Follow";
         }
 
         private string ConvertFromUserFriendlyActionString(string ufActionString)

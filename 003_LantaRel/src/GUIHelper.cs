@@ -88,13 +88,13 @@ namespace LantaRel
         {
             switch (type)
             {
-                case MessageType.error:
+                case MessageType.Error:
                     return MessageBoxIcon.Error;
-                case MessageType.information:
+                case MessageType.Information:
                     return MessageBoxIcon.Information;
-                case MessageType.question:
+                case MessageType.Question:
                     return MessageBoxIcon.Question;
-                case MessageType.warning:
+                case MessageType.Warning:
                     return MessageBoxIcon.Warning;
                 default:
                    throw new NotImplementedException();

@@ -249,10 +249,10 @@ namespace LantaRel
 				// added later, shows the OK colour.
 				switch (actionResult)
 				{
-					case JobActionResult.COMPLETED_WITH_ERRORS:
+					case JobActionResult.Error:
 						JobProgressBar.ForeColor = _progressBarErrorColour;
 						break;
-					case JobActionResult.COMPLETED_WITH_WARNINGS:
+					case JobActionResult.Warning:
 						JobProgressBar.ForeColor = _progressBarWarnColour;
 						break;
 					default:

@@ -15,7 +15,6 @@ namespace LantaRel
     {
         #region Enums, subclasses etc...
 
-        delegate bool PlaylistIsFocussedCallback();
         /// <summary>
         /// This function is being called from outside the main thread
         /// It is due to the form being focussed when shuffle plays occur for example
@@ -39,7 +38,6 @@ namespace LantaRel
             return (TrackListTabs.SelectedTab == TrackListTabs.TabPages["PlaylistTab"]);
         }
 
-        delegate bool ShortlistIsFocussedCallback();
         /// <summary>
         /// This function is being called from outside the main thread
         /// It is due to the form being focussed when shuffle plays occur for example
@@ -75,14 +73,14 @@ namespace LantaRel
             // Tag is not a DLL_Track also yield null here.
             switch (trackListType)
             {
-                case TrackListType.PLAYLIST:
+                case TrackListType.Playlist:
                     if (PlaylistTrackList.SelectedItems.Count > 0)
                     {
                         ListViewItem Item = PlaylistTrackList.SelectedItems[0];
                         return Item.Tag as DLL_Track;
                     }
                     break;
-                case TrackListType.SHORTLIST:
+                case TrackListType.Shortlist:
                     if (ShortlistTrackList.SelectedItems.Count > 0)
                     {
                         ListViewItem Item = ShortlistTrackList.SelectedItems[0];
@@ -112,7 +110,7 @@ namespace LantaRel
                 if (PlaylistIsFocussed())
                 {
                     // Check to see if a playlist track is currently selected
-                    DLL_Track selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.PLAYLIST);
+                    DLL_Track selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.Playlist);
                     if (selectedTrack != null)
                     {
                         // A selected track takes priority over simply advancing. The selection is
@@ -133,7 +131,7 @@ namespace LantaRel
                 if (ShortlistIsFocussed())
                 {
                     // Check to see if a shortlist track is currently selected
-                    DLL_Track selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.SHORTLIST);
+                    DLL_Track selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.Shortlist);
                     if (selectedTrack != null)
                     {
                         _applicationController.PlayFromShortlistTrack(selectedTrack);
@@ -246,7 +244,6 @@ namespace LantaRel
             }
         }
 
-        delegate void UpdateTabHeadingsCallback();
         /// <summary>
         /// Updates the tabs to display the number of tracks within each tracklist.
         /// </summary>
@@ -274,7 +271,6 @@ namespace LantaRel
 
         }
 
-        delegate void AlignPlaylistColumnsToFitCallback();
         private void AlignPlaylistColumnsToFit()
         {
             //Invoke our actual method as the caller isn't the GUI
@@ -296,7 +292,6 @@ namespace LantaRel
             }
         }
 
-        delegate void AlignShortlistColumnsToFitCallback();
         private void AlignShortlistColumnsToFit()
         {
             //Invoke our actual method as the caller isn't the GUI
@@ -339,7 +334,6 @@ namespace LantaRel
 
         }
 
-        delegate void UpdateTrackListGUIControlsCallback();
         /// <summary>
         /// Updates the buttons and controls displayed on the main GUI such as the Next/Play button text
         /// </summary>
@@ -360,9 +354,9 @@ namespace LantaRel
                 LikeRemoveButton.Text = "Add to Shortlist";
                 // The remote button and the skip artist/label controls show only while the
                 // playlist is the active track list, not merely the focused tab.
-                RemoteButton.Visible = _applicationController.GetActiveTrackList().Equals(TrackListType.PLAYLIST);
+                RemoteButton.Visible = _applicationController.GetActiveTrackList().Equals(TrackListType.Playlist);
 
-                UpdateSkipArtistLabelButtonsVisibility(_applicationController.GetActiveTrackList().Equals(TrackListType.PLAYLIST));
+                UpdateSkipArtistLabelButtonsVisibility(_applicationController.GetActiveTrackList().Equals(TrackListType.Playlist));
 
                 // "Play >" with Previous/Skip disabled means no current track. Once one exists,
                 // Next advances instead.
@@ -999,7 +993,7 @@ namespace LantaRel
 
             // This is due to the remote gui checking the playlist active tracklist on creation
             // so we need to force it to pick the playlist
-            _applicationController.SetActiveTrackList(TrackListType.PLAYLIST);
+            _applicationController.SetActiveTrackList(TrackListType.Playlist);
 
             // Create the window instance
             _remoteWindow = new RemoteGUI(_applicationController);
@@ -1011,7 +1005,7 @@ namespace LantaRel
             double mediaPosition = _mediaPlayer.GetCurrentMediaPosition();
 
             //record the play status as if the playlist is not playing we don't want it to start playing automatically on opening the remote gui
-            bool wasPlaying = _mediaPlayer.GetPlayState().Equals(MediaPlayerPlayState.PLAYING);
+            bool wasPlaying = _mediaPlayer.GetPlayState().Equals(MediaPlayerPlayState.Playing);
 
             if (wasPlaying)
             {
@@ -1125,7 +1119,7 @@ namespace LantaRel
                     SplashScreen.UpdateStatus("Done");
                     SplashScreen.CloseScreen();
 
-                    GUIHelper.ShowMessage("Storage migration", "Some of your data needs to be migrated into a new format which may take some time depending on how much data there is to migrate.\n\nPlease do not switch off your computer or shutdown Sollavan until it has finished or you may lose some of your data permanently.", MessageType.INFO, MessageButtons.OK);
+                    GUIHelper.ShowMessage("Storage migration", "Some of your data needs to be migrated into a new format which may take some time depending on how much data there is to migrate.\n\nPlease do not switch off your computer or shutdown Sollavan until it has finished or you may lose some of your data permanently.", MessageType.Information, MessageButtons.OK);
 
                     _applicationController.StartBackgroundMigrateStorage();
 
@@ -1177,7 +1171,7 @@ namespace LantaRel
                 {
                     GUIHelper.ShowMessage("Fatal",
                                        "The database was corrupt and has been reset, please send an application report to support from the help menu.",
-                                       MessageType.ERROR, MessageButtons.OK);
+                                       MessageType.Error, MessageButtons.OK);
                 }
 
                 // The local-changes indicator is shown only when auto sync is active and local
@@ -1192,7 +1186,7 @@ namespace LantaRel
         private void MarkAllAsListenedToolStripMenuItemClick(object sender, EventArgs e)
         {
             // Check with the user that it's OK to mark all as played
-            if (GUIHelper.ShowMessageAndGetResponse("Confirm mark all as listened", "Are you sure you want to mark all your playlist as listened?", MessageType.QUESTION, MessageButtons.YESNO) == MessageResult.YES)
+            if (GUIHelper.ShowMessageAndGetResponse("Confirm mark all as listened", "Are you sure you want to mark all your playlist as listened?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Yes)
             {
 
                 // The playlist is rebuilt only when the controller reports a change.

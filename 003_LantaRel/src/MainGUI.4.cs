@@ -9,10 +9,6 @@ using APICommon.Common;
 using Core;
 using LantaRel.Properties;
 using System.Linq;
-using sndfile = LibSndFile.NET;
-using VIBlend.WinForms.Controls;
-using VIBlend.WinForms.DataGridView;
-using VIBlend.Utilities;
 
 
 #endregion

@@ -4,14 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using LantaRel.RDIO;
 using System.Media;
-using LantaRel.Rdio;
-using LantaRel.SollaVanIO;
-using LantaRel.Jobs;
-using LibSndFileNET;
-using LantaRel.Utility.Popups;
-using LantaRel.Utility;
 using AxWMPLib;
 using Core;
 

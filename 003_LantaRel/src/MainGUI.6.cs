@@ -5,11 +5,6 @@ using APICommon.Common;
 using AxWMPLib;
 using Core;
 using LantaRel.Properties;
-using VIBlend.Theme;
-using VIBlend.WinForms.DataGridView;
-using VIBlend.WinForms.Controls;
-using VIBlend.WinForms.Utilities;
-using VIBlend.Theme.PowerBlue;
 
 namespace LantaRel
 {
@@ -53,7 +48,7 @@ namespace LantaRel
         /// </summary>
         private delegate MessageResult HandleGUIMessageCallback(string title, string message, MessageType messageType, MessageButtons messageButtons);
         private delegate void HandleGUINotificationMessageCallback(NotificationMessage messageType, string message);
-        private delegate void HandleOpenDialogEventCallback(WebDialog.WebDialogSpec webDialogSpec);
+        private delegate void HandleOpenDialogEventCallback(Core.WebDialog.WebDialogSpec webDialogSpec);
         /// <summary>
         /// Like the shortlist variant, this returns a value, so it must go through Invoke rather
         /// than BeginInvoke.

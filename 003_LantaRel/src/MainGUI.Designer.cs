@@ -125,7 +125,7 @@ namespace LantaRel
         private void PlayNextTrackTimerTick()
         {
             _applicationController.EnablePlayNextTrackTimer(false);
-            if (_applicationController.GetActiveTrackList().Equals(Core.TrackListType.Preview))
+            if (_applicationController.GetActiveTrackList().Equals(Core.TrackListType.Playlist))
             {
                 _applicationController.PlayNextPlaylistTrack();
                 UpdatePlaylistGUI();
@@ -153,7 +153,7 @@ namespace LantaRel
         private void NotifyUserOfUpdate()
         {
             SplashScreen.CloseScreen();
-            GUIHelper.ShowMessage("New version available","A new version of Sollavan is available, Sollavan will download the update and will need to restart to apply the changes",Core.MessageType.Info,Core.MessageButtons.Ok);
+            GUIHelper.ShowMessage("New version available","A new version of Sollavan is available, Sollavan will download the update and will need to restart to apply the changes",Core.MessageType.Information,Core.MessageButtons.OK);
         }
 
         /// <summary>
@@ -664,7 +664,7 @@ namespace LantaRel
             UpdateProgressBarColour(actionResult);
             UpdateProgressBar(progress);
 
-            if ( actionResult.Equals(Core.JobActionResult.Ok) )
+            if ( actionResult.Equals(Core.JobActionResult.Success) )
             {
                 RebuildGUIShortlist();
             }
@@ -720,7 +720,7 @@ namespace LantaRel
         public void UpdateGUIForFilterStart( int totalTrackCount )
         {
             SetProgressBarMaximum(totalTrackCount);
-            UpdateProgressBarColour(Core.JobActionResult.Ok);
+            UpdateProgressBarColour(Core.JobActionResult.Success);
             UpdateProgressBar(0);
         }
 
@@ -840,7 +840,7 @@ namespace LantaRel
             }
             else
             {
-                GUIHelper.ShowMessage("Not found","No What's New text found, wait for the next update when it should get updated.",Core.MessageType.Error,Core.MessageButtons.Ok);
+                GUIHelper.ShowMessage("Not found","No What's New text found, wait for the next update when it should get updated.",Core.MessageType.Error,Core.MessageButtons.OK);
             }
         }
 
@@ -893,7 +893,7 @@ namespace LantaRel
                 {
                     _synchGUI = new SyncGUI();
                 }
-                _synchGUI.SetDirection(Core.SyncLogic.SyncDirection.Up);
+                _synchGUI.SetDirection(Core.SyncLogic.SyncDirection.Send);
                 _synchGUI.ShowDialog();
             }
         }
@@ -911,7 +911,7 @@ namespace LantaRel
                     {
                         _synchGUI = new SyncGUI();
                     }
-                    _synchGUI.SetDirection(Core.SyncLogic.SyncDirection.Down);
+                    _synchGUI.SetDirection(Core.SyncLogic.SyncDirection.Receive);
                     _synchGUI.ShowDialog();
                 }
             }
@@ -1116,7 +1116,7 @@ namespace LantaRel
 
             if (toggledItem != null)
             {
-                toggledItem.Checked = _applicationController.ToggleAutoSyncState(Core.MessageResult.None);
+                toggledItem.Checked = _applicationController.ToggleAutoSyncState(Core.MessageResult.Cancel);
                 UpdateAutoSyncImageButtonState();
             }
         }
@@ -1190,7 +1190,7 @@ namespace LantaRel
         }
             else
             {
-                GUIHelper.ShowMessage("Tagging", "Please select a track in the shortlist to tag", Core.MessageType.SecurityWarning, Core.MessageButtons.Ok);
+                GUIHelper.ShowMessage("Tagging", "Please select a track in the shortlist to tag", Core.MessageType.Warning, Core.MessageButtons.OK);
             }
         }
 

@@ -336,7 +336,7 @@ namespace LantaRel
                 {
                     // After the initial load every queued-message event shows a notice, whatever
                     // the message count.
-                    GUIHelper.ShowMessage("Chat", "New chat message received", MessageType.Info, MessageButtons.OK);
+                    GUIHelper.ShowMessage("Chat", "New chat message received", MessageType.Information, MessageButtons.OK);
                 }
             }
         }
@@ -680,7 +680,7 @@ namespace LantaRel
             if (imageIndex > -1)
             {
                 i.ImageIndex = imageIndex;
-                i.ToolTipText = string.Format("Available as {0}", track.BuildTrackFormatFlagString());
+                i.ToolTipText = string.Format("Available as {0}", StringHelper.BuildTrackFormatFlagString(track));
             }
 
             // Subitems are added in the column order of the playlist view; adding, removing or

@@ -22,7 +22,7 @@ namespace LantaRel
             {
                 // No MainGUI exists yet in this process, so the message is shown without an owner
                 // form.
-                GUIHelper.ShowUnboundMessage("Sollavan problem", "Sollavan is already running", MessageType.warning, MessageButtons.OK);
+                GUIHelper.ShowUnboundMessage("Sollavan problem", "Sollavan is already running", Core.MessageType.Warning, Core.MessageButtons.OK);
                 return;
             }
             
@@ -53,7 +53,7 @@ namespace LantaRel
                 if (e.Message.Contains("0x80040154"))
                 {
                     //missing wmplayer (media player) dll file
-                    GUIHelper.ShowMessage("Sollavan is missing a dependency", "The most common reason for this is that Windows Media Player is not installed or may be corrupt.\n\nAt this time Sollavan on Windows needs Windows Media Player to be installed so please install Windows Media Player if you wish to use Sollavan.\n\nHowever, if Windows Media Player is installed and working correctly then please contact support@musicvendor.example and quote this error:\n\n" + ErrorHandler.ExtractExceptionInfo(e) + "]", MessageType.error, MessageButtons.OK);
+                    GUIHelper.ShowMessage("Sollavan is missing a dependency", "The most common reason for this is that Windows Media Player is not installed or may be corrupt.\n\nAt this time Sollavan on Windows needs Windows Media Player to be installed so please install Windows Media Player if you wish to use Sollavan.\n\nHowever, if Windows Media Player is installed and working correctly then please contact support@musicvendor.example and quote this error:\n\n" + ErrorHandler.ExtractExceptionInfo(e) + "]", Core.MessageType.Error, Core.MessageButtons.OK);
 
                 }
                 else

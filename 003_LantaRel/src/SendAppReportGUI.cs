@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
+using APICommon;
 using APICommon.Common;
 using Core;
 
@@ -56,7 +57,7 @@ namespace LantaRel
             {
                 GUIHelper.ShowMessage("Sollavan application report",
                                       "Please provide a problem description and an email address so we can contact you",
-                                      MessageType.Warning, MessageButtons.Ok);
+                                      MessageType.Warning, MessageButtons.OK);
                 return;
             }
 
@@ -91,7 +92,7 @@ namespace LantaRel
                 GUIHelper.ShowMessage("Sollavan application report",
                                       "Application data has been collected and a report sent to Sollavan support, thank you." + 
                                       "\n\nSomeone will investigate it as quickly as possible.",
-                                      MessageType.Information, MessageButtons.Ok);
+                                      MessageType.Information, MessageButtons.OK);
                 Close();
             }
             else
@@ -99,7 +100,7 @@ namespace LantaRel
                 // On failure the dialog stays open with the entered text kept, so the user can
                 // retry.
                 GUIHelper.ShowMessage("Sollavan application report",
-                                      "Failed sending application report\n" + sendResult.Message, MessageType.Error, MessageButtons.Ok);
+                                      "Failed sending application report\n" + sendResult.Message, MessageType.Error, MessageButtons.OK);
             }
 
             ToggleControls(true);

@@ -160,7 +160,7 @@ namespace LantaRel
         {
             if( control.Value < control.Minimum || control.Value > control.Maximum )
             {
-                GUIHelper.ShowMessage( "Invalid value", "Please enter a value between " + control.Minimum + " and " + control.Maximum );
+                GUIHelper.ShowMessage( "Invalid value", "Please enter a value between " + control.Minimum + " and " + control.Maximum, MessageType.Warning, MessageButtons.OK );
                 return false;
             }
             return true;
@@ -240,7 +240,7 @@ namespace LantaRel
             // selection is empty.
             if( !_geoLocationChangeWarningDisplayed )
             {
-                GUIHelper.ShowMessage( "Warning", "Be aware setting this to a location that doesn't match your IP location may result in unexpected prices being reported for tracks.", MessageType.Warning );
+                GUIHelper.ShowMessage( "Warning", "Be aware setting this to a location that doesn't match your IP location may result in unexpected prices being reported for tracks.", MessageType.Warning, MessageButtons.OK );
                 _geoLocationChangeWarningDisplayed = true;
             }
         }

@@ -172,7 +172,7 @@ namespace LantaRel
         {
           if (sourceKey.Equals("ALL"))
           {
-            if (GUIHelper.ShowMessageAndGetResponse("Clear Last Get Latest Times", "Are you sure you want to clear ALL last Get Latest times?", Core.MessageType.YesNo, Core.MessageButtons.Three) == Core.MessageResult.Yes)
+            if (GUIHelper.ShowMessageAndGetResponse("Clear Last Get Latest Times", "Are you sure you want to clear ALL last Get Latest times?", Core.MessageType.Question, Core.MessageButtons.YesNoCancel) == Core.MessageResult.Yes)
             {
               StatsHelper.ClearAllLastFetchTimes();
               DrawLatestFetchTimesTable();
@@ -180,7 +180,7 @@ namespace LantaRel
           }
           else
           {
-            if (GUIHelper.ShowMessageAndGetResponse("Clear Last Get Latest Time", "Are you sure you want to clear this last Get Latest time?", Core.MessageType.YesNo, Core.MessageButtons.Three) == Core.MessageResult.Yes)
+            if (GUIHelper.ShowMessageAndGetResponse("Clear Last Get Latest Time", "Are you sure you want to clear this last Get Latest time?", Core.MessageType.Question, Core.MessageButtons.YesNoCancel) == Core.MessageResult.Yes)
             {
               StatsHelper.ClearLastFetchTime(sourceKey);
               // A single clear updates its own row in place instead of redrawing. The "Entries"

@@ -12,7 +12,7 @@ namespace LantaRel
 {
     public class SyncGUI : Form
     {
-        SyncLogic.SyncDirection _direction;
+        SyncDirection _direction;
         bool _syncInProgress;
 
         #region Constructor
@@ -41,7 +41,7 @@ namespace LantaRel
         /// <summary>
         /// Call before the form loads; SynchGUILoad selects the matching Direction item.
         /// </summary>
-        public void SetDirection(SyncLogic.SyncDirection direction)
+        public void SetDirection(SyncDirection direction)
         {
             _direction = direction;
         }
@@ -270,7 +270,7 @@ namespace LantaRel
 
                     // Preferences' Overwrite box starts checked and DisplayDataTypeOptions neither
                     // enables nor unchecks it, which fixes this choice.
-                    if (dataType.Equals(SyncDataType.Preferences))
+                    if (dataType.Equals(SyncDataType.Settings))
                     {
                         overWriteCheckbox.Checked = true;
                     }
@@ -301,7 +301,7 @@ namespace LantaRel
         {
             if (Direction.SelectedItem != null)
             {
-                SyncHelper.SetSyncDirection((SyncLogic.SyncDirection)Direction.SelectedItem);
+                SyncHelper.SetSyncDirection((SyncDirection)Direction.SelectedItem);
             }
             if (SyncHelper.IsTransferMethodSet)
             {
@@ -314,7 +314,7 @@ namespace LantaRel
         {
             if (TransferMethod.SelectedItem != null)
             {
-                SyncHelper.SetTransferMethod((SyncLogic.SyncTransferMethod)TransferMethod.SelectedItem);
+                SyncHelper.SetTransferMethod((SyncTransferMethod)TransferMethod.SelectedItem);
                 if (Direction.SelectedItem != null)
                 {
                     DisplayDataTypeOptions(SyncHelper.GetDataTypeCapabilitiesOfTransferMethod(), false);
@@ -335,7 +335,7 @@ namespace LantaRel
                 // extraction. _syncInProgress keeps checkbox changes from re-enabling Sync during
                 // a job.
                 if (!_syncInProgress && (DataTypeSelected() ||
-                    SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Receive)))
+                    SyncHelper.Direction.Equals(SyncDirection.Receive)))
                 {
                     SyncButton.Enabled = true;
                 }
@@ -379,8 +379,8 @@ namespace LantaRel
         {
             DisableAllControls();
 
-            if (SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Send) &&
-                SyncHelper.TransferMethodType.Equals(SyncLogic.SyncTransferMethod.File))
+            if (SyncHelper.Direction.Equals(SyncDirection.Send) &&
+                SyncHelper.TransferMethodType.Equals(SyncTransferMethod.Filesystem))
             {
                 if (ChooseDestinationFolder.ShowDialog() == DialogResult.Cancel)
                 {
@@ -396,8 +396,8 @@ namespace LantaRel
                 }
             }
             if (
-                SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Receive) &&
-                SyncHelper.TransferMethodType.Equals(SyncLogic.SyncTransferMethod.File))
+                SyncHelper.Direction.Equals(SyncDirection.Receive) &&
+                SyncHelper.TransferMethodType.Equals(SyncTransferMethod.Filesystem))
             {
                 // Receive takes two clicks: the first receives and extracts a package, the second
                 // imports the types chosen after PackageExtractedGetActions shows them.
@@ -425,8 +425,8 @@ namespace LantaRel
                     }
                 }
             }
-            if (SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Send) &&
-                SyncHelper.TransferMethodType.Equals(SyncLogic.SyncTransferMethod.Network))
+            if (SyncHelper.Direction.Equals(SyncDirection.Send) &&
+                SyncHelper.TransferMethodType.Equals(SyncTransferMethod.Network))
             {
                 if (!BackgroundJobManager.IsProcessing(true))
                 {
@@ -446,7 +446,7 @@ namespace LantaRel
             }
             // Reached for non-file receives; the source is null here, unlike the file branch,
             // which passes the chosen archive.
-            if (SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Receive))
+            if (SyncHelper.Direction.Equals(SyncDirection.Receive))
             {
                 if (!SyncHelper.PackageCreated)
                 {
@@ -484,9 +484,9 @@ namespace LantaRel
             SyncHelper.ImportPackage(GetSelectedImportActions());
         }
 
-        List<SyncLogic.SyncDataType> GetSelectedDataTypes()
+        List<SyncDataType> GetSelectedDataTypes()
         {
-            List<SyncLogic.SyncDataType> dataTypes = new List<SyncLogic.SyncDataType>();
+            List<SyncDataType> dataTypes = new List<SyncDataType>();
             foreach (var ctrl in DataTypeOptions.Controls)
             {
                 CheckBox checkBox = ctrl as CheckBox;
@@ -497,7 +497,7 @@ namespace LantaRel
                     if (checkBox.Tag != null && 
                         (!checkBox.Text.Equals("Overwrite")) && checkBox.Checked)
                     {
-                        dataTypes.Add((SyncLogic.SyncDataType)checkBox.Tag);
+                        dataTypes.Add((SyncDataType)checkBox.Tag);
                     }
                 }
             }
@@ -511,13 +511,13 @@ namespace LantaRel
         /// box checked gives (Preferences, Overwrite); a checked type whose Overwrite box is clear
         /// gives (type, SkipExisting). Changing the control order breaks this pairing.
         /// </summary>
-        public List<SyncLogic.SyncImportAction> GetSelectedImportActions()
+        public List<SyncImportAction> GetSelectedImportActions()
         {
-            List<SyncLogic.SyncImportAction> actions = new List<SyncLogic.SyncImportAction>();
+            List<SyncImportAction> actions = new List<SyncImportAction>();
 
-            SyncLogic.SyncDataType selectedSyncDataType = default(SyncLogic.SyncDataType);
+            SyncDataType selectedSyncDataType = default(SyncDataType);
             bool foundDataType = false;
-            SyncLogic.SynchWriteAction writeAction = SyncLogic.SynchWriteAction.Overwrite;
+            SynchWriteAction writeAction = SynchWriteAction.Overwrite;
             bool writeActionSet = false;
             foreach (var ctrl in DataTypeOptions.Controls)
             {
@@ -527,13 +527,13 @@ namespace LantaRel
                     if (checkBox.Text.Equals("Overwrite"))
                     {
                         writeAction = (checkBox.Checked) ?
-                            SyncLogic.SynchWriteAction.Overwrite :
-                            SyncLogic.SynchWriteAction.SkipExisting;
+                            SynchWriteAction.Overwrite :
+                            SynchWriteAction.Merge;
                         writeActionSet = true;
                     }
                     else if (checkBox.Checked)
                     {
-                        selectedSyncDataType = (SyncLogic.SyncDataType)checkBox.Tag;
+                        selectedSyncDataType = (SyncDataType)checkBox.Tag;
                         foundDataType = true;
                         // A new data type discards any write action read before it, so one type
                         // never takes the previous type's Overwrite box.
@@ -548,7 +548,7 @@ namespace LantaRel
 
                     if (foundDataType && writeActionSet)
                     {
-                        actions.Add(new SyncLogic.SyncImportAction(selectedSyncDataType, writeAction));
+                        actions.Add(new SyncImportAction(selectedSyncDataType, writeAction));
                         foundDataType = false;
                         writeActionSet = false;
                     }
@@ -557,13 +557,13 @@ namespace LantaRel
             return actions;
         }
 
-        private delegate void DisplayDataTypeOptionsCallback(List<SyncLogic.SyncDataType> dataTypes, bool dataTypeChecked);
+        private delegate void DisplayDataTypeOptionsCallback(List<SyncDataType> dataTypes, bool dataTypeChecked);
         /// <summary>
         /// Enables a box when some listed data type matches its Text (data-type box) or its Name
         /// (Overwrite box). With preselectTheDataTypes, enabled data-type boxes are also checked.
         /// Boxes matching no listed type are disabled and unchecked.
         /// </summary>
-        void DisplayDataTypeOptions(List<SyncLogic.SyncDataType> dataTypes, bool preselectTheDataTypes)
+        void DisplayDataTypeOptions(List<SyncDataType> dataTypes, bool preselectTheDataTypes)
         {
             if (InvokeRequired)
             {
@@ -588,9 +588,9 @@ namespace LantaRel
 							// Nothing is enabled on Receive until a package has been extracted; on
 							// Send the transfer method's capabilities decide.
 							bool directionAllowsSelection =
-								(SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Receive) &&
+								(SyncHelper.Direction.Equals(SyncDirection.Receive) &&
 								SyncHelper.PackageCreated) ||
-								SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Send);
+								SyncHelper.Direction.Equals(SyncDirection.Send);
 
 							bool textIsPreloadAndDataTypeOptionsIsPreload =
 								(text.Equals(dataType.ToString()));
@@ -602,11 +602,11 @@ namespace LantaRel
 
 							bool nameIsOverwriteAndDataTypeOptionsIsOverwrite =
 								(text.Equals("Overwrite") && name.Equals(
-									SyncLogic.SyncDataType.Preferences.ToString()));
+									SyncDataType.Settings.ToString()));
 
 							bool textIsOverwriteAndSyncDirectionSend =
 								(text.Equals("Overwrite") &&
-									SyncHelper.Direction.Equals(SyncLogic.SyncDirection.Send));
+									SyncHelper.Direction.Equals(SyncDirection.Send));
 
 							// The Preferences Overwrite box is never enabled, and no Overwrite box
 							// is enabled on Send.
@@ -637,7 +637,7 @@ namespace LantaRel
 							// its default in SynchGUILoad, this means Preferences always imports
 							// with Overwrite.
 							if (!text.Equals("Overwrite") || (!name.Equals(
-								SyncLogic.SyncDataType.Preferences.ToString())))
+								SyncDataType.Settings.ToString())))
 							{
 								checkBox.Checked = false;
 							}

@@ -119,7 +119,7 @@ namespace LantaRel
             // Other actions keep the designer size.
             switch( _dialogSpec.Action )
             {
-                case WebDialogActions.GiveContentFeedback:
+                case WebDialogActions.SendFeedback:
                     this.Size = new Size( 700, 403 );
                     break;
                 case WebDialogActions.MusicRequest:
@@ -161,7 +161,7 @@ namespace LantaRel
             string navigatedUrl = e.Url.ToString();
             switch (_dialogSpec.Action)
             {
-                case WebDialogActions.LogInToFacebook:
+                case WebDialogActions.FacebookLogin:
                     // The cancel address is checked first, so it never reaches LoginToFacebook.
                     if (_applicationController.URLIsFacebookCancelLoginUrl(navigatedUrl))
                     {
@@ -180,7 +180,7 @@ namespace LantaRel
                     }
                     break;
 
-                case WebDialogActions.LogOutFromFacebook:
+                case WebDialogActions.FacebookLogout:
                     if (_applicationController.PerformFacebookDisconnect(navigatedUrl))
                     {
                         this.Close();
@@ -194,7 +194,7 @@ namespace LantaRel
                     }
                     break;
 
-                case WebDialogActions.GiveContentFeedback:
+                case WebDialogActions.SendFeedback:
                     if (webBrowser.Document != null)
                     {
                         // Success is detected by a case-insensitive search for "thank you" in the

@@ -44,7 +44,7 @@ namespace LantaRel
                 switch (_nativeMediaPlayer.playState)
                 {
                     case WMPLib.WMPPlayState.wmppsPlaying:
-                        return MediaPlayerPlayState.Running;
+                        return MediaPlayerPlayState.Playing;
                     case WMPLib.WMPPlayState.wmppsPaused:
                         return MediaPlayerPlayState.Paused;
                     case WMPLib.WMPPlayState.wmppsBuffering:
@@ -258,7 +258,7 @@ namespace LantaRel
             switch (e.newState)
             {
                 case (int)WMPLib.WMPPlayState.wmppsPlaying:
-                    RaisePlayStateChangedEvent(MediaPlayerPlayState.Running);
+                    RaisePlayStateChangedEvent(MediaPlayerPlayState.Playing);
                     break;
                 case (int)WMPLib.WMPPlayState.wmppsBuffering:
                     RaisePlayStateChangedEvent(MediaPlayerPlayState.Buffering);

@@ -496,6 +496,10 @@ namespace Core.ActionTracking
             {
                 open.Add(action);
             }
+            foreach (Action action in _dataAccessManager.GetActions(ActionCode.InAppMessageRead, ActionStatus.Fresh))
+            {
+                open.Add(action);
+            }
             foreach (Action action in _dataAccessManager.GetActions(ActionCode.CustomEvent, ActionStatus.Fresh))
             {
                 // Custom event payloads are stored as the event name string; any other payload

@@ -1,4 +1,5 @@
 using System;
+using APICommon;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -859,7 +860,7 @@ namespace LantaRel.ShoppingCart
                         var tracks = new List<DLL_Track>{track};
                         // Removal needs a yes. The shortlist is changed first, then the box leaves
                         // the cart.
-                        var response = GUIHelper.ShowMessageAndGetResponse("Confirm remove", "Are you sure you want to remove " + track.Title + " from your cart AND shortlist?", MessageType.Info, MessageButtons.YesNo);
+                        var response = GUIHelper.ShowMessageAndGetResponse("Confirm remove", "Are you sure you want to remove " + track.Title + " from your cart AND shortlist?", MessageType.Information, MessageButtons.YesNo);
                         if (response == MessageResult.Yes)
                         {
                             ShoppingCartHelper.RemoveTracksFromShortlist(tracks);
@@ -942,7 +943,7 @@ namespace LantaRel.ShoppingCart
                     var tracks = GetTrackListFromStoreCart(storeCartContext.Cart);
                     // The count shown is taken from the cart as it is when the menu option is
                     // clicked.
-                    var response = GUIHelper.ShowMessageAndGetResponse("Confirm remove", "Are you sure you want to remove " + tracks.Count + " tracks from your cart AND shortlist?", MessageType.Info, MessageButtons.YesNo);
+                    var response = GUIHelper.ShowMessageAndGetResponse("Confirm remove", "Are you sure you want to remove " + tracks.Count + " tracks from your cart AND shortlist?", MessageType.Information, MessageButtons.YesNo);
                     if (response == MessageResult.Yes)
                     {
                         ShoppingCartHelper.RemoveTracksFromShortlist(tracks);
