@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using APICommon.Common;
@@ -17,6 +19,14 @@ namespace LantaRel
             // launch sees false and leaves before any window is built.
             bool instanceCountOne;
             var mutex = new Mutex(true, "Sollavan", out instanceCountOne);
+            // Mono keeps named mutexes inside one process, so on Unix a lock on a file in the
+            // temp folder is what a second launch finds taken.
+            FileStream instanceLock = null;
+            if (instanceCountOne && Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                instanceLock = new FileStream(Path.Combine(Path.GetTempPath(), "Sollavan.lock"), FileMode.OpenOrCreate);
+                instanceCountOne = flock((int)instanceLock.SafeFileHandle.DangerousGetHandle(), LockExclusiveNonBlocking) == 0;
+            }
 
             if (!instanceCountOne)
             {
@@ -65,7 +75,13 @@ namespace LantaRel
             // This keeps the mutex reachable until Main returns; otherwise the JIT may collect it
             // early in a release build and let a second instance start.
             GC.KeepAlive(mutex); 
+            GC.KeepAlive(instanceLock);
         }
+
+        private const int LockExclusiveNonBlocking = 2 | 4;
+
+        [DllImport("libc")]
+        private static extern int flock(int fileDescriptor, int operation);
 
         private static void ApplicationThreadException(object sender, ThreadExceptionEventArgs e)
         {
