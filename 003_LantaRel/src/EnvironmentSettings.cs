@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Reflection;
 using Core;
@@ -91,8 +92,8 @@ namespace LantaRel
 
         public String PlatformIdentifier { get { return _platformIdentifier; } }
         
-        public String LatestVersionUrl { get { return _latestVersionUrl; } }
-        public String LatestPackageUrl { get { return _latestPackageUrl; } }
+        public String LatestVersionUrl { get { return ConfigurationManager.AppSettings["LatestVersionUrl"] ?? _latestVersionUrl; } }
+        public String LatestPackageUrl { get { return ConfigurationManager.AppSettings["LatestPackageUrl"] ?? _latestPackageUrl; } }
         
         public String TempAppUpdateFilePath { get { return _tempAppUpdateFilePath; } }
         

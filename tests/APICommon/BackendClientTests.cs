@@ -11,9 +11,16 @@ using Action = APICommon.ActionTracking.Action;
 
 namespace Tests.APICommon
 {
-    [Collection("Backend")]
-    public class BackendClientTests
+    [Collection("App")]
+    public class BackendClientTests : IDisposable
     {
+        private readonly string _root = ApiUtils.RestServiceRootSecureUrl;
+
+        public void Dispose()
+        {
+            ApiUtils.RestServiceRootSecureUrl = _root;
+        }
+
         [Fact]
         public void AutoSyncPushSendsTheActionsAndReturnsTheIdsTheServerKept()
         {

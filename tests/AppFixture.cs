@@ -1,0 +1,75 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using APICommon;
+using Core;
+using LantaRel;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// One ApplicationLogic for the test run, as MainGUI builds it (the GUI's EnvironmentSettings,
+    /// WinMediaPlayer and WinAudioConverter), with its data in a new temp folder and its backend
+    /// pointed at the stand-in server, started as its own process.
+    /// </summary>
+    public sealed class AppFixture : IDisposable
+    {
+        public readonly ApplicationLogic App;
+        public readonly string ServerRoot;
+        public readonly string Home;
+        private readonly Process _server;
+
+        public AppFixture()
+        {
+            Home = Path.Combine(Path.GetTempPath(), "lantarel-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            ServerRoot = "http://127.0.0.1:" + port;
+            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StubServer.exe");
+            _server = Process.Start(new ProcessStartInfo("mono", "\"" + stub + "\" --port " + port + " --data \"" + Path.Combine(Home, "server") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            _server.OutputDataReceived += (s, e) => { };
+            _server.BeginOutputReadLine();
+            WaitForServer();
+            ApiUtils.RestServiceRootSecureUrl = ServerRoot;
+
+            App = new ApplicationLogic(null, new EnvironmentSettings(), new WinMediaPlayer("TestPlayer", 1), new WinAudioConverter());
+        }
+
+        private void WaitForServer()
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (var client = new TcpClient()) { client.Connect(new Uri(ServerRoot).Host, new Uri(ServerRoot).Port); return; }
+                }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new Exception("The stand-in server did not start");
+        }
+
+        public void Dispose()
+        {
+            if (!_server.HasExited) _server.Kill();
+        }
+    }
+
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture>
+    {
+    }
+}
