@@ -344,8 +344,9 @@ namespace Core
             // Start-up retries the server fetch only once, so an unreachable server cannot hold up
             // loading for long.
             UpdateApplicationProfileAndFetchServerData(Retry.Once);
-            // If anything happened to user id in db, reading it from prefs
-            if (String.IsNullOrEmpty(_appSettings.ChatUserId) && ChatManager.DoesUserExist(ApplicationInstanceId))
+            // If anything happened to user id in db, reading it from prefs; a user the chat service
+            // doesn't have yet is made
+            if (String.IsNullOrEmpty(_appSettings.ChatUserId) && (ChatManager.DoesUserExist(ApplicationInstanceId) || ChatManager.CreateUser(ApplicationInstanceId)))
                 _appSettings.ChatUserId = ChatManager.GetSafeUserId(ApplicationInstanceId);
                 
             // This comes after the server fetch, so it can take account of whatever that fetch

@@ -1022,9 +1022,8 @@ namespace Core
             public List<string> GetFollowedArtists()
             {
                 var followedArtists = new List<string>();
-                // Every filter keyed "artist" is returned, whichever include or exclude mode it
-                // has.
-                var artistFilters = _filterManager.GetFiltersByKey("artist");
+                // Only Follow (include) filters: an ignored artist is not followed.
+                var artistFilters = _filterManager.GetIncludeFiltersByKey("artist");
                 foreach (var filter in artistFilters)
                 {
                     followedArtists.Add(filter.Value);

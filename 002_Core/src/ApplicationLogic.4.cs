@@ -22,7 +22,7 @@ namespace Core
         {
             List<string> publishingLabels = new List<string>();
 
-            List<DLL_Filter> foundLabelFilters =  _filterManager.GetFiltersByKey("label");
+            List<DLL_Filter> foundLabelFilters =  _filterManager.GetIncludeFiltersByKey("label");
             foreach(DLL_Filter labelFilter in foundLabelFilters)
             {
                 publishingLabels.Add(labelFilter.Value);
@@ -878,14 +878,13 @@ namespace Core
             }
 
             SerializableDictionary<string, SerializableDictionary<string, bool>> datasourceSettings = _datasourceManager.GetDatasourceSettings();
-            foreach (string sourceName in datasourceSettings.Keys)
+            foreach (string sourceName in supressedGenres.Keys)
             {
                 LogWriter.Debug(string.Format("Setting  UseWhenSearching and UseWhenRecheckingPrices for [{0}]", sourceName));
                 TrackDatasource source = _datasourceManager.GetRegisteredDatasourceByName(sourceName);
                 if (source != null)
                 {
-                    // This can never be true, because sourceName comes from this same dictionary's
-                    // keys.
+                    // A new user has no saved settings, so the entry is made here.
                     if (! datasourceSettings.ContainsKey(sourceName))
                     {
                         datasourceSettings[sourceName] = new SerializableDictionary<string, bool>();

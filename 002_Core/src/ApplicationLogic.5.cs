@@ -819,6 +819,7 @@ namespace Core
             _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount(TrackListType.Shortlist.ToString());
 
             _shortlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder, typeToShow);
+            RaisePlaylistChangedEvent();
 
             BackgroundJobManager.ShowJobFinished();
             BackgroundJobManager.Pause();

@@ -63,7 +63,14 @@ namespace Core
             // from SkipPlayingTrack can tell that a skip caused it. If the skip throws, the flag
             // stays true.
             _skippingCurrentTrack = true;
-            _playlistManager.SkipPlayingTrack(skipPercent);
+            if (GetActiveTrackList().Equals(TrackListType.Shortlist))
+            {
+                _shortlistManager.SkipPlayingTrack(skipPercent);
+            }
+            else
+            {
+                _playlistManager.SkipPlayingTrack(skipPercent);
+            }
             _skippingCurrentTrack = false;
         }
 
@@ -642,12 +649,14 @@ namespace Core
             // The passed object replaces the current settings by reference and is saved straight
             // away.
             _appSettings = applicationSettings;
+            AutoSyncManager.Initialise(this, _appSettings, _envSettings);
             SaveApplicationSettings();
         }
 
         public void ReloadApplicationSettings()
         {
             _appSettings = _dataAccessManager.LoadApplicationSettings();
+            AutoSyncManager.Initialise(this, _appSettings, _envSettings);
         }
 
         internal void ReloadLastFetchTimes()
@@ -1065,7 +1074,7 @@ namespace Core
 
                     // The error code "MissingEmail" gets a specific message. Any other code gets a
                     // generic retry message.
-                    string detailedMessage = (loginResult.ErrorCode.Equals("MissingEmail"))
+                    string detailedMessage = ("MissingEmail".Equals(loginResult.ErrorCode))
                         ? "Email address is required for a Sollavan account.\n\nPlease try again and grant the appropriate permissions."
                         : "Please try again.";
                     RaiseShowMessageEvent("Login failed", string.Format("Facebook login failed.\n{0}", detailedMessage), MessageType.Warning, MessageButtons.OK);

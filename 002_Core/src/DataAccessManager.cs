@@ -81,7 +81,9 @@ namespace Core
 
             _databaseFile = dbPath;
 
-            _databaseManager = new DatabaseManager(dbPath, "DataAccessManager");
+            // One connection per database file: a sync package opened here must not share the
+            // main database's connection.
+            _databaseManager = new DatabaseManager(dbPath, "DataAccessManager" + dbPath);
 
             InitialiseDataStore();
         }
@@ -214,7 +216,8 @@ namespace Core
         /// </summary>
         internal void Close()
         {
-            _databaseManager.Disconnect();
+            // Cleanup also drops the closed connection, so the next manager on this file opens a new one.
+            _databaseManager.Cleanup();
         }
         #endregion
 

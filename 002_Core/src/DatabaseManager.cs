@@ -312,8 +312,9 @@ namespace Core {
 					LogWriter.Info("Rows effected[" + rowsAffected + "]");
 				} catch(Exception e) {
 					// Only one repair and retry is made per call: retries goes from 0 to 1, and a
-					// second failure is logged and swallowed, leaving rowsAffected at 0.
-					if(CheckExceptionForCorruptImage(e) && retries < 1) {
+					// second failure is logged and swallowed, leaving rowsAffected at 0. The repair's
+					// own REINDEX is not repaired again, which would recurse without end.
+					if(CheckExceptionForCorruptImage(e) && retries < 1 && sql != "REINDEX") {
 						LogWriter.Error(string.Format("Corrupt Database File found while performing NonQuery [{0}]", sql));
 						TryFixDatabase();
 						retries++;

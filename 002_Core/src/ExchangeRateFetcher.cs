@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Globalization;
 using System.Reflection;
 using System.Xml;
@@ -14,6 +15,9 @@ namespace Core
     public class ExchangeRateFetcher
     {
 
+        /// <summary>
+        /// The default of appSettings "ExchangeRateFeedUrl"; %COUNTRYCODE% is the source currency code.
+        /// </summary>
         private const string BaseFeedURL = "http://%COUNTRYCODE%.fxexchangerate.com/rss.xml";
 
         protected static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -22,7 +26,8 @@ namespace Core
 
         public ExchangeRateFetcher(string sourceCountryCode)
         {
-            var sourceUrl = BaseFeedURL.Replace("%COUNTRYCODE%", sourceCountryCode);
+            var feedUrl = ConfigurationManager.AppSettings["ExchangeRateFeedUrl"];
+            var sourceUrl = (string.IsNullOrEmpty(feedUrl) ? BaseFeedURL : feedUrl).Replace("%COUNTRYCODE%", sourceCountryCode);
             // Build DOM
 
             LogWriter.Debug("Refreshing rates for [" + sourceCountryCode + "] from [" + sourceUrl + "]");

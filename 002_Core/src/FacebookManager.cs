@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -23,7 +24,10 @@ namespace Core
         public const string RedirectUrl = "http://www.outdoor-app.example";
         private const string PermissionsScope = "email";
         private const string ShareSollaVanLinkTarget = "http://www.outdoor-app.example";
-        private const string FacebookGraphUrlRoot = "https://graph.facebook.com/v2.12/";
+        /// <summary>
+        /// Root of the Graph API: appSettings "FacebookGraphUrlRoot", else the public one.
+        /// </summary>
+        public static string FacebookGraphUrlRoot { get; set; } = ConfigurationManager.AppSettings["FacebookGraphUrlRoot"] ?? "https://graph.facebook.com/v2.12/";
         
         private static readonly TimeSpan ResetSharedRecentlyTimespan = new TimeSpan(30, 0, 0, 0); // 30 days
         

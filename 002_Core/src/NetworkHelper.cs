@@ -30,7 +30,15 @@ namespace Core
         /// <summary>
         /// The web server that forwards the browser to a store, as ShoppingCartHelper uses it.
         /// </summary>
-        private const string StoreForwarderUrl = "http://www.store-forwarder.example/ForwardTo/";
+        private const string DefaultStoreForwarderUrl = "http://www.store-forwarder.example/ForwardTo/";
+
+        /// <summary>
+        /// The store forwarder's root: appSettings "StoreForwarderUrl", else the default above.
+        /// </summary>
+        internal static string StoreForwarderUrl
+        {
+            get { return Setting("StoreForwarderUrl", DefaultStoreForwarderUrl); }
+        }
 
         private static string Setting(string key, string defaultValue)
         {

@@ -1467,11 +1467,13 @@ namespace Core {
 
                     List<string> values = new List<string>();
 
-                    foreach (KeyValuePair<string, JsonValue> entry in jsonData[arrayName]) {
+                    // The array's elements are read as the JsonValues it holds (Mono's JsonArray
+                    // enumerates its values, not key/value pairs).
+                    foreach (JsonValue entry in (JsonArray)jsonData[arrayName]) {
 
                         // Every array element must be an object; a scalar element throws and the
                         // whole result is lost.
-                        JsonObject jo = (JsonObject)(entry.Value);
+                        JsonObject jo = (JsonObject)(entry);
 
                         if (jo[dataName] != null && !string.IsNullOrEmpty(CleanJsonValue(jo[dataName].ToString()))) {
 

@@ -17,6 +17,12 @@ namespace LantaRel
         /// them.
         /// </summary>
         bool _movedBack;
+        /// <summary>
+        /// Set by MoveToNextTabPage (and true for the first page shown). A Step Enter handler builds
+        /// its page only then: under Mono a page's Enter also fires on clicks inside it, and a
+        /// rebuild there would drop the boxes just ticked.
+        /// </summary>
+        bool _movedForward = true;
         public bool OpenDigUIOnClose;
 
         public ConfigWizardGUI(ApplicationLogic applicationController, bool showFirstUseTabs)
@@ -102,6 +108,7 @@ namespace LantaRel
         {
             TabPage currentPage = WizardSteps.TabPages[WizardSteps.SelectedIndex];
             TabPage nextPage = WizardSteps.TabPages[WizardSteps.SelectedIndex + 1];
+            _movedForward = true;
             EnableTabPage(nextPage, true);
             EnableTabPage(currentPage, false);
             // Setting SelectedIndex raises Selecting. The next page must already be enabled, or
@@ -113,6 +120,7 @@ namespace LantaRel
         {
             TabPage currentPage = WizardSteps.TabPages[WizardSteps.SelectedIndex];
             TabPage previousPage = WizardSteps.TabPages[WizardSteps.SelectedIndex - 1];
+            _movedForward = false;
             EnableTabPage(previousPage, true);
             EnableTabPage(currentPage, false);
             WizardSteps.SelectedIndex = WizardSteps.SelectedIndex - 1;
@@ -177,8 +185,9 @@ namespace LantaRel
 
         void Step1Enter(object sender, System.EventArgs e)
         {
-            if (!_movedBack)
+            if (_movedForward)
             {
+                _movedForward = false;
                 DatasourcesList.Controls.Clear();
                 SortedDictionary<string, string> sources = _applicationController.GetAvailableDatasourceNames();
                 foreach(var source in sources)
@@ -202,8 +211,9 @@ namespace LantaRel
         /// </summary>
         void Step2Enter(object sender, System.EventArgs e)
         {
-            if (!_movedBack)
+            if (_movedForward)
             {
+                _movedForward = false;
                 GenresList.Controls.Clear();
                 // The list is cleared first, so the CheckedChanged handler this may raise finds no
                 // genre boxes to change.
@@ -234,8 +244,9 @@ namespace LantaRel
 
         void Step3Enter(object sender, System.EventArgs e)
         {
-            if (!_movedBack)
+            if (_movedForward)
             {
+                _movedForward = false;
                 QualityList.Controls.Clear();
                 Dictionary<string, string> formats = _applicationController.GetRecordingQualityOptions();
                 for (int i = 0; i < formats.Count; i++)

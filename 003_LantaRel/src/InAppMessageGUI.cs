@@ -41,6 +41,12 @@ namespace LantaRel
                 // A malformed address makes the Uri constructor throw; the error page is shown
                 // instead and the message is never marked read.
                 InAppMessageBrowser.Url = new Uri(_message.MessageURL + "?appid=" + _appLogic.GetAppInstanceID());
+                // Mono's WebBrowser has no page engine on Unix: it loads no page and raises no
+                // DocumentCompleted, so there the message counts as shown once the dialog is.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    Shown += (sender, e) => ShowActionButtons();
+                }
             }
             catch (Exception)
             {
@@ -68,23 +74,29 @@ namespace LantaRel
             // built for it.
             if (InAppMessageBrowser.Document != null && !InAppMessageBrowser.Document.Title.Equals("404 Not Found"))
             {
-                // Clearing first stops duplicate buttons when DocumentCompleted fires more than
-                // once.
-                ActionButtonLayoutPanel.Controls.Clear();
-
-                foreach (var action in _message.ActionButtons)
-                {
-                    var btn = new Button {Text = action.Text, Tag = action.Target, BackColor = SystemColors.ControlLight, ForeColor = SystemColors.ControlText, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowOnly};
-                    btn.Click += ActionButtonClick;
-                    ActionButtonLayoutPanel.Controls.Add(btn);
-                }
-
-                _messageDisplayed = true;
+                ShowActionButtons();
             }
             else
             {
                 SetDocumentError();
             }
+        }
+
+
+        private void ShowActionButtons()
+        {
+            // Clearing first stops duplicate buttons when DocumentCompleted fires more than
+            // once.
+            ActionButtonLayoutPanel.Controls.Clear();
+
+            foreach (var action in _message.ActionButtons)
+            {
+                var btn = new Button {Text = action.Text, Tag = action.Target, BackColor = SystemColors.ControlLight, ForeColor = SystemColors.ControlText, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowOnly};
+                btn.Click += ActionButtonClick;
+                ActionButtonLayoutPanel.Controls.Add(btn);
+            }
+
+            _messageDisplayed = true;
         }
 
 

@@ -96,6 +96,7 @@ namespace LantaRel
             this.termsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator3 = new System.Windows.Forms.ToolStripSeparator();
             this.debugModeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.statsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.createAppReportToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.FastListen = new System.Windows.Forms.CheckBox();
             this.RemoteButton = new System.Windows.Forms.Button();
@@ -698,6 +699,7 @@ namespace LantaRel
             this.termsToolStripMenuItem,
             this.toolStripSeparator3,
             this.debugModeToolStripMenuItem,
+            this.statsToolStripMenuItem,
             this.createAppReportToolStripMenuItem});
             this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
             this.helpToolStripMenuItem.Size = new System.Drawing.Size(53, 24);
@@ -771,6 +773,13 @@ namespace LantaRel
             this.debugModeToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
             this.debugModeToolStripMenuItem.Text = "Debug Mode";
             this.debugModeToolStripMenuItem.Click += new System.EventHandler(this.DebugModeToolStripMenuItemClick);
+            // 
+            // statsToolStripMenuItem
+            // 
+            this.statsToolStripMenuItem.Name = "statsToolStripMenuItem";
+            this.statsToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.statsToolStripMenuItem.Text = "Stats";
+            this.statsToolStripMenuItem.Click += new System.EventHandler(this.StatsToolStripMenuItemClick);
             // 
             // createAppReportToolStripMenuItem
             // 

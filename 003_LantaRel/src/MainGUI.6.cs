@@ -64,6 +64,7 @@ namespace LantaRel
         private delegate void UpdateAccountConnectionLabelsCallback();
         private delegate void UpdateAutoSyncImageButtonStateCallback();
         private delegate void UpdateAutoSyncLocalChangesImageBoxCallback(bool areLocalChanges);
+        private delegate void UpdateGUIForApplicationExitCallback();
         private delegate void UpdateGUIForPlaylistTrackRemovedCallback(DLL_Track trackRemoved);
         private delegate void UpdateGUIForPlaylistTracksRemovedCallback(List<DLL_Track> tracksRemoved);
         private delegate void UpdateGUIForShortlistTrackRemovedCallback(DLL_Track trackRemoved);

@@ -556,6 +556,14 @@ namespace LantaRel
         /// </summary>
         public void UpdateGUIForApplicationExit()
         {
+            // Raised from the update download's job thread: Mono's Application.Exit holds its
+            // forms lock while the closing handlers run, so a message box shown on the GUI thread
+            // during cleanup would wait on it for ever.
+            if (InvokeRequired)
+            {
+                Invoke(new UpdateGUIForApplicationExitCallback(UpdateGUIForApplicationExit));
+                return;
+            }
             ExitApplication();
         }
 

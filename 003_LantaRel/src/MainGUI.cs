@@ -99,6 +99,7 @@ namespace LantaRel
         private Panel MediaPlayerContainer;
         private ToolStripMenuItem createAppReportToolStripMenuItem;
         private ToolStripMenuItem debugModeToolStripMenuItem;
+        private ToolStripMenuItem statsToolStripMenuItem;
         private ToolStripMenuItem networkToolStripMenuItem;
         private ToolStripMenuItem playlistToolStripMenuItem;
         private ToolStripMenuItem shortlistToolStripMenuItem;

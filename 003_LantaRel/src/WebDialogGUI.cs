@@ -172,9 +172,9 @@ namespace LantaRel
                     {
                         this.Close();
                     }
-                    // Any address with this plain http prefix closes the dialog, whether or not
+                    // Any address under the redirect address closes the dialog, whether or not
                     // login succeeded.
-                    if (navigatedUrl.StartsWith("http://musicstore.example"))
+                    if (navigatedUrl.StartsWith(FacebookManager.RedirectUrl))
                     {
                         Close();
                     }
@@ -188,7 +188,7 @@ namespace LantaRel
                     break;
 
                 case WebDialogActions.WebShop:
-                    if (navigatedUrl.StartsWith("http://musicstore.example"))
+                    if (navigatedUrl.StartsWith(FacebookManager.RedirectUrl))
                     {
                         Close();
                     }

@@ -71,6 +71,7 @@ namespace SendBird
         private readonly HashSet<long> _seenMessageIds = new HashSet<long>();
         private long _lastSeenAt = -1;
         private bool _typing;
+        private List<User> _othersTyping = new List<User>();
 
         public int UnreadMessageCount { get; private set; }
 
@@ -79,18 +80,23 @@ namespace SendBird
         public List<User> Members { get; private set; } = new List<User>();
 
         /// <summary>
-        /// Only this client's own typing state is known: the current user while typing.
+        /// The other members the server last said are typing, and the current user while typing.
         /// </summary>
         public List<User> TypingMembers
         {
             get
             {
                 var me = SendBirdClient.CurrentUser;
-                return _typing && me != null ? new List<User> { me } : new List<User>();
+                var typing = new List<User>(_othersTyping);
+                if (_typing && me != null)
+                {
+                    typing.Add(me);
+                }
+                return typing;
             }
         }
 
-        private string ChannelPath => $"/group_channels/{RestClient.Segment(Url)}";
+        internal string ChannelPath => $"/group_channels/{RestClient.Segment(Url)}";
 
         public static GroupChannelListQuery CreateMyGroupChannelListQuery()
         {
@@ -196,8 +202,13 @@ namespace SendBird
             }
         }
 
+        /// <summary>
+        /// Takes name, members, counts, read receipts and who else is typing from the server's
+        /// channel; a change in who else is typing is raised as the SDK's typing event.
+        /// </summary>
         internal void UpdateFrom(JToken json)
         {
+            var typingChanged = false;
             lock (_sync)
             {
                 Url = (string)json["channel_url"] ?? Url;
@@ -218,24 +229,43 @@ namespace SendBird
                         _readReceipts[receipt.Name] = (long)receipt.Value;
                     }
                 }
+                if (json["typing_members"] is JArray typingMembers)
+                {
+                    var me = SendBirdClient.CurrentUser?.UserId;
+                    var othersTyping = typingMembers.Select(User.FromJson).Where(u => u != null && u.UserId != me).ToList();
+                    typingChanged = !othersTyping.Select(u => u.UserId).SequenceEqual(_othersTyping.Select(u => u.UserId));
+                    _othersTyping = othersTyping;
+                }
+            }
+            if (typingChanged)
+            {
+                SendBirdClient.RaiseTypingStatusUpdated(this);
             }
         }
 
         /// <summary>
-        /// Fetches the messages that arrived since the last poll; the first poll only notes where the
-        /// channel's history ends. Messages of the current user are not returned.
+        /// Notes where the channel's history ends, so that polls return only what arrives later.
+        /// </summary>
+        internal void NoteHistoryEnd()
+        {
+            var latest = FetchMessages(RestClient.NowEpochMilliseconds(), 1, 0, false);
+            foreach (var message in latest)
+            {
+                _seenMessageIds.Add(message.MessageId);
+            }
+            _lastSeenAt = latest.Count > 0 ? latest.Max(m => m.CreatedAt) : 0;
+        }
+
+        /// <summary>
+        /// Fetches the messages that arrived since the last poll; when the history's end was not
+        /// noted yet, the first poll only notes it. Messages of the current user are not returned.
         /// </summary>
         internal List<BaseMessage> PollNewMessages(string currentUserId)
         {
             var received = new List<BaseMessage>();
             if (_lastSeenAt < 0)
             {
-                var latest = FetchMessages(RestClient.NowEpochMilliseconds(), 1, 0, false);
-                foreach (var message in latest)
-                {
-                    _seenMessageIds.Add(message.MessageId);
-                }
-                _lastSeenAt = latest.Count > 0 ? latest.Max(m => m.CreatedAt) : 0;
+                NoteHistoryEnd();
                 return received;
             }
 

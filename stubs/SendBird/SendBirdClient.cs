@@ -1,7 +1,8 @@
 // Stand-in for the SendBird chat .NET SDK (outside code no package registry serves here).
 // SendBirdClient: connects a user to the chat REST server (root URL from appSettings
 // "SendBirdApiRoot") and, while connected, polls the known channels every 2 s so that new
-// messages reach the registered ChannelHandlers as the SDK's real-time events would.
+// messages, and changes in who else is typing, reach the registered ChannelHandlers as the SDK's
+// real-time events would.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -154,21 +155,28 @@ namespace SendBird
         }
 
         /// <summary>
-        /// Returns the one channel object kept for this channel_url, updated from the JSON.
+        /// Returns the one channel object kept for this channel_url, updated from the JSON; a
+        /// channel seen for the first time gets messages from now on.
         /// </summary>
         internal static GroupChannel TrackChannel(JToken json)
         {
             var url = (string)json["channel_url"] ?? throw new SendBirdException("No channel_url in the answer");
             GroupChannel channel;
+            bool added = false;
             lock (Sync)
             {
                 if (!Channels.TryGetValue(url, out channel))
                 {
                     channel = new GroupChannel { Url = url };
                     Channels[url] = channel;
+                    added = true;
                 }
             }
             channel.UpdateFrom(json);
+            if (added)
+            {
+                channel.NoteHistoryEnd();
+            }
             return channel;
         }
 
@@ -176,7 +184,22 @@ namespace SendBird
         {
             foreach (var handler in SnapshotChannelHandlers())
             {
-                handler.OnTypingStatusUpdated?.Invoke(channel);
+                Notify(() => handler.OnTypingStatusUpdated?.Invoke(channel));
+            }
+        }
+
+        /// <summary>
+        /// Calls one handler; what it throws is logged and does not keep the event from the others.
+        /// </summary>
+        private static void Notify(Action call)
+        {
+            try
+            {
+                call();
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceWarning("SendBird stand-in handler: " + ex);
             }
         }
 
@@ -232,6 +255,8 @@ namespace SendBird
                     foreach (var channel in channels)
                     {
                         received.AddRange(channel.PollNewMessages(me.UserId).Select(m => new KeyValuePair<GroupChannel, BaseMessage>(channel, m)));
+                        // Who else is typing comes with the channel (raised by UpdateFrom when it changes).
+                        channel.UpdateFrom(RestClient.Send("GET", channel.ChannelPath + "?show_member=true&show_read_receipt=true"));
                     }
                 }
                 catch (WebException)
@@ -260,7 +285,7 @@ namespace SendBird
                 {
                     foreach (var handler in SnapshotChannelHandlers())
                     {
-                        handler.OnMessageReceived?.Invoke(item.Key, item.Value);
+                        Notify(() => handler.OnMessageReceived?.Invoke(item.Key, item.Value));
                     }
                 }
             }

@@ -5,6 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using StubServer.Backend;
+using StubServer.Chat;
+using StubServer.Facebook;
+using StubServer.Store;
+using StubServer.ExchangeRates;
+using StubServer.Geo;
 
 namespace StubServer
 {
@@ -24,21 +29,29 @@ namespace StubServer
             catch (ArgumentException e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("Usage: StubServer.exe --port N [--configs DIR] [--data DIR] [--latest-version X.Y.Z.W] [--package FILE]");
+                Console.Error.WriteLine("Usage: StubServer.exe --port N [--configs DIR] [--data DIR] [--latest-version X.Y.Z.W] [--package FILE] [--rates CODE=RATE,..|FILE] [--countries ADDRESS=CODE,..|FILE] [--catalogue FILE]");
                 return 2;
             }
 
             int port;
             if (!options.ContainsKey("port") || !int.TryParse(options["port"], out port))
             {
-                Console.Error.WriteLine("Usage: StubServer.exe --port N [--configs DIR] [--data DIR] [--latest-version X.Y.Z.W] [--package FILE]");
+                Console.Error.WriteLine("Usage: StubServer.exe --port N [--configs DIR] [--data DIR] [--latest-version X.Y.Z.W] [--package FILE] [--rates CODE=RATE,..|FILE] [--countries ADDRESS=CODE,..|FILE] [--catalogue FILE]");
                 return 2;
             }
 
             var roles = new List<IRole>
             {
-                new BackendRole(Option(options, "configs"), Option(options, "data"), Option(options, "latest-version") ?? "1.0.0.0", Option(options, "package"))
+                new BackendRole(Option(options, "configs"), Option(options, "data"), Option(options, "latest-version") ?? "1.0.0.0", Option(options, "package")),
+                new ExchangeRatesRole(Option(options, "rates")),
+                new GeoRole(Option(options, "countries")),
+                new ChatRole(),
+                new FacebookRole()
             };
+            if (Option(options, "catalogue") != null)
+            {
+                roles.Add(new StoreRole(Option(options, "configs"), Option(options, "catalogue")));
+            }
 
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");

@@ -56,7 +56,11 @@ namespace APICommon.Common
     [Serializable]
     public class PriceData
     {
-        public double Price;
+        /// <summary>
+        /// -1 until a price has been read (StringHelper.ParsePriceDataFromString takes the first
+        /// number it meets only while the price is still -1).
+        /// </summary>
+        public double Price = -1;
         public string CurrencyIndicator = "";
         public string CurrencyCode = "";
         public string Format = "";

@@ -459,6 +459,7 @@ namespace APICommon.Common
                     }
                 }
 
+                Directory.CreateDirectory(reportFolder);
                 if (File.Exists(archive))
                 {
                     File.Delete(archive);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Net;
 using System.Text;
@@ -32,7 +33,10 @@ namespace Core.InAppMessaging
 
         public delegate void TypingStatusChangedEventHandler(string typingStatus);
 
-        private const string PlatformApiRootUrl = "https://api.sendbird.com/v3";
+        /// <summary>
+        /// Root of the chat REST API: appSettings "SendBirdApiRoot" (the one the SDK uses), else the public one.
+        /// </summary>
+        public static string PlatformApiRootUrl { get; set; } = ConfigurationManager.AppSettings["SendBirdApiRoot"] ?? "https://api.sendbird.com/v3";
 
         private const string AppID = "YOUR_SENDBIRD_APP_ID";
         private const string ApiToken = "YOUR_SENDBIRD_API_TOKEN";
@@ -277,7 +281,7 @@ namespace Core.InAppMessaging
             {
                 suggestedUserId = GetSafeUserId(suggestedUserId);
 
-                var myUrl = @"https://api.sendbird.com/v3/users";
+                var myUrl = PlatformApiRootUrl + "/users";
                 var userCreationData = new CreateUserRequestBody { user_id = suggestedUserId };
 
                 var body = JsonConvert.SerializeObject(userCreationData);
@@ -896,6 +900,11 @@ namespace Core.InAppMessaging
                     _connectedToChannel = channels[0];
                     RaiseChatChannelConnectionFinishedEvent(_connectedToChannel.Name);
                     LogWriter.Debug($"Bound to channel [{_connectedToChannel.Name}]");
+                }
+                else
+                {
+                    // No channel yet: this user's own channel is made, where support finds it
+                    BindToChannel();
                 }
                 RaiseChatChannelConnectionFinishedEvent(null);
             }

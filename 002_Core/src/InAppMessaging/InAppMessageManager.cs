@@ -47,7 +47,7 @@ namespace Core.InAppMessaging
 
             // Loading goes through the data access manager; the queue is then treated as matching
             // storage, so the flag is cleared.
-            _dataAccessManager.LoadInAppMessageQueue();
+            MessageQueue.AddRange(_dataAccessManager.LoadInAppMessageQueue());
             _queueChanged = false;
         }
 

@@ -305,7 +305,7 @@ namespace Core.ShoppingCartLogic
                 {
                     // Each part is URL-encoded on its own, so the "&" inside the joined list stays
                     // within the catnumbers value.
-                    string url = "http://www.store-forwarder.example/ForwardTo/?" +
+                    string url = NetworkHelper.StoreForwarderUrl + "?" +
                                  String.Format("targetUrl={0}&catnumbers={1}&appId={2}",
                                      HttpUtility.UrlEncode("store:" + _datasource.GetName()),
                                      HttpUtility.UrlEncode(param),
@@ -978,6 +978,7 @@ namespace Core.ShoppingCartLogic
                 else
                 {
                     LogWriter.Debug("Adding to cart [GET] URL[" + url + "]");
+                    ContentFetcher.GetContent(url);
                     LogWriter.Debug("Got Response Cookies[" + ContentFetcher.GetCookiesStringList().Count + "]");
                 }
             }

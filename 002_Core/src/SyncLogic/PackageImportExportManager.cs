@@ -577,6 +577,8 @@ namespace Core.SyncLogic
         {
             // The archive is deleted after extraction, so it can only be extracted once.
             string packageFilepath = archive.Path;
+            // Extraction reports its own 0-100, as CreatePackage does.
+            _jobProgressHelper.SetupFlags(0, 100);
 
             try
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
 using log4net;
@@ -89,7 +90,10 @@ namespace Core.TrackDatasourceConfiguration
                     // Name.
                     if (trackDatasources[c].GetName().Equals(newConfig.Name))
                     {
-                        trackDatasources[c] = new TrackDatasourceBeatport(newConfig);
+                        // The store is rebuilt as its own class with the new configuration; a
+                        // hard-coded class that takes no configuration keeps its own setup.
+                        ConstructorInfo withConfig = trackDatasources[c].GetType().GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(TrackDatasourceConfig) }, null);
+                        if (withConfig != null) trackDatasources[c] = (TrackDatasource)withConfig.Invoke(new object[] { newConfig });
                     }
                 }
             }

@@ -121,6 +121,13 @@ namespace LantaRel.ShoppingCart
 
         private static bool BrowserSatisfiesRequirements()
         {
+            // Only on Windows is the WebBrowser control Internet Explorer; elsewhere its version
+            // is not IE's, and the cart opens the system browser anyway.
+            if(Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return true;
+            }
+
             try
             {
                 var wb = new WebBrowser();
@@ -796,7 +803,14 @@ namespace LantaRel.ShoppingCart
             @"\line " +
             @"\par " +
             trackPriceString + @"}";
-            return s;
+            // Characters past ASCII (the currency symbol, accented names) go in as RTF \u escapes,
+            // which every RTF reader takes; raw ones depend on the reader's code page.
+            var rtf = new System.Text.StringBuilder();
+            foreach(char c in s)
+            {
+                rtf.Append(c > 127 ? @"\u" + (short)c + "?" : c.ToString());
+            }
+            return rtf.ToString();
         }
 
         private static void TagItemMenuOptionClick(object sender, EventArgs e)

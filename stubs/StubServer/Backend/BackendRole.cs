@@ -26,8 +26,9 @@ namespace StubServer.Backend
     {
         private readonly string _configsFolder;
         private readonly string _dataFolder;
-        private readonly string _latestVersion;
+        private string _latestVersion;
         private readonly string _packageFile;
+        private byte[] _package;
 
         private readonly Dictionary<string, ApplicationProfile> _profiles = new Dictionary<string, ApplicationProfile>();
         private readonly List<ReceivedAction> _profileActions = new List<ReceivedAction>();
@@ -82,6 +83,7 @@ namespace StubServer.Backend
                 case "GET /software/latest.txt": Http.WriteText(context, 200, _latestVersion); return true;
                 case "GET /software/Setup.exe": SendPackage(context); return true;
                 case "POST /admin/InAppMessage": QueueInAppMessage(context); return true;
+                case "POST /admin/software": PublishSoftware(context); return true;
                 case "GET /admin/state": Http.WriteText(context, 200, DescribeState()); return true;
                 default: return false;
             }
@@ -148,8 +150,15 @@ namespace StubServer.Backend
         #region Configs, instances, profiles, login
 
         /// <summary>
+        /// Written in a config file where its URLs name this server; answered as this server's own
+        /// address, so the stores of the store role are reached at whatever port it listens on.
+        /// </summary>
+        public const string StoreHostToken = "__STUBSERVER__";
+
+        /// <summary>
         /// The store configurations in the configs folder that are newer than the client's copy (a
-        /// store the client did not list counts as version 0) and that its version can run.
+        /// store the client did not list counts as version 0) and that its version can run. The
+        /// config's __STUBSERVER__ becomes this server's address.
         /// </summary>
         private void NewTrackDatasourceConfigs(HttpListenerContext context)
         {
@@ -164,7 +173,7 @@ namespace StubServer.Backend
                     TrackDatasourceConfig config;
                     try
                     {
-                        config = SerializerHelper.DeserializeFromXml<TrackDatasourceConfig>(File.ReadAllText(file));
+                        config = SerializerHelper.DeserializeFromXml<TrackDatasourceConfig>(File.ReadAllText(file).Replace(StoreHostToken, "http://" + context.Request.Url.Authority));
                     }
                     catch (Exception e)
                     {
@@ -463,12 +472,29 @@ namespace StubServer.Backend
 
         private void SendPackage(HttpListenerContext context)
         {
+            if (_package != null)
+            {
+                Http.Write(context, 200, "application/octet-stream", _package);
+                return;
+            }
             if (string.IsNullOrEmpty(_packageFile) || !File.Exists(_packageFile))
             {
                 Http.WriteText(context, 404, "No package");
                 return;
             }
             Http.Write(context, 200, "application/octet-stream", File.ReadAllBytes(_packageFile));
+        }
+
+        /// <summary>
+        /// Publishes a release: latest.txt answers the version in the query from then on, and
+        /// Setup.exe the body sent with it (when there is one) instead of the --package file.
+        /// </summary>
+        private void PublishSoftware(HttpListenerContext context)
+        {
+            _latestVersion = Http.Query(context, "version") ?? _latestVersion;
+            byte[] package = Http.ReadBytes(context);
+            if (package.Length > 0) _package = package;
+            Http.WriteText(context, 200, "Published version [" + _latestVersion + "]" + (_package != null ? " with a " + _package.Length + " byte package" : ""));
         }
 
         /// <summary>

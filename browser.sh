@@ -1,0 +1,2 @@
+#!/bin/sh
+echo "$@" >> /tmp/run-15/browser.log

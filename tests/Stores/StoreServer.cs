@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using APICommon;
+using Core;
+using Core.TrackDatasourceConfiguration;
+
+namespace Tests.Stores
+{
+    /// <summary>
+    /// A stand-in server playing the stores (its store role, with the repository's store configs)
+    /// over a catalogue in a temp folder; Install puts its stores in place of the app's, as the
+    /// app gets them at start from a backend that serves those configs.
+    /// </summary>
+    public sealed class StoreServer : IDisposable
+    {
+        public const string Header = "Id\tStores\tTitle\tMix\tArtist\tRemixer\tLabel\tGenre\tReleased\tPrice\tCurrency\tFormat\tBPM\tPreview\tCover\tChart\n";
+
+        public readonly string Root;
+        public readonly string Catalogue;
+        public readonly string ConfigsFolder = RepositoryPath("stubs/StubServer/Store/configs");
+        private readonly Process _server;
+        private int _writes;
+
+        public StoreServer()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "lantarel-store-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(RepositoryPath("stubs/StubServer/Store/sample")).Where(f => !f.EndsWith(".tsv")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            Catalogue = Path.Combine(folder, "catalogue.tsv");
+            WriteCatalogue("");
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Root = "http://127.0.0.1:" + port;
+            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StubServer.exe");
+            _server = Process.Start(new ProcessStartInfo("mono", "\"" + stub + "\" --port " + port + " --configs \"" + ConfigsFolder + "\" --catalogue \"" + Catalogue + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            _server.OutputDataReceived += (s, e) => { };
+            _server.BeginOutputReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (var client = new TcpClient()) { client.Connect("127.0.0.1", port); return; } }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        /// <summary>
+        /// Rows of the catalogue, one string each with the header's columns tab-separated.
+        /// </summary>
+        public void WriteCatalogue(params string[] rows)
+        {
+            File.WriteAllText(Catalogue, Header + string.Join("\n", rows) + "\n");
+            File.SetLastWriteTimeUtc(Catalogue, DateTime.UtcNow.AddSeconds(++_writes));
+        }
+
+        /// <summary>
+        /// The app's store list as CreateDatasourceList builds it with this server as the backend.
+        /// </summary>
+        public List<TrackDatasource> CreateDatasourceList(ApplicationLogic app)
+        {
+            string backend = ApiUtils.RestServiceRootSecureUrl;
+            ApiUtils.RestServiceRootSecureUrl = Root;
+            try
+            {
+                return TrackDatasourceConfigFactory.CreateDatasourceList(app.GetApplicationSettings(), ApplicationLogic.GetCodeVersion());
+            }
+            finally
+            {
+                ApiUtils.RestServiceRootSecureUrl = backend;
+            }
+        }
+
+        public static string RepositoryPath(string relative)
+        {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                string path = Path.Combine(dir.FullName, relative);
+                if (Directory.Exists(path)) return path;
+            }
+            throw new DirectoryNotFoundException(relative);
+        }
+
+        public void Dispose()
+        {
+            if (!_server.HasExited) _server.Kill();
+        }
+    }
+}
