@@ -18,6 +18,7 @@ namespace Tests.Stores
         private readonly ApplicationLogic _app;
         private readonly StoreServer _store;
         private readonly List<TrackDatasource> _ownStores;
+        private readonly SerializableDictionary<string, SerializableDictionary<string, bool>> _ownGenres, _ownSettings;
 
         public StoreJobsTests(AppFixture fixture, StoreServer store)
         {
@@ -25,6 +26,8 @@ namespace Tests.Stores
             _store = store;
             List<TrackDatasource> registered = _app.GetDatasourceManager().GetAllRegisteredDatasources();
             _ownStores = registered.ToList();
+            _ownGenres = ObjectCopier.CloneViaXml(_app.GetSupressedGenresState());
+            _ownSettings = ObjectCopier.CloneViaXml(_app.GetDatasourceSettings());
             List<TrackDatasource> fromServer = store.CreateDatasourceList(_app);
             registered.Clear();
             registered.AddRange(fromServer.Where(d => d.GetName() == "Beatport" || d.GetName() == "JunoDownload"));
@@ -57,10 +60,10 @@ namespace Tests.Stores
         {
             List<DLL_Track> added = _app.GetPlaylistArray().Where(t => t.Sources.Any(s => s.URL != null && s.URL.StartsWith(_store.Root))).ToList();
             if (added.Count > 0) WaitForJob(() => _app.RemoveTracksFromPlaylist(added, false, false));
-            ChooseGenres();
             List<TrackDatasource> registered = _app.GetDatasourceManager().GetAllRegisteredDatasources();
             registered.Clear();
             registered.AddRange(_ownStores);
+            _app.SetDatasourceUserSettings(_ownSettings, _ownGenres);
         }
 
         /// <summary>
@@ -288,6 +291,7 @@ namespace Tests.Stores
         [Fact]
         public void ServerConfigsRepointTheStoresAndKeepTheirOwnClasses()
         {
+            _store.RaiseConfigVersions();
             List<TrackDatasource> stores = _store.CreateDatasourceList(_app);
 
             TrackDatasource beatport = stores.Single(d => d.GetName() == "Beatport");

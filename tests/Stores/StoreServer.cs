@@ -23,7 +23,7 @@ namespace Tests.Stores
 
         public readonly string Root;
         public readonly string Catalogue;
-        public readonly string ConfigsFolder = RepositoryPath("stubs/StubServer/Store/configs");
+        public readonly string ConfigsFolder;
         private readonly Process _server;
         private int _writes;
 
@@ -34,6 +34,12 @@ namespace Tests.Stores
             foreach (string file in Directory.GetFiles(RepositoryPath("stubs/StubServer/Store/sample")).Where(f => !f.EndsWith(".tsv")))
             {
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            ConfigsFolder = Path.Combine(folder, "configs");
+            Directory.CreateDirectory(ConfigsFolder);
+            foreach (string file in Directory.GetFiles(RepositoryPath("stubs/StubServer/Store/configs")))
+            {
+                File.Copy(file, Path.Combine(ConfigsFolder, Path.GetFileName(file)));
             }
             Catalogue = Path.Combine(folder, "catalogue.tsv");
             WriteCatalogue("");
@@ -81,6 +87,18 @@ namespace Tests.Stores
             finally
             {
                 ApiUtils.RestServiceRootSecureUrl = backend;
+            }
+        }
+
+        /// <summary>
+        /// Gives the served configs a version above any the app has saved, so the backend sends
+        /// them again.
+        /// </summary>
+        public void RaiseConfigVersions()
+        {
+            foreach (string file in Directory.GetFiles(ConfigsFolder))
+            {
+                File.WriteAllText(file, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(file), "<ConfigurationVersion>\\d+<", "<ConfigurationVersion>" + DateTime.UtcNow.Ticks + "<"));
             }
         }
 

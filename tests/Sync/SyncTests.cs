@@ -56,13 +56,17 @@ namespace Tests.Sync
             DataAccessManager data = app.GetDataAccessManager();
             DLL_Track kept = Track("Sync FS Kept"), liked = Track("Sync FS Liked"), later = Track("Sync FS Later"), likedLater = Track("Sync FS Liked Later");
             var filter = new DLL_Filter("Artist", false, "Sync FS Nobody", "Track");
-            int oldSeconds = app.GetApplicationSettings().iFastPreviewSeconds;
+            DLL_Settings settings = app.GetApplicationSettings();
+            int oldSeconds = settings.iFastPreviewSeconds;
             app.AddOrUpdateTracksToPlaylist(new List<DLL_Track> { kept }, false);
             app.LikePlaylistTrack(liked, false);
             data.AddTrackToHistory(kept);
             app.AddFilter(filter);
-            app.GetApplicationSettings().iFastPreviewSeconds = 23;
+            settings.iFastPreviewSeconds = 23;
             app.SaveApplicationSettings();
+            // The package takes the store settings from the database; keep them as this app has them.
+            data.SaveDatasourceSettings(app.GetDatasourceSettings());
+            data.SaveSupressedGenres(app.GetSupressedGenresState());
             var types = new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.History, SyncDataType.Filters, SyncDataType.Settings };
             string package = Send(types);
 
@@ -102,8 +106,8 @@ namespace Tests.Sync
             app.RemoveTracksFromShortlist(app.GetShortlistArray().FindAll(t => t.Title.StartsWith("Sync FS")), false, false);
             data.RemoveTrackFromHistory(kept);
             app.RemoveFilters(app.GetFilters().FindAll(f => f.Value == filter.Value));
-            app.GetApplicationSettings().iFastPreviewSeconds = oldSeconds;
-            app.SaveApplicationSettings();
+            settings.iFastPreviewSeconds = oldSeconds;
+            app.SetAndSaveApplicationSettings(settings);
         }
 
         [Fact]

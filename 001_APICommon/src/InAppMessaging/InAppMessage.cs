@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml.Serialization;
 
 namespace APICommon.InAppMessaging
 {
@@ -13,7 +14,18 @@ namespace APICommon.InAppMessaging
         public string MessageID { get; set; }
         public DateTime MessageDate { get; set; }
         public TargetPlatforms TargetPlatform { get; set; }
+        [XmlIgnore]
         public Version TargetVersion { get; set; }
+
+        /// <summary>
+        /// TargetVersion as text for XmlSerializer, which can't write a Version.
+        /// </summary>
+        [XmlElement("TargetVersion")]
+        public string TargetVersionText
+        {
+            get { return TargetVersion == null ? null : TargetVersion.ToString(); }
+            set { TargetVersion = string.IsNullOrEmpty(value) ? null : new Version(value); }
+        }
         public ExpirationCriterias ExpirationCriteria { get; set; }
         public DisplayCriterias DisplayCriteria { get; set; }
         public string MessageURL { get; set; }
