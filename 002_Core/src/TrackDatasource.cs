@@ -2940,7 +2940,7 @@ namespace Core {
                 sTitle = searchCriteria.Title;
 
                 // get the mix stripped out
-                StringHelper.RemoveOriginalMixSuffixFromTrackTitle(sTitle);
+                sTitle = StringHelper.RemoveOriginalMixSuffixFromTrackTitle(sTitle);
 
             }
 

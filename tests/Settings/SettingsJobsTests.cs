@@ -111,30 +111,27 @@ namespace Tests.Settings
             List<DLL_Filter> before = _app.GetFilters().ToList();
             try
             {
-                // As FiltersGUI's Ok hands over its lists: added, then one changed and one removed.
+                // As FiltersGUI's Ok hands over its lists: first added, then one changed and one removed.
                 _app.RebuildFilters(before.Concat(new[]
                 {
-                    new DLL_Filter("artist", "Exclude", "Nox Vale", "contains"),
-                    new DLL_Filter("label", "Exclude", "Grey Pier", "contains"),
-                    new DLL_Filter("genre", "Exclude", "Trance", "is only"),
-                    new DLL_Filter("artist", "Include", "Ora Finch", "is only")
+                    new DLL_Filter("artist", "Exclude", "Nox Vale", "contains"), new DLL_Filter("label", "Exclude", "Grey Pier", "contains"),
+                    new DLL_Filter("genre", "Exclude", "Trance", "is only"), new DLL_Filter("artist", "Include", "Ora Finch", "is only")
                 }).ToList());
                 _app.RebuildFilters(before.Concat(new[]
                 {
-                    new DLL_Filter("artist", "Exclude", "Nox Vale", "contains"),
-                    new DLL_Filter("label", "Exclude", "Grey Pier", "is only"),
-                    new DLL_Filter("genre", "Exclude", "Trance", "is only"),
-                    new DLL_Filter("artist", "Include", "Ora Finch", "is only")
+                    new DLL_Filter("artist", "Exclude", "Nox Vale", "contains"), new DLL_Filter("label", "Exclude", "Grey Pier", "is only"),
+                    new DLL_Filter("genre", "Exclude", "Trance", "is only"), new DLL_Filter("label", "Include", "Dock", "is only")
                 }).ToList());
-                _app.RebuildFilters(before.Concat(new[] { new DLL_Filter("artist", "Exclude", "Nox Vale", "contains"), new DLL_Filter("label", "Exclude", "Grey Pier", "is only"), new DLL_Filter("genre", "Exclude", "Trance", "is only") }).ToList());
 
                 var restarted = new FilterManager(_app.GetDataAccessManager());
                 Assert.Contains(restarted.GetFilters(), f => f.Key == "label" && f.Value == "Grey Pier" && f.Type == "is only" && f.IsExclude());
                 Assert.DoesNotContain(restarted.GetFilters(), f => f.Value == "Ora Finch");
 
                 var kept = new[] { Track("Ora Finch", "Grey Pier Records", "House"), Track("Ora Finch", "Dock", "Trance", "House") };
-                var dropped = new[] { Track("DJ Nox Vale", "Dock", "House"), Track("Ora Finch", "grey pier", "House"), Track("Ora Finch", "Dock", "Trance") };
-                Assert.Equal(kept, restarted.FilterTracks(kept.Concat(dropped).ToList(), FilterMode.Exclude, false));
+                var dropped = new[] { Track("DJ Nox Vale", "Dock", "House"), Track("Ora Finch", "grey pier", "House"), Track("Ora Finch", "DOCK", "Trance") };
+                List<DLL_Track> all = kept.Concat(dropped).ToList();
+                Assert.Equal(kept, restarted.FilterTracks(all, FilterMode.Exclude, false));
+                Assert.Equal(new[] { kept[1], dropped[0], dropped[2] }, restarted.FilterTracks(all, FilterMode.Include, false));
             }
             finally
             {

@@ -115,6 +115,7 @@ namespace Tests.Stores
         public void Dispose()
         {
             if (!_server.HasExited) _server.Kill();
+            Directory.Delete(Path.GetDirectoryName(Catalogue), true);
         }
     }
 }

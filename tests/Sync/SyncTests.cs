@@ -13,6 +13,7 @@ namespace Tests.Sync
     public class SyncTests
     {
         private readonly AppFixture _fixture;
+        private bool _received;
 
         public SyncTests(AppFixture fixture)
         {
@@ -77,7 +78,7 @@ namespace Tests.Sync
             app.LikePlaylistTrack(likedLater, false);
             data.RemoveTrackFromHistory(kept);
             app.RemoveFilters(new List<DLL_Filter> { app.GetFilters().Find(f => f.Value == filter.Value) });
-            app.GetApplicationSettings().iFastPreviewSeconds = 7;
+            settings.iFastPreviewSeconds = 7;
             app.SaveApplicationSettings();
 
             SyncHelper.SetSyncDirection(SyncDirection.Receive);
@@ -137,7 +138,7 @@ namespace Tests.Sync
         /// Starts a network receive through SyncHelper on its own thread and returns the address
         /// it says it is waiting on.
         /// </summary>
-        private string StartNetworkReceive(out Thread thread, Func<bool>[] result)
+        private string StartNetworkReceive(out Thread thread)
         {
             string address = null;
             SyncHelper.SyncHelperProgressEventHandler watch = (m, p) =>
@@ -147,10 +148,8 @@ namespace Tests.Sync
             SyncHelper.SyncProgressUpdate += watch;
             SyncHelper.SetSyncDirection(SyncDirection.Receive);
             SyncHelper.SetTransferMethod(SyncTransferMethod.Network);
-            bool received = false;
-            thread = new Thread(() => received = SyncHelper.ReceiveAndExtractSync(null));
+            thread = new Thread(() => _received = SyncHelper.ReceiveAndExtractSync(null));
             thread.Start();
-            result[0] = () => received;
             for (int i = 0; i < 100 && address == null; i++) Thread.Sleep(50);
             SyncHelper.SyncProgressUpdate -= watch;
             Assert.NotNull(address);
@@ -166,15 +165,14 @@ namespace Tests.Sync
             string package = Send(new List<SyncDataType> { SyncDataType.Playlist });
             app.RemoveTrackFromPlaylist(app.GetPlaylistArray().Find(t => t.Title == sent.Title), false, false);
 
-            var result = new Func<bool>[1];
-            string address = StartNetworkReceive(out Thread thread, result);
+            string address = StartNetworkReceive(out Thread thread);
             Type network = typeof(SyncHelper).Assembly.GetType("Core.SyncLogic.TransferMethodNetwork");
             object sender = Activator.CreateInstance(network, NewFolder());
             network.GetMethod("SetDestination").Invoke(sender, new object[] { address });
             Assert.True((bool)network.GetMethod("SendSynchArchive").Invoke(sender, new object[] { new SynchArchive(package) }));
             thread.Join(10000);
 
-            Assert.True(result[0]());
+            Assert.True(_received);
             Assert.Equal(new List<SyncDataType> { SyncDataType.Playlist }, SyncHelper.GetDataTypesFromSelectedPackage());
             Assert.True(SyncHelper.ImportPackage(new List<SyncImportAction> { new SyncImportAction(SyncDataType.Playlist, SynchWriteAction.Merge) }));
             SyncHelper.Cleanup();
@@ -188,8 +186,7 @@ namespace Tests.Sync
             string message = null;
             SyncHelper.SyncHelperMessageEventHandler keep = m => message = m;
             SyncHelper.ArchiveReceiveFailed += keep;
-            var result = new Func<bool>[1];
-            StartNetworkReceive(out Thread thread, result);
+            StartNetworkReceive(out Thread thread);
 
             BackgroundJobManager.MarkToStop();
             bool ended = thread.Join(10000);
@@ -198,7 +195,7 @@ namespace Tests.Sync
             SyncHelper.ArchiveReceiveFailed -= keep;
 
             Assert.True(ended);
-            Assert.False(result[0]());
+            Assert.False(_received);
             Assert.Equal("Receive failed, Synch cancelled", message);
         }
     }
