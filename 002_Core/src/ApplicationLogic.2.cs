@@ -183,6 +183,10 @@ namespace Core
             try
             {
                 _appSettings = _dataAccessManager.LoadApplicationSettings();
+                // A read that meets corruption the repair can't mend is logged, not thrown; the
+                // flag it leaves sends start-up to the reset below.
+                if (DatabaseManager.CorruptionFound)
+                    throw new SqliteException((int)SQLiteErrorCode.Corrupt, "Corruption found while loading");
             }
             catch (SqliteException sqliteEx)
             {

@@ -430,6 +430,9 @@ namespace Core {
 						retries++;
 						retry = true;
 					} else {
+						if (e is SqliteException && ((SqliteException)e).ErrorCode == SQLiteErrorCode.Corrupt) {
+							HandleCorruption(e);
+						}
 						LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, string.Format("Failed executing Scalar [{0}]", sql)));
 					}
 				}
