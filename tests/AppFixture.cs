@@ -62,6 +62,19 @@ namespace Tests
             throw new Exception("The stand-in server did not start");
         }
 
+        /// <summary>
+        /// Sets (or, with null, removes) an appSettings key for this process; under Mono the one
+        /// appSettings collection that System.Web's HttpRuntime serves is made writable.
+        /// </summary>
+        public static void SetAppSetting(string key, string value)
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
+            var settings = System.Configuration.ConfigurationManager.AppSettings;
+            typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(settings, false);
+            settings.Remove(key);
+            if (value != null) settings[key] = value;
+        }
+
         public void Dispose()
         {
             if (!_server.HasExited) _server.Kill();

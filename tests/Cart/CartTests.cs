@@ -45,14 +45,14 @@ namespace Tests.Cart
             string script = Path.Combine(_dir, "browser.sh");
             File.WriteAllText(script, "#!/bin/sh\necho \"$1\" >> \"" + _browserLog + "\"\n");
             Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
-            SetAppSetting("BrowserCommand", script);
-            SetAppSetting("StoreForwarderUrl", Forwarder);
+            AppFixture.SetAppSetting("BrowserCommand", script);
+            AppFixture.SetAppSetting("StoreForwarderUrl", Forwarder);
         }
 
         public void Dispose()
         {
-            SetAppSetting("BrowserCommand", null);
-            SetAppSetting("StoreForwarderUrl", null);
+            AppFixture.SetAppSetting("BrowserCommand", null);
+            AppFixture.SetAppSetting("StoreForwarderUrl", null);
         }
 
         [Fact]
@@ -201,23 +201,6 @@ namespace Tests.Cart
         private static object Call(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, Hidden).Invoke(target, args);
-        }
-
-        /// <summary>
-        /// Sets (or, with null, removes) an appSettings key for this process. Under Mono, once
-        /// System.Web's HttpRuntime has started it serves the configuration and keeps one
-        /// appSettings collection, which is made writable here.
-        /// </summary>
-        private static void SetAppSetting(string key, string value)
-        {
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
-            var settings = ConfigurationManager.AppSettings;
-            typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", Hidden).SetValue(settings, false);
-            settings.Remove(key);
-            if (value != null)
-            {
-                settings[key] = value;
-            }
         }
 
         /// <summary>

@@ -50,27 +50,14 @@ namespace Tests.Settings
                 try { using (var client = new TcpClient()) { client.Connect("127.0.0.1", port); break; } }
                 catch (SocketException) { Thread.Sleep(100); }
             }
-            SetAppSetting("ExchangeRateFeedUrl", Root + "/ExchangeRates/%COUNTRYCODE%/rss.xml");
-            SetAppSetting("ExternalIpUrl", Root + "/ip");
-            SetAppSetting("GeoIpUrl", Root + "/country/{0}");
-        }
-
-        /// <summary>
-        /// Sets (or, with null, removes) an appSettings key for this process; under Mono the one
-        /// appSettings collection that System.Web's HttpRuntime serves is made writable.
-        /// </summary>
-        public static void SetAppSetting(string key, string value)
-        {
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
-            var settings = ConfigurationManager.AppSettings;
-            typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
-            settings.Remove(key);
-            if (value != null) settings[key] = value;
+            AppFixture.SetAppSetting("ExchangeRateFeedUrl", Root + "/ExchangeRates/%COUNTRYCODE%/rss.xml");
+            AppFixture.SetAppSetting("ExternalIpUrl", Root + "/ip");
+            AppFixture.SetAppSetting("GeoIpUrl", Root + "/country/{0}");
         }
 
         public void Dispose()
         {
-            foreach (string key in Keys) SetAppSetting(key, null);
+            foreach (string key in Keys) AppFixture.SetAppSetting(key, null);
             if (!_server.HasExited) _server.Kill();
         }
     }
@@ -334,7 +321,7 @@ namespace Tests.Settings
         {
             Assert.Equal("DE", CurrencyManager.ResolveGeoLocation());
 
-            RatesAndGeoServer.SetAppSetting("GeoIpUrl", _server.Root + "/country/unknown-{0}");
+            AppFixture.SetAppSetting("GeoIpUrl", _server.Root + "/country/unknown-{0}");
             try
             {
                 string region = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName;
@@ -342,7 +329,7 @@ namespace Tests.Settings
             }
             finally
             {
-                RatesAndGeoServer.SetAppSetting("GeoIpUrl", _server.Root + "/country/{0}");
+                AppFixture.SetAppSetting("GeoIpUrl", _server.Root + "/country/{0}");
             }
         }
     }
