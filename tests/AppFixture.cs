@@ -30,32 +30,36 @@ namespace Tests
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            ServerRoot = "http://127.0.0.1:" + port;
-            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StubServer.exe");
-            _server = Process.Start(new ProcessStartInfo("mono", "\"" + stub + "\" --port " + port + " --data \"" + Path.Combine(Home, "server") + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            _server.OutputDataReceived += (s, e) => { };
-            _server.BeginOutputReadLine();
-            WaitForServer();
+            _server = StartStubServer("--data \"" + Path.Combine(Home, "server") + "\"", out ServerRoot);
             ApiUtils.RestServiceRootSecureUrl = ServerRoot;
 
             App = new ApplicationLogic(null, new EnvironmentSettings(), new WinMediaPlayer("TestPlayer", 1), new WinAudioConverter());
         }
 
-        private void WaitForServer()
+        /// <summary>
+        /// Starts the stand-in server on a free loopback port with the given options and waits
+        /// until it listens; root is its address.
+        /// </summary>
+        public static Process StartStubServer(string options, out string root)
         {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            root = "http://127.0.0.1:" + port;
+            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StubServer.exe");
+            var server = Process.Start(new ProcessStartInfo("mono", "\"" + stub + "\" --port " + port + " " + options)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            server.OutputDataReceived += (s, e) => { };
+            server.BeginOutputReadLine();
             for (int i = 0; i < 100; i++)
             {
                 try
                 {
-                    using (var client = new TcpClient()) { client.Connect(new Uri(ServerRoot).Host, new Uri(ServerRoot).Port); return; }
+                    using (var client = new TcpClient()) { client.Connect("127.0.0.1", port); return server; }
                 }
                 catch (SocketException) { Thread.Sleep(100); }
             }

@@ -32,24 +32,7 @@ namespace Tests.Settings
 
         public RatesAndGeoServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Root = "http://127.0.0.1:" + port;
-            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StubServer.exe");
-            _server = Process.Start(new ProcessStartInfo("mono", "\"" + stub + "\" --port " + port + " --rates GBP=1,EUR=1.25,USD=1.5,JPY=200 --countries 127.0.0.1=DE")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            _server.OutputDataReceived += (s, e) => { };
-            _server.BeginOutputReadLine();
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (var client = new TcpClient()) { client.Connect("127.0.0.1", port); break; } }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+            _server = AppFixture.StartStubServer("--rates GBP=1,EUR=1.25,USD=1.5,JPY=200 --countries 127.0.0.1=DE", out Root);
             AppFixture.SetAppSetting("ExchangeRateFeedUrl", Root + "/ExchangeRates/%COUNTRYCODE%/rss.xml");
             AppFixture.SetAppSetting("ExternalIpUrl", Root + "/ip");
             AppFixture.SetAppSetting("GeoIpUrl", Root + "/country/{0}");

@@ -44,24 +44,7 @@ namespace Tests.Stores
             Catalogue = Path.Combine(folder, "catalogue.tsv");
             WriteCatalogue("");
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Root = "http://127.0.0.1:" + port;
-            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StubServer.exe");
-            _server = Process.Start(new ProcessStartInfo("mono", "\"" + stub + "\" --port " + port + " --configs \"" + ConfigsFolder + "\" --catalogue \"" + Catalogue + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            _server.OutputDataReceived += (s, e) => { };
-            _server.BeginOutputReadLine();
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (var client = new TcpClient()) { client.Connect("127.0.0.1", port); return; } }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+            _server = AppFixture.StartStubServer("--configs \"" + ConfigsFolder + "\" --catalogue \"" + Catalogue + "\"", out Root);
         }
 
         /// <summary>
