@@ -55,18 +55,6 @@ namespace Core
         public bool MigrateStorage()
         {
             // Check that we don't need to migrate to the new db format first
-            if (BpmMigrationRequired(TrackListType.Playlist))
-            {
-                LogWriter.Debug("Migrating Playlist to record Bpm..");
-                MigratePlaylistForBpm();
-            }
-
-            if (BpmMigrationRequired(TrackListType.Shortlist))
-            {
-                LogWriter.Debug("Migrating Shortlist to record Bpm..");
-                MigrateShortlistForBpm();
-            }
-
             if (DateTimeAddedMigrationRequired(TrackListType.Playlist))
             {
                 LogWriter.Debug("Migrating Playlist to record DateTimeAdded..");
@@ -77,6 +65,18 @@ namespace Core
             {
                 LogWriter.Debug("Migrating Shortlist to record DateTimeAdded..");
                 MigrateShortlistForDateTimeAdded();
+            }
+
+            if (BpmMigrationRequired(TrackListType.Playlist))
+            {
+                LogWriter.Debug("Migrating Playlist to record Bpm..");
+                MigratePlaylistForBpm();
+            }
+
+            if (BpmMigrationRequired(TrackListType.Shortlist))
+            {
+                LogWriter.Debug("Migrating Shortlist to record Bpm..");
+                MigrateShortlistForBpm();
             }
 
             if (_configurationHelper.LegacyTrackHistoryExists())

@@ -9,6 +9,8 @@ namespace LantaRel
 {
     internal static class Program
     {
+        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(typeof(Program));
+
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
@@ -91,6 +93,8 @@ namespace LantaRel
 
         private static void HandleUncaughtException(Exception uncaughtException)
         {
+            LogWriter.Error(ErrorHandler.ExtractExceptionInfo(uncaughtException, "Uncaught exception"));
+            GUIHelper.ShowUnboundMessage("Sollavan problem", "Sollavan has to close because of an error:\n\n" + ErrorHandler.ExtractExceptionInfo(uncaughtException), Core.MessageType.Error, Core.MessageButtons.OK);
         }
 
     }
