@@ -512,6 +512,7 @@ namespace Core
 
             BackgroundJobManager.UpdateGUIForJobState("Filtering..", 0, false);
             _playlistManager.FilterListThenAddFilter(_filterManager, filterToAdd);
+            _filterManager.Persist();
             RecalculatePlaylistSkipBuffer();
             BackgroundJobManager.UpdateGUIForJobState("", 0, false);
         }

@@ -1006,7 +1006,7 @@ namespace Core
         {
             _databaseManager.StartTransaction();
 
-            _databaseManager.PrepareStatement("InsertTracksToHistory", "insert into TrackHistory (ID, Title, DateAdded) values (@ID, @Title, @DateAdded);");
+            _databaseManager.PrepareStatement("InsertTracksToHistory", "insert into TrackHistory (Title, DateAdded) values (@Title, @DateAdded);");
             _databaseManager.PrepareStatement("InsertTracksArtistsToHistory", "insert into TrackHistoryArtists (ID, Artist) values (@ID, @Artist);");
 
             bool returnValue = true;
@@ -1021,9 +1021,8 @@ namespace Core
 
                     Dictionary<string, object> parameters = new Dictionary<string, object>();
 
-                    // Unlike AddTracksToHistory, items keep the IDs they arrive with, so their
-                    // existing IDs are preserved rather than newly generated.
-                    parameters.Add("ID", track.Id);
+                    // As in AddTracksToHistory, each row gets a new ID here: every copy numbers
+                    // its history from 1, so the IDs items arrive with would clash.
                     parameters.Add("Title", track.Title);
                     parameters.Add("DateAdded", DatabaseManager.DateTimeToStringForDB(track.DateAdded));
 
@@ -1033,11 +1032,13 @@ namespace Core
                     // artist rows are left without a parent.
                     if (insertSuccess > 0)
                     {
+                        int generatedID = int.Parse(_databaseManager.ExecuteScalar("select last_insert_rowid()"), CultureInfo.InvariantCulture);
+
                         foreach (string artist in artists)
                         {
                             Dictionary<string, object> artistParameters = new Dictionary<string, object>();
 
-                            artistParameters.Add("ID", track.Id);
+                            artistParameters.Add("ID", generatedID);
                             artistParameters.Add("Artist", artist);
 
                             _databaseManager.ExecutePreparedNonQuery("InsertTracksArtistsToHistory", artistParameters);

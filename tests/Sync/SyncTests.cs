@@ -111,6 +111,69 @@ namespace Tests.Sync
             app.SetAndSaveApplicationSettings(settings);
         }
 
+        private static void Receive(string package, params SyncImportAction[] actions)
+        {
+            SyncHelper.SetSyncDirection(SyncDirection.Receive);
+            SyncHelper.SetTransferMethod(SyncTransferMethod.Filesystem);
+            Assert.True(SyncHelper.ReceiveAndExtractSync(package));
+            Assert.True(SyncHelper.ImportPackage(new List<SyncImportAction>(actions)));
+            SyncHelper.Cleanup();
+        }
+
+        [Fact]
+        public void HistoryAddedToACopyThatHasHistoryKeepsBothThenTheFollowingTypesImport()
+        {
+            ApplicationLogic app = _fixture.App;
+            DataAccessManager data = app.GetDataAccessManager();
+            DLL_Track sent = Track("Sync Add Sent"), own = Track("Sync Add Own");
+            var filter = new DLL_Filter("Artist", false, "Sync Add Nobody", "Track");
+            DLL_Settings settings = app.GetApplicationSettings();
+            int oldSeconds = settings.iFastPreviewSeconds;
+            data.AddTrackToHistory(sent);
+            app.AddFilter(filter);
+            settings.iFastPreviewSeconds = 29;
+            app.SaveApplicationSettings();
+            data.SaveDatasourceSettings(app.GetDatasourceSettings());
+            data.SaveSupressedGenres(app.GetSupressedGenresState());
+            string package = Send(new List<SyncDataType> { SyncDataType.History, SyncDataType.Filters, SyncDataType.Settings });
+            // The row this copy adds next takes the ID the sent row had.
+            data.RemoveTrackFromHistory(sent);
+            data.AddTrackToHistory(own);
+            app.RemoveFilters(new List<DLL_Filter> { app.GetFilters().Find(f => f.Value == filter.Value) });
+            settings.iFastPreviewSeconds = 7;
+            app.SaveApplicationSettings();
+
+            Receive(package, new SyncImportAction(SyncDataType.History, SynchWriteAction.Merge),
+                new SyncImportAction(SyncDataType.Filters, SynchWriteAction.Merge),
+                new SyncImportAction(SyncDataType.Settings, SynchWriteAction.Overwrite));
+
+            Assert.True(data.TrackInHistory(sent));
+            Assert.True(data.TrackInHistory(own));
+            Assert.Contains(app.GetFilters(), f => f.Value == filter.Value);
+            Assert.Equal(29, app.GetApplicationSettings().iFastPreviewSeconds);
+            data.RemoveTrackFromHistory(sent);
+            data.RemoveTrackFromHistory(own);
+            app.RemoveFilters(app.GetFilters().FindAll(f => f.Value == filter.Value));
+            settings = app.GetApplicationSettings();
+            settings.iFastPreviewSeconds = oldSeconds;
+            app.SetAndSaveApplicationSettings(settings);
+        }
+
+        [Fact]
+        public void AQuickIgnoreIsInThePackageSentRightAfterIt()
+        {
+            ApplicationLogic app = _fixture.App;
+            var filter = new DLL_Filter("Label", false, "Sync Quick Label", "Track");
+            app.AddFilterAndFilterPlaylist(filter);
+            string package = Send(new List<SyncDataType> { SyncDataType.Filters });
+            app.RemoveFilters(new List<DLL_Filter> { app.GetFilters().Find(f => f.Value == filter.Value) });
+
+            Receive(package, new SyncImportAction(SyncDataType.Filters, SynchWriteAction.Merge));
+
+            Assert.Contains(app.GetFilters(), f => f.Value == filter.Value);
+            app.RemoveFilters(app.GetFilters().FindAll(f => f.Value == filter.Value));
+        }
+
         [Fact]
         public void ReceivingAMissingOrDamagedPackageGivesTheCodesMessage()
         {

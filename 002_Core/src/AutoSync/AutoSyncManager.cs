@@ -499,6 +499,7 @@ namespace Core.AutoSync
                         break;
                 }
             }
+            _appLogic.PersistFilters();
             return (true);
         }
 
