@@ -159,8 +159,8 @@ namespace AxWMPLib
                 return;
             }
 
+            // Open started the source at 0; a position set while it was opening is kept.
             _media.duration = duration;
-            _positionAtClockStart = 0;
             _clock.Restart();
             _timer.Start();
             SetPlayState(WMPPlayState.wmppsPlaying);
