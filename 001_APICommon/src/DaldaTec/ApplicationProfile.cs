@@ -25,8 +25,8 @@ namespace DaldaTec
         public int ProfileContext { get; set; }
 
         /// <summary>
-        /// Public field rather than property; ToString reads Actions.Count, so a null list makes it
-        /// throw.
+        /// Public field rather than property; ToString reads Actions.Count, and reports 0 for a null
+        /// list.
         /// </summary>
         public List<Action> Actions;
 
@@ -70,7 +70,7 @@ namespace DaldaTec
 
         public override string ToString()
         {
-            return "ApplicationInstanceID[" + ApplicationInstanceID + "] : Platform[" + Platform + "] : Version[" + Version + "] FirstUsed[" + FirstUsed + "] : LastUsed[" + LastUsed + "] : NoOfTimesUsed[" + NoOfTimesUsed + "] : GeoLocationCode[" + GeoLocationCode + "] : Actions[" + Actions.Count + "]";
+            return "ApplicationInstanceID[" + ApplicationInstanceID + "] : Platform[" + Platform + "] : Version[" + Version + "] FirstUsed[" + FirstUsed + "] : LastUsed[" + LastUsed + "] : NoOfTimesUsed[" + NoOfTimesUsed + "] : GeoLocationCode[" + GeoLocationCode + "] : Actions[" + (Actions == null ? 0 : Actions.Count) + "]";
         }
     }
 }
