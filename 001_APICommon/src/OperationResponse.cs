@@ -39,8 +39,8 @@ namespace APICommon
         /// </summary>
         public virtual string AsXml()
         {
-            // GenerateXml writes through a UTF-8 XmlTextWriter, so the byte array may start with a
-            // byte order mark that GetString keeps in the returned text.
+            // GenerateXml writes through a UTF-8 XmlTextWriter that emits no byte order mark, so
+            // GetString returns the XML text alone.
             return System.Text.Encoding.UTF8.GetString(OperationResponse.GenerateXml(this.Success, this.Message, this.ErrorCode));
         }
 
@@ -56,7 +56,7 @@ namespace APICommon
         private static Byte[] GenerateXml(bool success, string message, OperationResponseError errorCode)
         {
             MemoryStream memoryStream = new MemoryStream();
-            XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, System.Text.Encoding.UTF8);
+            XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, new UTF8Encoding(false));
 
             xmlTextWriter.Formatting = System.Xml.Formatting.Indented;
             xmlTextWriter.WriteStartDocument();
