@@ -800,7 +800,7 @@ namespace Core
                     AutoSyncManager.ClearLocalQueue();
                 }
 
-                if (userResponse != MessageResult.Cancel)
+                if (!newState || userResponse != MessageResult.Cancel)
                 {
                     SetAutoSyncTimer(newState);
                 }
