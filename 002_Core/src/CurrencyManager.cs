@@ -341,7 +341,7 @@ namespace Core
                 // then a supported 3-letter currency, then a 3-letter ISO country.
                 if (currencyCode == null || currencyCode.Equals(""))
                 {
-                    if (currencySymbol.Length == 2)
+                    if (currencySymbol.Length == 2 && ResolveCountryCodeToContinentCode(currencySymbol) != null)
                     {
                         currencyCode = ResolveGeoLocationToCurrency(currencySymbol);
                     }
