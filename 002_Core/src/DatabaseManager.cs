@@ -125,21 +125,23 @@ namespace Core {
 			if(_activeTransaction != null) {
 				lock(DatabaseConnection) {
 					LogWriter.Info("Committed Transaction");
+					bool committed = true;
 					try {
 						_activeTransaction.Commit();
 					} catch(SqliteException e) {
+						committed = false;
 						if (e.ErrorCode == SQLiteErrorCode.Corrupt) {
 							HandleCorruption(e);
 						} else {
 							LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed committing transaction"));
 						}
 					} catch(Exception e) {
+						committed = false;
 						LogWriter.Error("Failed committing transaction: " + ErrorHandler.ExtractExceptionInfo(e));
 					}
-					// The transaction is cleared and true is returned even when Commit threw.
-					// Callers cannot tell a failed commit from a successful one.
+					// The transaction is cleared even when Commit threw; false is returned then.
 					_activeTransaction = null;
-					return true;
+					return committed;
 				}
 			} else {
 				LogWriter.Error("No active transaction to commit");
@@ -179,6 +181,7 @@ namespace Core {
 				} else {
 					LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e));
 				}
+				throw;
 			} catch(Exception e) {
 				LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e));
 				throw;
@@ -312,8 +315,8 @@ namespace Core {
 					LogWriter.Info("Rows effected[" + rowsAffected + "]");
 				} catch(Exception e) {
 					// Only one repair and retry is made per call: retries goes from 0 to 1, and a
-					// second failure is logged and swallowed, leaving rowsAffected at 0. The repair's
-					// own REINDEX is not repaired again, which would recurse without end.
+					// second failure is logged and rethrown. The repair's own REINDEX is not
+					// repaired again, which would recurse without end.
 					if(CheckExceptionForCorruptImage(e) && retries < 1 && sql != "REINDEX") {
 						LogWriter.Error(string.Format("Corrupt Database File found while performing NonQuery [{0}]", sql));
 						TryFixDatabase();
@@ -321,6 +324,7 @@ namespace Core {
 						retry = true;
 					} else {
 						LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, string.Format("Failed performing NonQuery [{0}]", sql)));
+						throw;
 					}
 				}
 			}
@@ -344,11 +348,15 @@ namespace Core {
 			LogWriter.Warn("Trying to fix the database..");
 
 			// The pause comes before REINDEX. The REINDEX goes through ExecuteNonQuery, so it
-			// takes the same lock and follows the same retry rules as any other statement.
+			// takes the same lock as any other statement; its failure is logged there and the
+			// caller's retry goes ahead.
 			Thread.Sleep(500);
 
 			// Rebuild the index, which seems to fix malformed database images
-			ExecuteNonQuery("REINDEX");
+			try {
+				ExecuteNonQuery("REINDEX");
+			} catch(Exception) {
+			}
 		}
 
 		public int ExecutePreparedNonQuery(string key, Dictionary<string, object> parameters) {
@@ -386,8 +394,8 @@ namespace Core {
 				return rowsAffected;
 			} catch(Exception e) {
 				LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, string.Format("Failed executing PreparedNonQuery[{0}]", key)));
+				throw;
 			}
-			return 0;
 		}
 
 		private static void LogParameters(Dictionary<string, object> parameters) {
@@ -574,8 +582,8 @@ namespace Core {
 
 			bool success = true;
 			try {
-				// ExecuteNonQuery logs and swallows its own failures, so these handlers only see
-				// exceptions raised outside it. success stays true when the delete itself fails.
+				// ExecuteNonQuery logs its own failures and rethrows them, so these handlers see
+				// them too. success is false when the delete itself fails.
 				ExecuteNonQuery(string.Format("delete from {0} where {1};", tableName, where));
 			} catch(SqliteException e) {
 				if (e.ErrorCode == SQLiteErrorCode.Corrupt) {
