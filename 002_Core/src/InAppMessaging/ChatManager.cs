@@ -900,6 +900,7 @@ namespace Core.InAppMessaging
                     _connectedToChannel = channels[0];
                     RaiseChatChannelConnectionFinishedEvent(_connectedToChannel.Name);
                     LogWriter.Debug($"Bound to channel [{_connectedToChannel.Name}]");
+                    return;
                 }
                 else
                 {
