@@ -167,7 +167,6 @@ namespace APICommon.Common
                 "&#x6;",
                 "&#x7;",
                 "&#x8;",
-                "&#xA;",
                 "&#xB;",
                 "&#xC;",
                 "&#xE;",
@@ -202,7 +201,9 @@ namespace APICommon.Common
 
         private static string RemoveInvalidXmlCharacters(string text)
         {
-            var validXmlChars = text.Where(ch => XmlConvert.IsXmlChar(ch)).ToArray();
+            var validXmlChars = text.Where((ch, i) => XmlConvert.IsXmlChar(ch)
+                || (i + 1 < text.Length && XmlConvert.IsXmlSurrogatePair(text[i + 1], ch))
+                || (i > 0 && XmlConvert.IsXmlSurrogatePair(ch, text[i - 1]))).ToArray();
             return new string(validXmlChars);
         }
 
