@@ -208,7 +208,7 @@ namespace Core.ShoppingCartLogic
                         {
                             TrackDatasource incompatibleDatasource = _sollavanApp.GetDatasourceManager().GetRegisteredDatasourceByName(track.Sources[0].Source);
 
-                            if (!incompatibleDatasource.SupportsLosslessFormat())
+                            if (incompatibleDatasource != null && !incompatibleDatasource.SupportsLosslessFormat())
                             {
                                 losslessIncompatibleTrackExists = true;
                             }
