@@ -268,7 +268,7 @@ namespace Core
         {
             if (!string.IsNullOrEmpty(url))
             {
-                return url.IndexOf("http://", StringComparison.Ordinal) == -1 ? domain + url : url;
+                return url.IndexOf("http://", StringComparison.Ordinal) == -1 && url.IndexOf("https://", StringComparison.Ordinal) == -1 ? domain + url : url;
             }
             else
             {
@@ -285,7 +285,7 @@ namespace Core
         {
             if (!string.IsNullOrEmpty(url))
             {
-                return url.IndexOf("http://", StringComparison.Ordinal) == -1 ? "http://" + url : url;
+                return url.IndexOf("http://", StringComparison.Ordinal) == -1 && url.IndexOf("https://", StringComparison.Ordinal) == -1 ? "http://" + url : url;
             }
             else
             {
