@@ -17,7 +17,7 @@ namespace Core.SyncLogic
         public string RootFolder { get; private set; }
         private readonly List<SyncDataType> _contents;
 
-        public SynchPackage() { }
+        public SynchPackage() { _contents = new List<SyncDataType>(); }
         
         public int PlaylistSize
         {
