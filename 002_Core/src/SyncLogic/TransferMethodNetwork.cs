@@ -120,6 +120,7 @@ namespace Core.SyncLogic
             
             // Create the Tcp Client
             NetworkStream stream = null;
+            System.IO.FileStream localFile = null;
             try
             {
                 _tcpClient = new TcpClient(targetHost, Port);
@@ -127,7 +128,7 @@ namespace Core.SyncLogic
 
                 // Setup Data Handling
                 stream = _tcpClient.GetStream();
-                var localFile = new System.IO.FileStream(sourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                localFile = new System.IO.FileStream(sourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 // Calculate Chunks
                 var fileChunks = Convert.ToInt64(Math.Ceiling(Convert.ToDouble(localFile.Length) / Convert.ToDouble(BufferSize)));
                 long bytesLeft = localFile.Length;
@@ -168,6 +169,10 @@ namespace Core.SyncLogic
             }
             finally
             {
+                if (localFile != null)
+                {
+                    localFile.Close();
+                }
                 if (stream != null)
                 {
                     stream.Close();
@@ -199,6 +204,7 @@ namespace Core.SyncLogic
             var byteData = new byte[BufferSize];
             // Create the Tcp methods
             NetworkStream stream = null;
+            System.IO.FileStream decompressedFile = null;
             try
             {
                 UpdateProgress("Waiting for connection on [" + startIp + "]..", 10);
@@ -219,7 +225,7 @@ namespace Core.SyncLogic
                 long overAllPosition = 0;
 
                 // Setup where to store the received file
-                var decompressedFile = new System.IO.FileStream(targetPath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                decompressedFile = new System.IO.FileStream(targetPath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
                 int read;
 
@@ -247,6 +253,7 @@ namespace Core.SyncLogic
             finally
             {
                 _listener.Stop();
+                if (decompressedFile != null) { decompressedFile.Close(); }
                 if (stream != null) { stream.Close(); }
                 if (_tcpClient != null)
                 {
