@@ -48,13 +48,17 @@ namespace Core
                 id3Tag.AddFrame(artistFrame);
                 logWriter.Debug("Added artist frame [" + artistFrame.Text + "]");
 
-                // TDAT is an ID3v2.3 frame that holds a day and month, but it is given the same
-                // Year string as TYER here.
+                // TDAT is an ID3v2.3 frame that holds a day and month, so it is only written when
+                // the Year string carries a full date.
                 TextInformationFrame dateFrame = new TextInformationFrame(new ByteVector("TDAT"), StringType.Latin1);
                 dateFrame.TextEncoding = StringType.Latin1;
-                dateFrame.Text = new String[] { oTagData.Year};
-                id3Tag.AddFrame(dateFrame);
-                logWriter.Debug("Added date frame [" + dateFrame.Text + "]");
+                DateTime releaseDate;
+                if (DateTime.TryParse(oTagData.Year, out releaseDate))
+                {
+                    dateFrame.Text = new String[] { releaseDate.ToString("ddMM") };
+                    id3Tag.AddFrame(dateFrame);
+                    logWriter.Debug("Added date frame [" + dateFrame.Text + "]");
+                }
 
                 TextInformationFrame yearFrame = new TextInformationFrame(new ByteVector("TYER"));
                 yearFrame.Text = new String[] {oTagData.Year};
