@@ -34,8 +34,8 @@ namespace Core
                         break;
                     }
                 }
-                // Tracks without the wanted format are left out; if the last track is skipped, the
-                // previous item keeps a trailing comma.
+                // Tracks without the wanted format are left out; a trailing comma left when the last
+                // tracks are skipped is trimmed before the list is closed.
                 if (!string.IsNullOrEmpty(catNo))
                 {
                     // The catalogue number is inserted unquoted, so it must be a numeric id for
@@ -47,7 +47,7 @@ namespace Core
                     }
                 }
             }
-            url += "]}";
+            url = url.TrimEnd(',') + "]}";
             return AddToCartURL + "?" + url;
         }
 
