@@ -34,8 +34,8 @@ namespace Core
                         break;
                     }
                 }
-                // Skipped tracks can leave a trailing comma before "]" when the last track has no
-                // matching stem format.
+                // Tracks with no matching stem format are skipped; a trailing comma left when the
+                // last tracks are skipped is trimmed before the list is closed.
                 if (!string.IsNullOrEmpty(catNo))
                 {
                     url = url + "{\"type\":\"stem\",\"id\":" + catNo + "}";
@@ -45,7 +45,7 @@ namespace Core
                     }
                 }
             }
-            url += "]}";
+            url = url.TrimEnd(',') + "]}";
             return AddToCartURL + "?" + url;
         }
 
