@@ -462,7 +462,8 @@ namespace Core
             Dictionary<string, string> JSONValues = JSONHelper.JSONToDictionary(json);
             if (JSONValues != null)
             {
-                return JSONValues["s"];
+                string previewValue;
+                return JSONValues.TryGetValue("s", out previewValue) ? previewValue : null;
             }
 
             return null;
@@ -473,7 +474,8 @@ namespace Core
             Dictionary<string, string> JSONValues = JSONHelper.JSONToDictionary(json);
             if (JSONValues != null)
             {
-                return JSONValues["cover"];
+                string coverValue;
+                return JSONValues.TryGetValue("cover", out coverValue) ? coverValue : null;
             }
 
             return null;
@@ -484,7 +486,8 @@ namespace Core
             Dictionary<string, string> JSONValues = JSONHelper.JSONToDictionary(json);
             if (JSONValues != null)
             {
-                return JSONValues["releaseTitle"];
+                string releaseTitleValue;
+                return JSONValues.TryGetValue("releaseTitle", out releaseTitleValue) ? releaseTitleValue : null;
             }
 
             return null;
