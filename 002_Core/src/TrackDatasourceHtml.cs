@@ -124,7 +124,7 @@ namespace Core
                         string variousArtistsFlag = GetValueFromConfiguredPath(trackRowNode, scrapeConfig.VariousArtistsIdentifier, "VariousArtistsIdentifier");
                         // Only the exact texts "various artists" or "v/a", compared trimmed and
                         // lower-cased, mark the row as a compilation.
-                        if (variousArtistsFlag.Trim().ToLower().Equals("various artists") || variousArtistsFlag.Trim().ToLower().Equals("v/a"))
+                        if (variousArtistsFlag != null && (variousArtistsFlag.Trim().ToLower().Equals("various artists") || variousArtistsFlag.Trim().ToLower().Equals("v/a")))
                         {
                             IsCompilation = true;
                         }
