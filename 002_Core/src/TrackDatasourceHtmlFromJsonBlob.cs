@@ -87,9 +87,8 @@ namespace Core
                     //first, get the list of search results
                     if (albumListPath.DataType.Equals("json"))
                     {
-                        // The album list is always read with the non-search array path here, even
-                        // when the search path was chosen above.
-                        string albumsPayload = GetValueFromConfiguredPath(jsondoc, AlbumScrapeConfig.RootAlbumsArrayPath, "RootAlbums");
+                        // The album list is read with the array path chosen above.
+                        string albumsPayload = GetValueFromConfiguredPath(jsondoc, albumListPath, "RootAlbums");
                         // A missing payload becomes an empty string, and the result must be a JSON
                         // array or no albums are processed.
                         albums = JsonValue.Load(new MemoryStream(Encoding.UTF8.GetBytes(albumsPayload ?? ""))) as JsonArray;
@@ -149,7 +148,7 @@ namespace Core
                                     var match = GetValueFromConfiguredPath(album, Configuration.DrillDownMatchSource, "DrillDownTest");
                                     // Only an exact match with the configured value switches this
                                     // album to the drill-down scrape config.
-                                    if (match.Equals(Configuration.DrillDownMatchValue))
+                                    if (match != null && match.Equals(Configuration.DrillDownMatchValue))
                                     {
                                         scrapeConfigLevel = "drilldown";
                                     }
@@ -188,9 +187,8 @@ namespace Core
                 }
                 else
                 {
-                    // Non-album sources parse with empty content, so results come only from
-                    // whatever the base parser's paths can find in an empty document.
-                    return base.ExtractTrackDataFromResponse(sourceUrl, "", ignoreGenre, isSearch);
+                    // Non-album sources hand the received page content straight to the base parser.
+                    return base.ExtractTrackDataFromResponse(sourceUrl, oResponseData, ignoreGenre, isSearch);
                 }
                 //Find the next page
                 var nextPageUrl = GetValueFromConfiguredPath(doc.DocumentNode, nextPageUrlPath, "NextPage");
