@@ -165,9 +165,9 @@ namespace Core
 					var genres = new List<string>();
 					string sGenres = GetHtmlNodeValue(trackRawInfo, "./div[@class='headline']/div[@class='headline_3']") ?? "Unspecified";
 
-					// The genre cell is split on commas only, with no trimming, so "House, Techno"
-					// yields " Techno", which will not match an active genre.
-					foreach (string sGenre in sGenres.Split(','))
+					// The genre cell is split on commas and each part is trimmed, so "House, Techno"
+					// yields "House" and "Techno".
+					foreach (string sGenre in Array.ConvertAll(sGenres.Split(','), g => g.Trim()))
 					{
 						if (isSearch)
 						{
@@ -248,11 +248,10 @@ namespace Core
 
 					// extract player link to fetch track data from again
 					var playHref = GetAttributeValue(trackRawInfo, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", expectedHREPAttr);
-					// A row without the play link gives null here and Replace throws, ending the
-					// whole page.
-					playHref = playHref.Replace(expectedHREFPrefix, "").Replace(expectedHREFSuffix, "");
+					// A row without the play link gives null here and is skipped below.
+					playHref = playHref == null ? null : playHref.Replace(expectedHREFPrefix, "").Replace(expectedHREFSuffix, "");
 
-					if (!StringHelper.StringIsNumber(playHref))
+					if (playHref == null || !StringHelper.StringIsNumber(playHref))
 					{
 						LogWriter.Warn("Failed to extract catalogue number");
 						continue;
