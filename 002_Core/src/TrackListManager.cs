@@ -508,8 +508,7 @@ namespace Core
 
         /// <summary>
         /// Unlike MarkTrackListened, this always sets the flag and does not check the previous
-        /// state. History is removed only when persisting, and it uses _trackHistoryManager without
-        /// a null check.
+        /// state. History is removed only when persisting and a history manager is present.
         /// </summary>
         public void MarkTrackNotListened(DLL_Track oTrackToMark, bool persistToStorage, bool recordForAutoSync)
         {
@@ -521,7 +520,10 @@ namespace Core
             if (persistToStorage)
             {
                 _dataAccessManager.UpdateTrackInList(oTrackToMark, _listType, "MarkNotListened");
-                _trackHistoryManager.RemoveTrackFromHistory(oTrackToMark);
+                if (_trackHistoryManager != null)
+                {
+                    _trackHistoryManager.RemoveTrackFromHistory(oTrackToMark);
+                }
             }
         }
 
@@ -659,7 +661,10 @@ namespace Core
             }
 
             //CIN-1240 vis trackSkipBuffer
-            Utils.AddGenreToTrack(oFoundDuplicate, oTrackToAdd.Genres[0]);
+            if (oTrackToAdd.Genres.Count > 0)
+            {
+                Utils.AddGenreToTrack(oFoundDuplicate, oTrackToAdd.Genres[0]);
+            }
 
             //CIN-2299 Track Price appending
             oFoundDuplicate.AddPrice(
@@ -1184,7 +1189,7 @@ namespace Core
                             }
                             else
                             {
-                                LogWriter.Error("MediaPlayer exception, [" + e.Message + "][" + e.InnerException.Message + "]");
+                                LogWriter.Error("MediaPlayer exception, [" + e.Message + "][" + (e.InnerException != null ? e.InnerException.Message : "") + "]");
                             }                            
                         }
                     }
@@ -1281,7 +1286,7 @@ namespace Core
                     {
                         LogWriter.Debug("Cursor[" + _trackListCursor + "] " +
                             "TracklistCount[" + GetTrackList().Count + "] " +
-                            "LabelAtCursor[" + GetTrackAtPosition(_trackListCursor).PublishingLabel + "] " +
+                            "LabelAtCursor[" + (_trackListCursor <= GetTrackList().Count ? GetTrackAtPosition(_trackListCursor).PublishingLabel : null) + "] " +
                             "LastPlayedTrackLabel[" + _lastPlayedTrack.PublishingLabel + "]");
                     }
                     else
@@ -1320,7 +1325,7 @@ namespace Core
                     {
                         LogWriter.Debug("Cursor[" + _trackListCursor + "] " +
                             "TracklistCount[" + GetTrackList().Count + "] " +
-                            "ArtistAtCursor[" + GetTrackAtPosition(_trackListCursor).Artist + "] " +
+                            "ArtistAtCursor[" + (_trackListCursor <= GetTrackList().Count ? GetTrackAtPosition(_trackListCursor).Artist : null) + "] " +
                             "LastPlayedTrackArtist[" + _lastPlayedTrack.Artist + "]");
                     }
                     else
@@ -1359,7 +1364,7 @@ namespace Core
                     {
                         LogWriter.Debug("Cursor[" + _trackListCursor + "] " +
                             "TracklistCount[" + GetTrackList().Count + "] " +
-                            "TrackNameWithoutMixAtCursor[" + StringHelper.RemoveMixFromTrackName(GetTrackAtPosition(_trackListCursor).Title) + "] " +
+                            "TrackNameWithoutMixAtCursor[" + (_trackListCursor <= GetTrackList().Count ? StringHelper.RemoveMixFromTrackName(GetTrackAtPosition(_trackListCursor).Title) : null) + "] " +
                             "LastPlayedTrackNameWithoutMix[" + StringHelper.RemoveMixFromTrackName(_lastListenedTrack.Title) + "]");
                     }
                     else
