@@ -176,14 +176,15 @@ namespace LantaRel
                             // so the first message always gets a header. For example, 3 Mar 23:50
                             // then 4 Mar 00:10 adds a "4 March" header, and a second 4 Mar message
                             // adds none.
-                            if (message.UtcDateTimeSent.Date > _lastMessageDateRendered.Date)
+                            var localDateTimeSent = message.UtcDateTimeSent.ToLocalTime();
+                            if (localDateTimeSent.Date > _lastMessageDateRendered.Date)
                             {
-                                MessageHistoryPanel.Controls.Add(CreateChatMessageDateControl(message.UtcDateTimeSent));
+                                MessageHistoryPanel.Controls.Add(CreateChatMessageDateControl(localDateTimeSent));
                             }
                             var messageControl = CreateChatMessageControl(message);
                             MessageHistoryPanel.Controls.Add(messageControl);
                             MessageHistoryPanel.ScrollControlIntoView(messageControl);
-                            _lastMessageDateRendered = message.UtcDateTimeSent;
+                            _lastMessageDateRendered = localDateTimeSent;
                         }
                         if (markMessagesRead)
                         {
@@ -411,6 +412,16 @@ namespace LantaRel
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                ChatManager.ChatClientConnectionFinishedEvent -= HandleChatClientConnectionFinishedEvent;
+                ChatManager.ChatChannelConnectionFinishedEvent -= HandleChatChannelConnectionFinishedEvent;
+                ChatManager.MessageHistoryRequestFinishedEvent -= HandleMessageHistoryRequestFinishedEvent;
+                ChatManager.SendMessageFinishedEvent -= HandleSendMessageFinishedEvent;
+                ChatManager.MessageReceivedEvent -= HandleMessageReceivedEvent;
+                ChatManager.StatusReceivedEvent -= HandleStatusReceivedEvent;
+                ChatManager.TypingStatusChangedEvent -= HandleTypingStatusChangedEvent;
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
