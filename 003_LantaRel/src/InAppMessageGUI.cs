@@ -70,6 +70,12 @@ namespace LantaRel
 
         private void InAppMessageBrowserDocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
+            // The local error page set by SetDocumentError is not the message itself.
+            if (InAppMessageBrowser.Document != null && InAppMessageBrowser.Document.Title.Equals("Message Not Found"))
+            {
+                _messageDisplayed = false;
+                return;
+            }
             // A page titled exactly "404 Not Found" counts as missing, and no action buttons are
             // built for it.
             if (InAppMessageBrowser.Document != null && !InAppMessageBrowser.Document.Title.Equals("404 Not Found"))
