@@ -79,6 +79,11 @@ namespace LantaRel
             // InitializeComponent, and each of those enables Ok. This turns it off again so it
             // only comes on after a user edit.
             OkButton.Enabled = false;
+            FastPreviewSettingsChanged = false;
+            PlayerSettingsChanged = false;
+            MusicFormatSettingsChanged = false;
+            GeneralSettingsChanged = false;
+            InternationalSettingsChanged = false;
             UpdatePreviewTimeDisplay();
         }
 
