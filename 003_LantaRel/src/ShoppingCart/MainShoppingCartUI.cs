@@ -791,7 +791,7 @@ namespace LantaRel.ShoppingCart
                 trackPriceString += price.Key.Source + " " + teaser.CurrencySymbol + price.Value.ToString("F2");
             }
 
-            var trackTitle = teaser.Track.Artist + " - " + teaser.Track.Title;
+            var trackTitle = (teaser.Track.Artist + " - " + teaser.Track.Title).Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}");
             // \fs counts half-points, so the title is 7 pt and the date and prices 6 pt. The
             // release date uses the current culture's short date format.
             var s = @"{\rtf1\ansi\deff0\fs14 " +
