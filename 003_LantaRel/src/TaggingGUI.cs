@@ -78,9 +78,12 @@ namespace LantaRel
             this.Year.Text = trackToTag.ReleaseDate.ToString("yyyy-MM-dd");           
 
             this.Genre.Items.AddRange(trackToTag.Genres.ToArray());
-            // Throws if the track has no genres, so at least one genre is required; the user can
+            // The first genre is selected when the track has any; the user can
             // still type a different value.
-            this.Genre.SelectedIndex = 0;                    
+            if (this.Genre.Items.Count > 0)
+            {
+                this.Genre.SelectedIndex = 0;
+            }
             
             this.TagButton.Enabled = false;
             this.Text = "Tagging " + trackToTag.Title;
