@@ -109,7 +109,7 @@ namespace Core
 					var genres = new List<string>();
 					string sGenres = GetHtmlNodeValue(trackRawInfo, "./div[@class='headline']/div[@class='headline_3']") ?? "Unspecified";
 
-					foreach (string sGenre in sGenres.Split(','))
+					foreach (string sGenre in Array.ConvertAll(sGenres.Split(','), g => g.Trim()))
 					{
 						if (isSearch)
 						{
@@ -185,10 +185,10 @@ namespace Core
 
 					// extract player link to fetch track data from again
 					var playHref = GetAttributeValue(trackRawInfo, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", expectedHREPAttr);
-					// A missing play link gives null here and Replace throws, ending the page.
-					playHref = playHref.Replace(expectedHREFPrefix, "").Replace(expectedHREFSuffix, "");
+					// A missing play link gives null here and is skipped below.
+					playHref = playHref == null ? null : playHref.Replace(expectedHREFPrefix, "").Replace(expectedHREFSuffix, "");
 
-					if(! StringHelper.StringIsNumber(playHref))
+					if(playHref == null || ! StringHelper.StringIsNumber(playHref))
 					{
 						LogWriter.Warn("Failed to extract catalogue number");
 						continue;
