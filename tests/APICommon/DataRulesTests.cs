@@ -26,13 +26,14 @@ namespace Tests.APICommon
         {
             var settings = new SerializableDictionary<string, SerializableDictionary<string, bool>>
             {
-                { "Beatport", new SerializableDictionary<string, bool> { { "house", true }, { "techno", false } } }
+                { "Beatport", new SerializableDictionary<string, bool> { { "house", true }, { "techno", false }, { "Ada \U0001F3A7", true } } }
             };
 
             var read = SerializerHelper.DeserializeFromXml<SerializableDictionary<string, SerializableDictionary<string, bool>>>(SerializerHelper.SerializeToXml(settings));
 
             Assert.True(read["Beatport"]["house"]);
             Assert.False(read["Beatport"]["techno"]);
+            Assert.True(read["Beatport"]["Ada \U0001F3A7"]);
         }
 
         [Fact]

@@ -112,6 +112,31 @@ namespace Tests.Stores
             Assert.Equal("9001", track.Prices.First().CatNumber);
         }
 
+        [Fact]
+        public void DjTunesKeepsAnHttpsPreviewAndATrackWhosePlayerJsonHasNoReleaseTitle()
+        {
+            CachePage("http://www.djtunes.com/ajax_player/loadTrack/+id/4343", "[{\"s\":\"https://cdn.djtunes.test/4343.mp3\",\"cover\":\"/covers/4343.jpg\"}]");
+            const string html = "<div class=\"trackListItem_xl\"><div class=\"info\"><div class=\"info_row_top\"><span class=\"trackName\"><a href=\"tracks/drift\">Drift</a></span></div>"
+                                + "<span class=\"artistName\">Ada Vey</span></div><span class=\"lblname\"><a>Quiet Room</a></span><div class=\"tagWrapper\"><a>techno</a></div>"
+                                + "<span class=\"date c5 s10\">2024-03-01</span><span class=\"playbtn\"><a class=\"btn p2___4343 p3___x\">Play</a></span>"
+                                + "<ul><li><a id=\"buy_9002_2\">MP3 320 :: &pound;1.29</a></li></ul></div>";
+
+            DLL_Track track = Single(new OfflineDjTunes(_cache).ExtractTrackDataFromResponse("http://www.djtunes.com/music?view=tracks&searchq=drift", html, false, true));
+
+            Assert.Equal("https://cdn.djtunes.test/4343.mp3", track.PreviewURL);
+            Assert.Null(track.FromReleaseTitle);
+        }
+
+        [Fact]
+        public void WhatPeoplePlayReadsEachGenreOfAGenreList()
+        {
+            CacheWhatPeoplePlayRelease("Glow (Dub)");
+
+            DLL_Track track = Single(new OfflineWhatPeoplePlay(_cache).ExtractTrackDataFromResponse("https://www.whatpeopleplay.com/search/releases/glow/showall", WhatPeoplePlayPage.Replace(">Techno<", ">Techno, House<"), false, true));
+
+            Assert.Equal(new[] { "Techno", "House" }, track.Genres);
+        }
+
         private const string WhatPeoplePlayPage = "<div class=\"listItem \"><div class=\"headline\"><div class=\"headline_1\">01-03-2024 release</div><div class=\"headline_3\">Techno</div></div>"
                                                   + "<div class=\"col_1\"><div class=\"col_1_topDiv\"><div class=\"img\"><a><img src=\"/images/medium/55.jpg\"/></a></div>"
                                                   + "<div class=\"text\"><a>Ada Vey</a><a>Glow EP</a><a>Quiet Room</a></div></div></div>"
