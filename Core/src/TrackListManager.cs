@@ -660,13 +660,13 @@ namespace Core
                 return false;
             }
 
-            //CIN-1240 vis trackSkipBuffer
+            //Genre appending, for the trackSkipBuffer
             if (oTrackToAdd.Genres.Count > 0)
             {
                 Utils.AddGenreToTrack(oFoundDuplicate, oTrackToAdd.Genres[0]);
             }
 
-            //CIN-2299 Track Price appending
+            //Track Price appending
             oFoundDuplicate.AddPrice(
                     oTrackToAdd.Prices[0].Source,
                     oTrackToAdd.Prices[0].Currency,
@@ -695,10 +695,10 @@ namespace Core
             }
             else
             {
-                //CIN-1240 vis trackSkipBuffer
+                //Genre appending, for the trackSkipBuffer
                 Utils.AddGenreToTrack(oFoundDuplicate, oTrackToAdd.Genres[0]);
 
-                //CIN-2299 Track Price appending
+                //Track Price appending
                 oFoundDuplicate.AddPrice(
                         oTrackToAdd.Prices[0].Source,
                         oTrackToAdd.Prices[0].Currency,
@@ -743,7 +743,6 @@ namespace Core
                 {
                     DLL_Track newTrack = oTracksToAdd[i];
                     DLL_Track oDuplicateTrack = GetTrackListItemThatMatches(newTrack);
-                    //CIN-1074
                     if (newTrack.Genres.Count == 0)
                     {
                         newTrack.Genres.Add("Unspecified");
@@ -772,10 +771,10 @@ namespace Core
                             LogWriter.Debug("UPDATING(Genre/Price/BPM) Track[" + newTrack.Title + "] " + (i + 1) + "/" + oTracksToAdd.Count);
                         }
 
-                        //CIN-1240 vis trackSkipBuffer
+                        //Genre appending, for the trackSkipBuffer
                         Utils.AddGenreToTrack(oDuplicateTrack, newTrack.Genres[0]);
 
-                        //CIN-2299 Track Price appending
+                        //Track Price appending
                         foreach (DLL_TrackPrice itemPrice in newTrack.Prices)
                         {
                             oDuplicateTrack.AddPrice(itemPrice);

@@ -23,7 +23,7 @@ using Xunit;
 namespace Tests.Account
 {
     /// <summary>
-    /// Chat, the Facebook account, the web dialogs and the Help and start-up windows (issue 11).
+    /// Chat, the Facebook account, the web dialogs and the Help and start-up windows.
     /// </summary>
     [Collection("App")]
     public class AccountJobsTests
