@@ -129,7 +129,7 @@ namespace LantaRel
             this.PlaylistContextMenuStrip = new System.Windows.Forms.ContextMenuStrip(this.components);
             this.playToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.filterToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.nkjnkToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.filterPlaceholderToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.TrackTypeImageList = new System.Windows.Forms.ImageList(this.components);
             this.ListenOfflinePlaylistButton = new System.Windows.Forms.Button();
             this.RemoveByBPMButton = new System.Windows.Forms.Button();
@@ -1107,16 +1107,16 @@ namespace LantaRel
             // filterToolStripMenuItem
             // 
             this.filterToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.nkjnkToolStripMenuItem});
+            this.filterPlaceholderToolStripMenuItem});
             this.filterToolStripMenuItem.Name = "filterToolStripMenuItem";
             this.filterToolStripMenuItem.Size = new System.Drawing.Size(100, 22);
             this.filterToolStripMenuItem.Text = "Filter";
             // 
-            // nkjnkToolStripMenuItem
+            // filterPlaceholderToolStripMenuItem
             // 
-            this.nkjnkToolStripMenuItem.Name = "nkjnkToolStripMenuItem";
-            this.nkjnkToolStripMenuItem.Size = new System.Drawing.Size(103, 22);
-            this.nkjnkToolStripMenuItem.Text = "nkjnk";
+            this.filterPlaceholderToolStripMenuItem.Name = "filterPlaceholderToolStripMenuItem";
+            this.filterPlaceholderToolStripMenuItem.Size = new System.Drawing.Size(103, 22);
+            this.filterPlaceholderToolStripMenuItem.Text = "nkjnk";
             // 
             // TrackTypeImageList
             // 

@@ -62,7 +62,7 @@ namespace LantaRel
         private Button NextButton;
         private Button LikeRemoveButton;
         private ToolStripMenuItem filterToolStripMenuItem;
-        private ToolStripMenuItem nkjnkToolStripMenuItem;
+        private ToolStripMenuItem filterPlaceholderToolStripMenuItem;
         private Panel JobReportingContainer;
         private ContextMenuStrip ShortlistContextMenuStrip;
         private Button SkipButton;
