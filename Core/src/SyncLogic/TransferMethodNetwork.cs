@@ -139,7 +139,7 @@ namespace Core.SyncLogic
                 {
                     chunksSent++;
                     int chunkSize;
-                    if (bytesLeft > 1024)
+                    if (bytesLeft > BufferSize)
                     {
                         chunkSize = BufferSize;
                         bytesLeft -= chunkSize;
