@@ -249,7 +249,7 @@ namespace Core
 					// extract player link to fetch track data from again
 					var playHref = GetAttributeValue(trackRawInfo, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", expectedHREPAttr);
 					// A row without the play link gives null here and is skipped below.
-					playHref = playHref == null ? null : playHref.Replace(expectedHREFPrefix, "").Replace(expectedHREFSuffix, "");
+					playHref = playHref?.Replace(expectedHREFPrefix, "").Replace(expectedHREFSuffix, "");
 
 					if (playHref == null || !StringHelper.StringIsNumber(playHref))
 					{

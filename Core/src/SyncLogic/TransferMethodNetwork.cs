@@ -159,7 +159,6 @@ namespace Core.SyncLogic
                         throw new SyncException("Synch cancelled");
                     }
                 }
-                localFile.Close();
                 return true;
             }
             catch (Exception ex)
@@ -242,7 +241,6 @@ namespace Core.SyncLogic
                         throw new SyncException("Synch cancelled");
                     }
                 }
-                decompressedFile.Close();
                 return true;
             }
             catch (Exception ex)
