@@ -188,7 +188,7 @@ namespace Core
 					// A missing play link gives null here and is skipped below.
 					playHref = playHref?.Replace(expectedHREFPrefix, "").Replace(expectedHREFSuffix, "");
 
-					if(playHref == null || ! StringHelper.StringIsNumber(playHref))
+					if(! StringHelper.StringIsNumber(playHref))
 					{
 						LogWriter.Warn("Failed to extract catalogue number");
 						continue;

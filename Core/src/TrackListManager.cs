@@ -1285,7 +1285,7 @@ namespace Core
                     {
                         LogWriter.Debug("Cursor[" + _trackListCursor + "] " +
                             "TracklistCount[" + GetTrackList().Count + "] " +
-                            "LabelAtCursor[" + (_trackListCursor <= GetTrackList().Count ? GetTrackAtPosition(_trackListCursor).PublishingLabel : null) + "] " +
+                            "LabelAtCursor[" + GetTrackAtPosition(_trackListCursor)?.PublishingLabel + "] " +
                             "LastPlayedTrackLabel[" + _lastPlayedTrack.PublishingLabel + "]");
                     }
                     else
@@ -1324,7 +1324,7 @@ namespace Core
                     {
                         LogWriter.Debug("Cursor[" + _trackListCursor + "] " +
                             "TracklistCount[" + GetTrackList().Count + "] " +
-                            "ArtistAtCursor[" + (_trackListCursor <= GetTrackList().Count ? GetTrackAtPosition(_trackListCursor).Artist : null) + "] " +
+                            "ArtistAtCursor[" + GetTrackAtPosition(_trackListCursor)?.Artist + "] " +
                             "LastPlayedTrackArtist[" + _lastPlayedTrack.Artist + "]");
                     }
                     else
