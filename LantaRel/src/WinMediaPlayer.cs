@@ -253,12 +253,16 @@ namespace LantaRel
 
         public void MediaPlayerPlayStateChanged(object sender, AxWMPLib._WMPOCXEvents_PlayStateChangeEvent e)
         {
-            // Unlike GetPlayState, paused and ready have no case here, so those transitions are
-            // raised as Uninitialized.
             switch (e.newState)
             {
                 case (int)WMPLib.WMPPlayState.wmppsPlaying:
                     RaisePlayStateChangedEvent(MediaPlayerPlayState.Playing);
+                    break;
+                case (int)WMPLib.WMPPlayState.wmppsPaused:
+                    RaisePlayStateChangedEvent(MediaPlayerPlayState.Paused);
+                    break;
+                case (int)WMPLib.WMPPlayState.wmppsReady:
+                    RaisePlayStateChangedEvent(MediaPlayerPlayState.Ready);
                     break;
                 case (int)WMPLib.WMPPlayState.wmppsBuffering:
                     RaisePlayStateChangedEvent(MediaPlayerPlayState.Buffering);

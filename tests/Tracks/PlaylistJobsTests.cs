@@ -72,6 +72,16 @@ namespace Tests.Tracks
         }
 
         [Fact]
+        public void APreviewThatCannotBeOpenedLeavesThePlayerReady()
+        {
+            var player = new LantaRel.WinMediaPlayer("ReadyPlayer", 3);
+            var states = new List<MediaPlayerPlayState>();
+            player.PlayStateChangedEvent += states.Add;
+            player.SetMediaUrl(Path.Combine(_fixture.Home, "missing.mp3"));
+            WaitFor(() => states.Contains(MediaPlayerPlayState.Ready));
+        }
+
+        [Fact]
         public void SkipActsOnTheShortlistPlayerWhenTheShortlistIsPlaying()
         {
             var t = AddTracks("Skip A/Skip L/Skip One");
