@@ -332,7 +332,11 @@ namespace Core
 
         private void BackgroundDownloadUpdate()
         {
-            DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath);
+            if (!DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath))
+            {
+                BackgroundJobManager.UpdateGUIForJobState("Failed", 100, false);
+                return;
+            }
 
             if (DownloadCompleteEvent != null)
             {
@@ -340,7 +344,7 @@ namespace Core
             }
         }
 
-        private void DownloadUpdate(string sourceUrl, string targetPath)
+        private bool DownloadUpdate(string sourceUrl, string targetPath)
         {
             try
             {
@@ -381,10 +385,12 @@ namespace Core
                         }
                     }
                 }
+                return true;
             }
             catch (Exception e)
             {
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed downloading update"));
+                return false;
             }
         }
         #endregion

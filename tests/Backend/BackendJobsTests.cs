@@ -173,6 +173,33 @@ namespace Tests.Backend
             }
         }
 
+        [Fact]
+        public void TheUpdateDownloadFinishesOnlyWhenThePackageWasSaved()
+        {
+            ApplicationLogic app = _fixture.App;
+            new UpdateManager(null, (IEnvironmentSettings)new ServerUpdateSettings(_fixture.ServerRoot).GetTransparentProxy());
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            string target = System.IO.Path.Combine(_fixture.Home, "Setup.exe");
+            ((UpdateManager)typeof(ApplicationLogic).GetField("_updateManager", flags).GetValue(app)).PrepareUpdate(target);
+            var download = typeof(ApplicationLogic).GetMethod("BackgroundDownloadUpdate", flags);
+            int finished = 0;
+            ApplicationLogic.DownloadCompleteEventHandler done = () => finished++;
+            app.DownloadCompleteEvent += done;
+            try
+            {
+                download.Invoke(app, null);
+                Assert.Equal(0, finished);
+                Post("/admin/software?version=1.0.0.0", "installer");
+                download.Invoke(app, null);
+                Assert.Equal(1, finished);
+                Assert.Equal("installer", System.IO.File.ReadAllText(target));
+            }
+            finally
+            {
+                app.DownloadCompleteEvent -= done;
+            }
+        }
+
         /// <summary>
         /// The program's EnvironmentSettings with the update addresses of the fixture's server.
         /// </summary>
