@@ -199,25 +199,27 @@ namespace Core {
 			LogWriter.Info("GetDataTableViaPrepared[" + key + "][" + _preparedStatements[key].CommandText + "]");
 			DataTable dt = new DataTable();
 			LogParameters(parameters);
-			AddParametersToCommand(key, parameters);
+			lock(DatabaseConnection) {
+				AddParametersToCommand(key, parameters);
 
-			try {
-				// A transaction started after the statement was first used is attached here. One
-				// that has since ended stays on the command until a new one replaces it.
-				if(_activeTransaction != null) {
-					_preparedStatements[key].Transaction = _activeTransaction;
-				}
-				FillDatatable(_preparedStatements[key], dt);
-			} catch(SqliteException e) {
-				if (e.ErrorCode == SQLiteErrorCode.Corrupt) {
-					HandleCorruption(e);
-				} else {
+				try {
+					// A transaction started after the statement was first used is attached here. One
+					// that has since ended stays on the command until a new one replaces it.
+					if(_activeTransaction != null) {
+						_preparedStatements[key].Transaction = _activeTransaction;
+					}
+					FillDatatable(_preparedStatements[key], dt);
+				} catch(SqliteException e) {
+					if (e.ErrorCode == SQLiteErrorCode.Corrupt) {
+						HandleCorruption(e);
+					} else {
+						LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e));
+					}
+					throw;
+				} catch(Exception e) {
 					LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e));
+					throw;
 				}
-				throw;
-			} catch(Exception e) {
-				LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e));
-				throw;
 			}
 
 			LogWriter.Info("Rows Returned[" + dt.Rows.Count + "]");
@@ -363,35 +365,37 @@ namespace Core {
 			LogWriter.Info(string.Format("ExecutePreparedNonQuery[{0}][{1}]", key, _preparedStatements[key].CommandText));
 			try {
 				LogParameters(parameters);
-				AddParametersToCommand(key, parameters);
-				if(_activeTransaction != null) {
-					_preparedStatements[key].Transaction = _activeTransaction;
-				}
-				int rowsAffected = 0;
-				if(_preparedStatements.ContainsKey(key)) {
-					int retries = 0;
-					bool retry = true;
-					while(retry) {
-						if(retries > 0) {
-							LogWriter.Warn(string.Format("Retrying [{0}] times PreparedNonQuery [{1}][{2}]", retries, key, _preparedStatements[key].CommandText));
-						}
-						try {
-							retry = false;
-							rowsAffected = _preparedStatements[key].ExecuteNonQuery();
-						} catch(Exception e) {
-							if(CheckExceptionForCorruptImage(e) && retries < 1) {
-								LogWriter.Error(string.Format("Corrupt Database File found while executing PreparedNonQuery [{0}][{1}]", key, _preparedStatements[key].CommandText));
-								TryFixDatabase();
-								retries++;
-								retry = true;
-							} else {
-								throw;
+				lock(DatabaseConnection) {
+					AddParametersToCommand(key, parameters);
+					if(_activeTransaction != null) {
+						_preparedStatements[key].Transaction = _activeTransaction;
+					}
+					int rowsAffected = 0;
+					if(_preparedStatements.ContainsKey(key)) {
+						int retries = 0;
+						bool retry = true;
+						while(retry) {
+							if(retries > 0) {
+								LogWriter.Warn(string.Format("Retrying [{0}] times PreparedNonQuery [{1}][{2}]", retries, key, _preparedStatements[key].CommandText));
+							}
+							try {
+								retry = false;
+								rowsAffected = _preparedStatements[key].ExecuteNonQuery();
+							} catch(Exception e) {
+								if(CheckExceptionForCorruptImage(e) && retries < 1) {
+									LogWriter.Error(string.Format("Corrupt Database File found while executing PreparedNonQuery [{0}][{1}]", key, _preparedStatements[key].CommandText));
+									TryFixDatabase();
+									retries++;
+									retry = true;
+								} else {
+									throw;
+								}
 							}
 						}
 					}
+					LogWriter.Info("Rows affected[" + rowsAffected + "]");
+					return rowsAffected;
 				}
-				LogWriter.Info("Rows affected[" + rowsAffected + "]");
-				return rowsAffected;
 			} catch(Exception e) {
 				LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, string.Format("Failed executing PreparedNonQuery[{0}]", key)));
 				throw;
@@ -455,42 +459,44 @@ namespace Core {
 		public string ExecutePreparedScalar(string key, Dictionary<string, object> parameters) {
 			LogWriter.Info(string.Format("ExecutePreparedScalar[{0}][{1}]", key, _preparedStatements[key].CommandText));
 			LogParameters(parameters);
-			AddParametersToCommand(key, parameters);
+			lock(DatabaseConnection) {
+				AddParametersToCommand(key, parameters);
 
-			if(_activeTransaction != null) {
-				_preparedStatements[key].Transaction = _activeTransaction;
-			}
-
-			object resultObj = null;
-			int retries = 0;
-			bool retry = true;
-			while(retry) {
-				if(retries > 0) {
-					LogWriter.Warn(string.Format("Retrying [{0}] times PreparedScalar [{1}][{2}]", retries, key, _preparedStatements[key].CommandText));
+				if(_activeTransaction != null) {
+					_preparedStatements[key].Transaction = _activeTransaction;
 				}
-				try {
-					retry = false;
-					resultObj = _preparedStatements[key].ExecuteScalar();
-				} catch(Exception e) {
-					if(CheckExceptionForCorruptImage(e) && retries < 1) {
-						LogWriter.Error(string.Format("Corrupt Database File found while executing PreparedScalar [{0}][{1}]", key, _preparedStatements[key].CommandText));
-						TryFixDatabase();
-						retries++;
-						retry = true;
-					} else {
-						// A failure that is not corruption, or that happens after the one retry,
-						// propagates to the caller.
-						throw;
+
+				object resultObj = null;
+				int retries = 0;
+				bool retry = true;
+				while(retry) {
+					if(retries > 0) {
+						LogWriter.Warn(string.Format("Retrying [{0}] times PreparedScalar [{1}][{2}]", retries, key, _preparedStatements[key].CommandText));
+					}
+					try {
+						retry = false;
+						resultObj = _preparedStatements[key].ExecuteScalar();
+					} catch(Exception e) {
+						if(CheckExceptionForCorruptImage(e) && retries < 1) {
+							LogWriter.Error(string.Format("Corrupt Database File found while executing PreparedScalar [{0}][{1}]", key, _preparedStatements[key].CommandText));
+							TryFixDatabase();
+							retries++;
+							retry = true;
+						} else {
+							// A failure that is not corruption, or that happens after the one retry,
+							// propagates to the caller.
+							throw;
+						}
 					}
 				}
-			}
 
-			if(resultObj != null) {
-				LogWriter.Info("Result [" + resultObj + "]");
-				return resultObj.ToString();
+				if(resultObj != null) {
+					LogWriter.Info("Result [" + resultObj + "]");
+					return resultObj.ToString();
+				}
+				LogWriter.Info("Result [NULL]");
+				return "";
 			}
-			LogWriter.Info("Result [NULL]");
-			return "";
 		}
 
 		public void PrepareStatement(string key, string sql) {
@@ -532,11 +538,13 @@ namespace Core {
 			DataTable dt = new DataTable();
 
 			try {
-				AddParametersToCommand(key, parameters);
-				if(_activeTransaction != null) {
-					_preparedStatements[key].Transaction = _activeTransaction;
+				lock(DatabaseConnection) {
+					AddParametersToCommand(key, parameters);
+					if(_activeTransaction != null) {
+						_preparedStatements[key].Transaction = _activeTransaction;
+					}
+					FillDatatable(_preparedStatements[key], dt);
 				}
-				FillDatatable(_preparedStatements[key], dt);
 			} catch(SqliteException e) {
 				if(e.ErrorCode == SQLiteErrorCode.Corrupt) {
 					HandleCorruption(e);
